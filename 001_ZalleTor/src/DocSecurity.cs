@@ -1,0 +1,212 @@
+namespace ZalleTor;
+
+/// <summary>是否允许某一类编辑(对结构化文档是权威判断)。</summary>
+public static class DocSecurity
+{
+    public static bool Allows(SecurityInfo info, Change change)
+    {
+        // Unrestricted documents allow every change; permission flags are read only when the
+        // document is restricted.
+        if (!info.Restricted)
+        {
+            return true;
+        }
+
+        var p = info.Permissions;
+
+        // Page changes need both Assembly and Editing; comment and form changes also pass with
+        // Editing alone. Unknown kinds are refused.
+        return change switch
+        {
+            Change.Pages => p.Assembly && p.Editing,
+            Change.Content => p.Editing,
+            Change.Comments => p.Commenting || p.Editing,
+            Change.Forms => p.FormFilling || p.Editing,
+            _ => false,
+        };
+    }
+
+    /// <summary>保存时应保留的加密方式;原文档不加密时返回 null。</summary>
+    public static SaveSecurity? Preserved(SecurityInfo info)
+    {
+        if (!info.WasEncrypted)
+        {
+            return null;
+        }
+
+        // 原文档有 owner 密码就沿用;拿不到但权限受限时生成一个随机的 owner 密码,
+        // 否则 owner 密码为空时权限限制会失效。
+        var owner = info.OwnerPassword
+            ?? (info.Permissions.IsUnrestricted ? "" : Guid.NewGuid().ToString("N"));
+        var user = info.UserPassword ?? "";
+        // No passwords at all means the file is saved without encryption, even though it was
+        // encrypted before.
+        if (user.Length == 0 && owner.Length == 0)
+        {
+            return null;
+        }
+
+        // An empty owner password is replaced by the user password, so both are set when the
+        // document is saved.
+        if (owner.Length == 0)
+        {
+            owner = user;
+        }
+
+        return new SaveSecurity(user, owner, info.Permissions, true);
+    }
+
+    /// <summary>脱敏处理(增量更新):未改动的原文件字节保持不变。</summary>
+    public static (byte[] Data, int Removed) Sanitize(ZDocument doc, SanitizeOptions o)
+    {
+        var removed = 0;
+        var updater = new Pdf.PdfUpdate(doc.File);
+        var file = updater.File;
+
+        if (o.Metadata)
+        {
+            var info = file.Dict(file.Trailer["Info"]);
+            if (info != null)
+            {
+                // The Info dictionary is replaced only when it is an indirect object; all its
+                // entries count as removed, and only Producer is written back.
+                if (file.Info is int n)
+                {
+                    removed += info.Count;
+                    updater.Set(n, new Pdf.PdfDict([
+                        new("Producer", Pdf.PdfString.Text("Branetec")),
+                    ]));
+                }
+            }
+        }
+
+        var cat = updater.EditableCatalog();
+        var catChanged = false;
+
+        if (o.Metadata && cat.Has("Metadata"))
+        {
+            cat.Remove("Metadata");
+            removed++;
+            catChanged = true;
+        }
+
+        if (o.Bookmarks && cat.Has("Outlines"))
+        {
+            removed += Outline.Read(file).Count;
+            cat.Remove("Outlines");
+            catChanged = true;
+        }
+
+        if (o.Scripts)
+        {
+            if (cat.Has("OpenAction") && (file.Dict(cat["OpenAction"]) is { } oa && oa.NameOf("S") == "JavaScript"))
+            {
+                cat.Remove("OpenAction");
+                removed++;
+                catChanged = true;
+            }
+
+            if (cat.Has("AA"))
+            {
+                cat.Remove("AA");
+                removed++;
+                catChanged = true;
+            }
+        }
+
+        if (o.Scripts || o.Attachments)
+        {
+            var names = file.Dict(cat["Names"]);
+            if (names != null)
+            {
+                var ncopy = names.Clone();
+                if (o.Scripts && ncopy.Has("JavaScript"))
+                {
+                    ncopy.Remove("JavaScript");
+                    removed++;
+                }
+
+                if (o.Attachments && ncopy.Has("EmbeddedFiles"))
+                {
+                    ncopy.Remove("EmbeddedFiles");
+                    removed++;
+                }
+
+                // The cloned Names dictionary is written back even when nothing was removed from
+                // it, which marks the catalog as changed.
+                cat["Names"] = ncopy;
+                catChanged = true;
+            }
+        }
+
+        if (o.FormFields && cat.Has("AcroForm"))
+        {
+            // Removing AcroForm adds nothing to the count; fields removed as Widget annotations
+            // are counted per page.
+            cat.Remove("AcroForm");
+            catChanged = true;
+        }
+
+        if (catChanged)
+        {
+            updater.Set(file.Root, cat);
+        }
+
+        // 按页扫描注释
+        for (var p = 0; p < file.Pages.Count; p++)
+        {
+            var page = file.Pages[p];
+
+            var annots = updater.Annots(page);
+            var keep = new List<Pdf.PdfObj>();
+
+            foreach (var r in annots)
+            {
+                // A missing or unreadable Subtype becomes "", which counts as a comment and is
+                // dropped when Comments is set.
+                var sub = updater.Dict(r)?.NameOf("Subtype") ?? "";
+
+                // Comments covers every subtype except Link and Widget, including FileAttachment,
+                // so attachments on pages go when either option is set.
+                var drop =
+                    (o.Links && sub == "Link")
+                    || (o.FormFields && sub == "Widget")
+                    || (o.Comments && sub is not ("Link" or "Widget"))
+                    || (o.Attachments && sub == "FileAttachment");
+
+                if (drop)
+                {
+                    // Popups are dropped with their parent but not counted, so each comment with a
+                    // popup adds one to the total, not two.
+                    if (sub != "Popup")
+                    {
+                        removed++;
+                    }
+                }
+                else
+                {
+                    keep.Add(r);
+                }
+            }
+
+            // The annotation array is rewritten only when something was dropped, so untouched
+            // pages add no bytes to the update.
+            if (keep.Count != annots.Count)
+            {
+                updater.SetAnnots(page, keep);
+            }
+        }
+
+        return (updater.ToBytes(false), removed);
+    }
+
+    public sealed record SanitizeOptions(
+        bool Metadata = true,
+        bool Comments = true,
+        bool Links = false,
+        bool Bookmarks = false,
+        bool FormFields = false,
+        bool Scripts = true,
+        bool Attachments = true
+    );
+}
