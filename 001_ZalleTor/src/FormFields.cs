@@ -4,6 +4,9 @@
 
 namespace ZalleTor
 {
+    /// <summary>The kinds of interactive field that can be read and created.</summary>
+    public enum FieldKind { Text, MultilineText, CheckBox, Radio, Dropdown, ListBox, Signature, Button }
+
     /// <summary>
     /// A detected interactive field: its page, kind, rectangle (L/B/R/T),
     /// name and label.

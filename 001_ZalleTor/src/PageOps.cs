@@ -422,7 +422,7 @@ public static class PageOps
 		if (ol.Count > 0) Outline.Write(u, pruned, order);
 
 		// Clean save: everything is rewritten afresh, so only live objects remain.
-		return u.ToBytes(clean: true);
+		return u.ToBytes(forceRewrite: true);
 	}
 
 	private static List<OutlineItem> Prune(List<OutlineItem> items)

@@ -134,7 +134,7 @@ public static class PdfSharpBridge
             // Encrypted files are left alone because a full rewrite here would not carry their
             // encryption through.
             if (f.IsEncrypted) return null;
-            return new PdfUpdate(f).ToBytes(forceFullRewrite: true);
+            return new PdfUpdate(f).ToBytes(forceRewrite: true);
         }
         catch { return null; }
     }

@@ -38,6 +38,9 @@ public readonly record struct PRect(double L, double B, double R, double T)
 }
 public readonly record struct PPoint(double X, double Y);
 
+/// <summary>What an annotation is, as the page view, the comments list and the editors tell them apart.</summary>
+public enum AnnotKind { Highlight, Underline, StrikeOut, Squiggly, Note, FreeText, Ink, Square, Circle, Line, Arrow, Stamp, Link, Redact, Whiteout, Widget, Popup, Other }
+
 /// <summary>
 /// One annotation as it appears on a page. Everything an object tree can hold is represented, so the page view
 /// and the annotation editor can draw and hit-test annotations of any kind without knowing PDF syntax.
@@ -63,19 +66,26 @@ public sealed class AnnotInfo
     public List<List<PPoint>> Ink { get; init; } = [];       // ink strokes
     public PPoint? LineStart { get; init; }                  // line endpoints
     public PPoint? LineEnd { get; init; }
-    public string Uri { get; init; }                         // link target
+    public string? Uri { get; init; }                        // link target
     /// <summary>
     /// Page numbers here are 1-based, unlike the link's object target.
     /// </summary>
     public int? DestPage { get; init; }                      // internal link destination page, 1-based
     public double FontSize { get; init; } = 12;
     public bool Hidden { get; init; }
-    public string FieldName { get; init; }                   // form widget
+    public string? FieldName { get; init; }                  // form widget
     public int? PopupObj { get; init; }                      // a note that toggles a pop-up window, by object
 
-    /// <summary>Comment-style annotations, as opposed to links and form widgets.</summary>
-    public bool IsComment => Kind is not (AnnotKind.Link or AnnotKind.Widget or AnnotKind.Popup);
-    public string Label => Kind switch
+    /// <summary>True when this is a plain white square by the current author.</summary>
+    public bool IsWhiteout => Author == Annots.Author && string.IsNullOrEmpty(Contents) && Kind == AnnotKind.Square
+        && Interior == 0xFFFFFFFF && Color == 0xFFFFFFFF;
+
+    /// <summary>Comment-style annotations, as opposed to links, form widgets and whiteout.</summary>
+    public bool IsComment => Kind is not (AnnotKind.Link or AnnotKind.Widget or AnnotKind.Popup or AnnotKind.Whiteout) && !IsWhiteout;
+    /// <summary>
+    /// Lang.N supplies the whiteout label; every other kind has its display name.
+    /// </summary>
+    public string Label => IsWhiteout ? Lang.N("whiteout") : Kind switch
     {
         AnnotKind.Highlight => "Highlight", AnnotKind.Underline => "Underline", AnnotKind.StrikeOut => "Strikethrough",
         AnnotKind.Squiggly => "Squiggly", AnnotKind.Note => "Sticky note", AnnotKind.FreeText => "Text box",

@@ -95,7 +95,7 @@ public static class Compressor
                 if (z.Raw.Length < s.Raw.Length) upd.Set(num, z);
             }
         }
-        return upd.ToBytes(compress: true);
+        return upd.ToBytes(forceRewrite: true);
     }
 
     /// <summary>
@@ -151,7 +151,7 @@ public static class Compressor
             var info = Raster.JpegInfo(s.Raw);
             // A JPEG whose component count differs from the colour space, such as CMYK data under
             // a 3-component ICC space, is left alone.
-            if (info == null || info.Value.comps != comps) return;
+            if (info == null || info.Value.Components != comps) return;
             // Re-decode to pixels and re-encode; strips metadata, recompresses.
             img = Raster.Decode(s.Raw, 1)[0];
             if (img.Width != w || img.Height != h) return;
@@ -205,7 +205,7 @@ public static class Compressor
             jpeg = Raster.EncodeGrayJpeg(tw, th, gray, JpegQuality);
             // If the writer didn't produce a one-component JPEG, keep the existing stream.
             var g = Raster.JpegInfo(jpeg);
-            if (g is not { comps: 1 }) return;
+            if (g is not { Components: 1 }) return;
         }
         else
             jpeg = Raster.Encode(new RasterImage(tw, th, img.Bgra, 72, 72), ImageFormat.Jpeg, JpegQuality);
@@ -393,6 +393,6 @@ public static class Compressor
         foreach (var k in new[] { "AcroForm", "StructTreeRoot", "MarkInfo" }) cat.Remove(k);
         upd.Set(upd.File.Root, cat);
 
-        return upd.ToBytes(compress: true);
+        return upd.ToBytes(forceRewrite: true);
     }
 }

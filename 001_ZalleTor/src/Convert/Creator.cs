@@ -69,12 +69,12 @@ public static class Creator
             var frames = Raster.Decode(data, 1000);
             var jpg = Raster.JpegInfo(data);
             // A single-frame, upright grey or RGB JPEG is embedded as it is.
-            bool plainJpeg = jpg != null && frames.Count == 1 && jpg.Value.Bands is 1 or 3 && Raster.JpegOrientation(data) == 1;
+            bool plainJpeg = jpg != null && frames.Count == 1 && jpg.Value.Components is 1 or 3 && Raster.JpegOrientation(data) == 1;
             foreach (RasterImage raster in frames)
             {
                 // The pass-through JPEG uses its header dimensions, while the page below uses the
                 // decoded raster size.
-                PdfStream xobj = plainJpeg ? PdfBuild.JpegXObject(data, jpg!.Value.Width, jpg.Value.Height, jpg.Value.Bands)
+                PdfStream xobj = plainJpeg ? PdfBuild.JpegXObject(data, jpg!.Value.Width, jpg.Value.Height, jpg.Value.Components)
                     : PdfBuild.ImageXObject(raster, w.Add);
                 pages.Add(ImagePage(w, w.Add(xobj), raster.Width, raster.Height, raster.DpiX, raster.DpiY, fit));
             }
@@ -131,7 +131,7 @@ public static class Creator
     public static byte[] FromPlainText(string text, CreateOptions? o = null)
     {
         o ??= new CreateOptions();
-        return Typesetter.Render(PlainTextReader.Read(text, o.MonospaceText), o.Typeset(plainText: true));
+        return Typesetter.Render(PlainTextReader.Read(text, o.MonospaceText), o.Typeset(plain: true));
     }
     /// <summary>RTF source → PDF.</summary>
     public static byte[] FromRtf(string rtf, CreateOptions? o = null) => FromParagraphs(RtfReader.Read(rtf), o);
@@ -144,7 +144,7 @@ public static class Creator
     public static byte[] FromParagraphs(IReadOnlyList<RichParagraph> paras, CreateOptions? o = null)
     {
         o ??= new CreateOptions();
-        return Typesetter.Render(paras, o.Typeset(plainText: false));
+        return Typesetter.Render(paras, o.Typeset(plain: false));
     }
 
     /// <summary>A.1 — a PDF of <paramref name="pages"/> empty pages of the given paper size.</summary>

@@ -11,13 +11,13 @@ namespace ZalleTor.Convert;
 public static class Raster
 {
     // -- PDF → pixels ----------------------------------------------------------
-    public static RasterImage Rasterize(ZDocument doc, int page, double dpi, bool annotations = true)
+    public static RasterImage Rasterize(ZDocument doc, int page, double dpi, bool annotations = true, bool grayscale = false)
     {
         // Page size in points drives the pixel size, so the render buffer matches the geometry of
         // that page.
         var g = doc.Geometry(page);
         var (w, h) = PixelSize(g.Width, g.Height, dpi);
-        var bgra = doc.Pdfium.Render(page, w, h, annotations);
+        var bgra = doc.Pdfium.Render(page, w, h, annotations, grayscale: grayscale);
         return new RasterImage(w, h, bgra, dpi, dpi);
     }
 

@@ -295,7 +295,7 @@ public static class Typesetter
         var ji = Raster.JpegInfo(data);
         // Only 1- or 3-component JPEGs with orientation 1 pass through undecoded. Other JPEGs are
         // decoded so that rotation and color conversion are applied.
-        if (ji is { Ncomp: 1 or 3 } && Raster.JpegOrientation(data) == 1)
+        if (ji is { Components: 1 or 3 } && Raster.JpegOrientation(data) == 1)
             return XImage.FromStream(new MemoryStream(data));
         // 디코드한 첫 프레임을 PNG로 넘긴다 — 알파도 유지된다.
         var first = Raster.Decode(data, 1)[0];

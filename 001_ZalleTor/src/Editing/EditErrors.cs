@@ -15,6 +15,10 @@ public enum EditErrorKind
     Pick,
     Install,
     Cancelled,
+    Unreadable,
+    NoTextFound,
+    TextStillPresent,
+    WouldRemoveOtherText,
 }
 
 /// <summary>

@@ -300,7 +300,7 @@ public static class Redaction
 								if (IsMarked(gx, gy)) return false;
 							}
 							return true;
-						}, erase: true);
+						}, keepFlow: false);
 					// Split returning the same operation means every glyph was marked, so the
 					// operand is emptied whole.
 					if (ReferenceEquals(replacement, op))

@@ -115,7 +115,7 @@ public sealed class ContentBuilder
             if (b == (byte)'(' || b == (byte)')' || b == (byte)'\\')
                 sb.Append('\\').Append((char)b);
             else if (b < 32 || b > 126)
-                sb.Append('\\').Append(Convert.ToString(b, 8).PadLeft(3, '0'));
+                sb.Append('\\').Append(System.Convert.ToString(b, 8).PadLeft(3, '0'));
             else sb.Append((char)b);
         }
         return sb.Append(')').ToString();

@@ -4,6 +4,8 @@ using System.Text;
 
 namespace ZalleTor.Pdf;
 
+public enum TokKind { Number, Name, String, Array, Dict, Delim, Keyword, Op }
+
 public readonly struct Token
 {
     public readonly TokKind Kind; public readonly string Text; public readonly int Start, End;
