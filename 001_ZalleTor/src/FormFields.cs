@@ -128,7 +128,7 @@ namespace ZalleTor
     /// of the widget annotation.
     /// </summary>
     public sealed record FormWidget(int Page, double L, double B, double R, double T,
-        int ObjectNumber, string OnState)
+        int ObjectNumber, string? OnState)
     {
         public double Width => R - L;
         public double Height => T - B;
@@ -196,9 +196,9 @@ namespace ZalleTor
         public double? Top { get; set; }
         public bool Open { get; set; }
         /// <summary>
-        /// Get-only, so the list is never replaced, but items can still be added in place to build
-        /// the tree.
+        /// Set only when the item is made; after that the tree is built by adding to the list in
+        /// place.
         /// </summary>
-        public List<OutlineItem> Children { get; } = new();
+        public List<OutlineItem> Children { get; init; } = new();
     }
 }

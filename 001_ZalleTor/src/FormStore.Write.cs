@@ -244,8 +244,8 @@ internal sealed partial class FormStore
             var fw = rot % 180 == 0 ? bw : bh;
             var fh = rot % 180 == 0 ? bh : bw;
             var look = LookOf(widget);
-            var onRef = FormXObject(fw, fh, rot, ButtonContent(fw, fh, look, radio, true), []);
-            var offRef = FormXObject(fw, fh, rot, ButtonContent(fw, fh, look, radio, false), []);
+            var onRef = FormXObject(fw, fh, rot, ButtonContent(fw, fh, look, radio, true), new PdfDict());
+            var offRef = FormXObject(fw, fh, rot, ButtonContent(fw, fh, look, radio, false), new PdfDict());
             Update(widget, x => x["AP"] = new PdfDict { ["N"] = new PdfDict { [on] = onRef, ["Off"] = offRef } });
         }
 
@@ -306,7 +306,7 @@ internal sealed partial class FormStore
         var c = new ContentBuilder();
         Background(c, look, w, h);
         Frame(c, look, w, h);
-        return FormXObject(w, h, rot, c.ToBytes(), []);
+        return FormXObject(w, h, rot, c.ToBytes(), new PdfDict());
     }
 
     public readonly record struct Run(double X, double Y, string S);

@@ -43,7 +43,7 @@ public static class AcrobatPack
                 (0, new AnnotSpec { Kind = AnnotKind.Square, Rect = new PRect(72, 300, 200, 380), Color = 0xFF30D158, Width = 2 }),
                 (0, new AnnotSpec { Kind = AnnotKind.Circle, Rect = new PRect(250, 300, 380, 380), Color = 0xFFBF5AF2, Interior = 0xFFFFF4CC, Width = 2 }),
                 (0, new AnnotSpec { Kind = AnnotKind.Line, Rect = new PRect(400, 300, 520, 330), LineStart = new PPoint(400, 300), LineEnd = new PPoint(520, 330), Color = 0xFF000000, Width = 2 }),
-                (0, new AnnotSpec { Kind = AnnotKind.LineArrow, Rect = new PRect(400, 340, 520, 380), LineStart = new PPoint(400, 340), LineEnd = new PPoint(520, 380), Color = 0xFFFF9F0A, Width = 2 }),
+                (0, new AnnotSpec { Kind = AnnotKind.Arrow, Rect = new PRect(400, 340, 520, 380), LineStart = new PPoint(400, 340), LineEnd = new PPoint(520, 380), Color = 0xFFFF9F0A, Width = 2 }),
                 (0, new AnnotSpec { Kind = AnnotKind.Ink, Rect = new PRect(70, 195, 270, 245), Color = 0xFFFF453A, Width = 2,
                     Ink = [Enumerable.Range(0, 20).Select(i => new PPoint(72 + i * 10, (200 + 20) + Math.Sin(i / 2.0) * 20)).ToList()] }),
                 (0, Stamp("APPROVED", 0xFF30D158, 400, 150)),
@@ -65,13 +65,13 @@ public static class AcrobatPack
                 {
                     var bytes = Forms.Create(d.Bytes, 0, FieldKind.Text, Rect(72, 560, 220, 22), "Name");
                     bytes = Forms.Create(bytes, 0, FieldKind.MultilineText, Rect(72, 480, 300, 60), "Notes");
-                    bytes = Forms.Create(bytes, 0, FieldKind.Check, Rect(72, 440, 16, 16), "Agree");
+                    bytes = Forms.Create(bytes, 0, FieldKind.CheckBox, Rect(72, 440, 16, 16), "Agree");
                     // Both radio widgets share the name "Plan" and differ only by export value, so
                     // filling "Plan" with "Pro" selects the second one.
                     bytes = Forms.Create(bytes, 0, FieldKind.Radio, Rect(72, 410, 16, 16), "Plan", new FieldOptions { ExportValue = "Basic" });
                     bytes = Forms.Create(bytes, 0, FieldKind.Radio, Rect(120, 410, 16, 16), "Plan", new FieldOptions { ExportValue = "Pro" });
-                    bytes = Forms.Create(bytes, 0, FieldKind.Combo, Rect(72, 370, 160, 22), "Country", new FieldOptions { Choices = ["USA", "Haiti", "France"] });
-                    bytes = Forms.Create(bytes, 0, FieldKind.List, Rect(260, 330, 120, 60), "Color", new FieldOptions { Choices = ["Red", "Green", "Blue"] });
+                    bytes = Forms.Create(bytes, 0, FieldKind.Dropdown, Rect(72, 370, 160, 22), "Country", new FieldOptions { Choices = ["USA", "Haiti", "France"] });
+                    bytes = Forms.Create(bytes, 0, FieldKind.ListBox, Rect(260, 330, 120, 60), "Color", new FieldOptions { Choices = ["Red", "Green", "Blue"] });
                     bytes = Forms.Create(bytes, 0, FieldKind.Signature, Rect(72, 280, 200, 40), "Sign");
                     return bytes;
                 });
@@ -86,16 +86,16 @@ public static class AcrobatPack
             // Each call to FormDoc builds a separate document, so the plain, password-protected
             // and flattened outputs never share edits or saved security.
             Save(FormDoc(), "03-form-password-branetec.pdf",
-                new SaveSecurity("branetec", "owner", Permissions.All, Encrypt: true));
+                new SaveSecurity("branetec", "owner", Permissions.All));
 
             // encrypted, empty user password
             Save(FormDoc(), "03b-form-encrypted-no-open-password.pdf",
-                new SaveSecurity("", "owner", Permissions.All with { Assembly = false }, Encrypt: true));
+                new SaveSecurity("", "owner", Permissions.All with { Assembly = false }));
 
             // restricted perms
             var restricted = Open(Base("Restricted"));
             Save(restricted, "04-restricted-no-copy-no-edit.pdf",
-                new SaveSecurity("", "owner", Permissions.All with { Editing = false, Copying = false }, Encrypt: true));
+                new SaveSecurity("", "owner", Permissions.All with { Editing = false, Copying = false }));
 
             // stamping + bookmarks
             var stamped = Open(Base("Stamped", 4));
@@ -177,7 +177,7 @@ public static class AcrobatPack
     {
         // Throws if the text is absent from the document, so every needle must appear in the Base
         // fixture lines or in the chrome fixture.
-        var hit = Redaction.FindText(d, text).First();
+        var hit = Redaction.FindText(d, text, false).First();
         return new AnnotSpec
         {
             Kind = kind,
@@ -198,7 +198,7 @@ public static class AcrobatPack
     // Edit the line whose text contains needle on page 0
     static void EditAt(DocTab tab, string needle, string newText, FontChoice? fallback = null)
     {
-        var hit = Redaction.FindText(tab.Doc, needle).First();
+        var hit = Redaction.FindText(tab.Doc, needle, false).First();
         var rect = hit.Rects[0];
         // The hit's midpoint on page 0 selects the line, so needles must lie on the first page.
         var line = ContentEditor.EditableLine(tab.Doc, 0, rect.MidX, rect.MidY)

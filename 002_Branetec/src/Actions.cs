@@ -69,7 +69,7 @@ public static class Actions
                 index += count;
             }
             return bytes;
-        });
+        }, Change.Pages);
     }
 
     #endregion
@@ -204,7 +204,7 @@ public static class Actions
         // that wraps over lines is still one mark.
         if (tab.Apply("Mark for Redaction", d => Annots.AddMany(d.Bytes,
                 matches.Select(m => (m.Page, new AnnotSpec { Kind = AnnotKind.Redact, Quads = m.Rects.Select(r => new PRect(r.L, r.B, r.R, r.T)).ToList() })))
-            .Item1, Change.Edit))
+            .Item1, Change.Comments))
             App.Show($"Marked {matches.Count} match(es) for redaction", false);
     }
 
@@ -217,7 +217,7 @@ public static class Actions
         if (Dialogs.Ask("Apply redactions?", "The marked content is removed for good when you save. Undo works until then.",
                         "Apply", "Cancel") != 0) return;
         // Apply changes only the in-memory document; Undo can restore it until the file is saved.
-        if (await tab.ApplyAsync("Apply Redactions", "Redacting...", (d, _) => Redaction.Apply(d), Change.Edit))
+        if (await tab.ApplyAsync("Apply Redactions", "Redacting...", (d, _) => Redaction.Apply(d), Change.Content))
             App.Show("Redactions applied", false);
     }
 
@@ -230,7 +230,7 @@ public static class Actions
         if (!tab.Security.WasEncrypted && tab.NewSecurity == null)
         { App.Show("This document has no password.", false); return; }
         // A denied permission check stops removal only for restricted documents.
-        if (!tab.EnsureAllowed(Change.Permissions) && tab.Security.Restricted) return;
+        if (!tab.EnsureAllowed(Change.Pages) && tab.Security.Restricted) return;
         // Removal is deferred to save: any newly chosen security is dropped and the flag makes the
         // save write the file without encryption.
         tab.NewSecurity = null;
@@ -280,7 +280,7 @@ public static class Actions
             return;
         }
         if (await tab.ApplyAsync("Recognize Text", "Recognizing text...",
-                (d, p) => ZalleTor.Convert.Ocr.Recognize(d, list, skipWithText, p, accurate ? OcrAccuracy.Accurate : OcrAccuracy.Fast), Change.Edit))
+                (d, p) => ZalleTor.Convert.Ocr.Recognize(d, list, skipWithText, p, accurate ? OcrAccuracy.Accurate : OcrAccuracy.Fast), Change.Content))
             App.Show("Text recognized. The pages are now searchable.", false);
     }
 

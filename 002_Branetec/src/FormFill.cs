@@ -37,7 +37,7 @@ public static class FormFill
                 // on-state clears the group.
                 Fill(tab, field.FullName, w.OnState ?? "Off");
                 break;
-            case FieldKind.ComboBox or FieldKind.ListBox:
+            case FieldKind.Dropdown or FieldKind.ListBox:
                 var menu = new ContextMenu { PlacementTarget = view, Placement =
                     System.Windows.Controls.Primitives.PlacementMode.RelativePoint };
                 for (int i = 0; i < field.Options.Count; i++)
@@ -52,7 +52,7 @@ public static class FormFill
                     menu.Items.Add(item);
                 }
                 // Only combo boxes accept free text, so only they get the extra entry.
-                if (field.Kind == FieldKind.ComboBox)
+                if (field.Kind == FieldKind.Dropdown)
                 {
                     menu.Items.Add(new Separator());
                     var other = new MenuItem { Header = "    Type a value..." };
@@ -117,7 +117,7 @@ public static class FormFill
             // Only multi-line text fields keep line breaks; single-line fields get spaces in their
             // place.
             Fill(tab, field.FullName,
-                 field.Kind == FieldKind.TextArea ? text
+                 field.Kind == FieldKind.MultilineText ? text
                                                   : text.Replace("\r", "").Replace("\n", " "));
         }, size);
         // Tab to the next field so a whole form can be filled without the mouse.
@@ -130,7 +130,7 @@ public static class FormFill
             // Tab order runs page by page, top to bottom, then left to right, skipping read-only
             // fields.
             var fields = Forms.Fields(tab.Doc)
-                .Where(f => f.Kind is FieldKind.Text or FieldKind.TextArea && !f.ReadOnly)
+                .Where(f => f.Kind is FieldKind.Text or FieldKind.MultilineText && !f.ReadOnly)
                 .SelectMany(f => f.Widgets.Select(x => (f, x)))
                 .OrderBy(x => x.x.Page).ThenByDescending(x => x.x.T).ThenBy(x => x.x.L)
                 .ToList();
@@ -154,5 +154,5 @@ public static class FormFill
 
     public static void Fill(DocTab tab, string name, string value)
         => tab.Apply("Fill Field", d => Forms.Fill(d.Bytes, new Dictionary<string, string> { [name] = value }),
-                     Change.Object);
+                     Change.Forms);
 }

@@ -225,9 +225,9 @@ public static class FormsPanel
     {
         FieldKind.Text => "\uE8D2",
         FieldKind.CheckBox => "\uE8A5",
-        FieldKind.RadioButton => "\uE73E",
-        FieldKind.PushButton => "\uEA3B",
-        FieldKind.ComboBox => "\uE70D",
+        FieldKind.Radio => "\uE73E",
+        FieldKind.Button => "\uEA3B",
+        FieldKind.Dropdown => "\uE70D",
         FieldKind.ListBox => "\uE8A1",
         FieldKind.Signature => "\uEE56",
         _ => "\uE8A9",

@@ -17,13 +17,13 @@ public static class Integration
     /// </summary>
     public static void MoveField(DocTab tab, AnnotInfo widget, PRect to)
         => tab.Apply("Move Field", d => Forms.Resize(d.Bytes, widget.Obj,
-               (to.L, to.B, to.R, to.T)), Change.Object);
+               (to.L, to.B, to.R, to.T)), Change.Content);
 
     public static void DeleteField(DocTab tab, AnnotInfo widget)
     {
         // Selection is cleared only when the change was applied, since the deleted widget's object
         // number no longer exists.
-        if (tab.Apply("Delete Field", d => Forms.Delete(d.Bytes, widget.Obj), Change.Object))
+        if (tab.Apply("Delete Field", d => Forms.Delete(d.Bytes, widget.Obj), Change.Content))
         {
             tab.SelectedAnnot = null;
             tab.Notify();
@@ -39,7 +39,7 @@ public static class Integration
         var size = FieldKinds.DefaultSize(kind);
         // A plain click gives a default-size box hanging down from the point.
         if (rect.W < 6 || rect.H < 6)
-            rect = new PRect(rect.L, rect.T - size.Height, rect.L + size.Width, rect.T);
+            rect = new PRect(rect.L, rect.T - size.H, rect.L + size.W, rect.T);
 
         // A null name means a fresh unique name is generated after the radio check below.
         string? name = null;
@@ -78,7 +78,7 @@ public static class Integration
         if (tab.Apply("Add " + FieldKinds.Label(kind),
                       d => Forms.Create(d.Bytes, page, kind, (rect.L, rect.B, rect.R, rect.T),
                                         name, new FieldOptions { Choices = choices }, out obj),
-                      Change.Object))
+                      Change.Content))
         {
             tab.SelectedAnnot = obj;
             tab.Notify();
@@ -104,7 +104,7 @@ public static class Integration
     public static void BeginEditText(PageView view, DocTab tab, int page, double x, double y)
     {
         // Stops before any hit-testing when the document does not allow text changes.
-        if (!tab.EnsureAllowed(Change.Text)) return;
+        if (!tab.EnsureAllowed(Change.Content)) return;
 
         var line = ContentEditor.EditableLine(tab.Doc, page, x, y);
         if (line == null)
@@ -121,7 +121,7 @@ public static class Integration
                 {
                     Kind = AnnotKind.FreeText, Rect = fitted, Contents = text,
                     Color = tab.TextColor, FontSize = tab.FontSize, Width = 0
-                }).bytes, Change.Annotation);
+                }).Pdf, Change.Comments);
             }, 0);
             return;
         }
@@ -172,7 +172,7 @@ public static class Integration
                                 Rect = tr, Contents = text, Color = color, FontSize = size, Width = 0 });
                         }
                         return doc.ToBytes();
-                    }, Change.Text);
+                    }, Change.Content);
                     AppModel.Shared.Show(
                         "This line is stored in a way Branetec can't rewrite; it was covered and retyped instead.", false);
                 }

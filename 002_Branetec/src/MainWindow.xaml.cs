@@ -179,7 +179,7 @@ public partial class MainWindow : Window
             BuildTopBar();
             if (app.RightPanel is RightPanel.Bookmarks or RightPanel.Comments or RightPanel.AI or RightPanel.Properties)
                 BuildRight();
-            if (app.Category is ToolCategory.PrepareForm or ToolCategory.Stamps or ToolCategory.Portfolios)
+            if (app.Category is ToolCategory.PrepareForm or ToolCategory.Stamps)
                 BuildSidebar();
         }
         RefreshPanelsForSelection();

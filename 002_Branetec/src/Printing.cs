@@ -87,7 +87,7 @@ public static class Printing
             // bitmap of bounded size.
             pxW = Math.Clamp(pxW, 1, 9000); pxH = Math.Clamp(pxH, 1, 9000);
 
-            byte[] bgra = doc.Pdfium.Render(p, pxW, pxH, annotations: true, forPrint: true);
+            byte[] bgra = doc.Pdfium.Render(p, pxW, pxH, annotations: true, printing: true);
             var img = BitmapSource.Create(pxW, pxH, 96, 96, PixelFormats.Pbgra32, null, bgra, pxW * 4);
 
             // Output size is in WPF units (1/96 in) from PDF points (1/72 in), scaled by fit,

@@ -151,7 +151,7 @@ public static class RightPanels
         // Each thumbnail waits 15 ms per page index, capped at page 30 (450 ms), so the first
         // pages render first and later ones do not all start together.
         await Task.Delay(Math.Min(page, 30) * 15);   // stagger the initial burst
-        img.Source = await Renderer.ThumbAsync(doc, page);
+        img.Source = await Renderer.ThumbAsync(doc, page, 300);
     }
 
     static ContextMenu PageMenu(DocTab tab, int page)

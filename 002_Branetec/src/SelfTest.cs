@@ -90,16 +90,16 @@ public static class SelfTest
 			// Comments.
 			var quads = TextGeometry.LineRects(tab.Doc.Text(0), tab.Doc.PageString(0).IndexOf("quick"), 5);
 			tab.Apply("Highlight", d => Annots.Add(d.Bytes, 0,
-				new AnnotSpec { Kind = AnnotKind.Highlight, Quads = quads, Color = 0xFFFFD60A }).Item1, Change.Annotations);
+				new AnnotSpec { Kind = AnnotKind.Highlight, Quads = quads, Color = 0xFFFFD60A }).Item1, Change.Comments);
 			tab.Apply("Add Note", d => Annots.Add(d.Bytes, 0,
-				new AnnotSpec { Kind = AnnotKind.Text, Rect = new PRect(500, 680, 520, 700), Contents = "Check this" }).Item1, Change.Annotations);
+				new AnnotSpec { Kind = AnnotKind.Note, Rect = new PRect(500, 680, 520, 700), Contents = "Check this" }).Item1, Change.Comments);
 			tab.Apply("Add Text", d => Annots.Add(d.Bytes, 0, new AnnotSpec
 			{
 				Kind = AnnotKind.FreeText, Rect = Annots.FittedTextRect("Typed note", 14, 72, 600, 40, 420, "Arial"), Contents = "Typed note",
 				FontSize = 14, Color = 0xFF000000, Width = 0
-			}).Item1, Change.Annotations);
+			}).Item1, Change.Comments);
 			tab.Apply("Rectangle", d => Annots.Add(d.Bytes, 0,
-				new AnnotSpec { Kind = AnnotKind.Square, Rect = new PRect(400, 560, 540, 620), Color = 0xFFFF453A, Width = 2 }).Item1, Change.Annotations);
+				new AnnotSpec { Kind = AnnotKind.Square, Rect = new PRect(400, 560, 540, 620), Color = 0xFFFF453A, Width = 2 }).Item1, Change.Comments);
 			// Four comments were added on page 0: highlight, note, free text and rectangle.
 			Check(Annots.List(tab.Doc, 0).Count == 4, "four comments added");
 			tab.Undo();
@@ -166,7 +166,7 @@ public static class SelfTest
 			Snap("07-watermark");
 
 			// Redact: mark, review, apply.
-			Actions.RedactPattern(tab, Redaction.Patterns.First(p => p.Label.Contains("mail")).Pattern, "emails");
+			Actions.RedactPattern(tab, Redaction.Patterns.First(p => p.Name.Contains("mail")).Pattern, "emails");
 			Check(Redaction.HasMarks(tab.Doc), "mark emails for redaction");
 			tab.Apply("Apply Redactions", d => Redaction.Apply(d), Change.Content);
 			// The phone number must survive, which shows the email pattern matched nothing else.
@@ -177,7 +177,7 @@ public static class SelfTest
 
 			// Save and reopen with a password.
 			var tmp = Path.Combine(Path.GetTempPath(), "branetec-selftest.pdf");
-			tab.NewSecurity = new SaveSecurity("pw123", "owner123", Pdf.Permissions.All with { Copying = false }, true);
+			tab.NewSecurity = new SaveSecurity("pw123", "owner123", ZalleTor.Pdf.Permissions.All with { Copying = false }, true);
 			var bytes = AppModel.SaveBytes(tab);
 			File.WriteAllBytes(tmp, bytes);
 			var (reopened, sec) = ZDocument.Open(bytes, "pw123");
@@ -253,7 +253,7 @@ public static class SelfTest
 			// Shifts the left edge by 40 and the right by 80, so the box moves and grows wider;
 			// bottom and top both drop by 30, keeping the height.
 			var moved = new PRect(box!.Rect.L + 40, box.Rect.B - 30, box.Rect.R + 80, box.Rect.T - 30);
-			tab.Apply("Move", d => Annots.SetRect(d.Bytes, box.Obj, moved), Change.Annotations);
+			tab.Apply("Move", d => Annots.SetRect(d.Bytes, box.Obj, moved), Change.Comments);
 			var movedBox = Annots.Find(tab.Doc, box.Obj);
 			Check(movedBox != null && Math.Abs(movedBox.Rect.L - moved.L) < 0.5 && Math.Abs(movedBox.Rect.R - moved.R) < 0.5,
 				"a text box moves and resizes");
@@ -321,7 +321,7 @@ public static class SelfTest
 			var chosen = tab.SearchIndex;
 			var shownPage = tab.CurrentPage;
 			tab.Apply("Rectangle", d => Annots.Add(d.Bytes, 0,
-				new AnnotSpec { Kind = AnnotKind.Square, Rect = new PRect(100, 100, 140, 140), Color = 0xFFFF453A, Width = 2 }).Item1, Change.Annotations);
+				new AnnotSpec { Kind = AnnotKind.Square, Rect = new PRect(100, 100, 140, 140), Color = 0xFFFF453A, Width = 2 }).Item1, Change.Comments);
 			// "Page" matches the page-number stamp on every page, so there are at least three
 			// results, and two steps forward put the index at 2.
 			Check(matchCount >= 3 && chosen == 2 && tab.SearchIndex == chosen && tab.CurrentPage == shownPage
@@ -357,7 +357,7 @@ public static class SelfTest
 			Settle(100);
 			var busy = app.IsBusy;
 			tab.Apply("Rectangle", d => Annots.Add(d.Bytes, 0,
-				new AnnotSpec { Kind = AnnotKind.Square, Rect = new PRect(100, 100, 140, 140), Color = 0xFFFF453A, Width = 2 }).Item1, Change.Annotations);
+				new AnnotSpec { Kind = AnnotKind.Square, Rect = new PRect(100, 100, 140, 140), Color = 0xFFFF453A, Width = 2 }).Item1, Change.Comments);
 			while (!slow.IsCompleted) Settle(100);
 			// The slow rotation must finish without applying, since the rectangle was added while
 			// it ran; busy shows the task was still running when the rectangle went in.

@@ -1,5 +1,5 @@
 using ZalleTor;
-using ZalleTor.AIClient;
+using static ZalleTor.AIClient;
 using ZalleTor.Annotations;
 using ZalleTor.Pdfium;
 
@@ -212,7 +212,7 @@ public sealed class DocTab
     }
 
     /// <summary>Apply one edit and record it for undo. Returns whether it did anything.</summary>
-    public bool Apply(string name, Func<ZDocument, byte[]> edit, Change kind = Change.Modify)
+    public bool Apply(string name, Func<ZDocument, byte[]> edit, Change kind = Change.Content)
     {
         if (!EnsureAllowed(kind)) return false;
         try
@@ -224,12 +224,12 @@ public sealed class DocTab
             Commit(result, name);
             return true;
         }
-        catch (Exception e) { AppModel.Shared.Show(e.Message, isError: true); return false; }
+        catch (Exception e) { AppModel.Shared.Show(e.Message, error: true); return false; }
     }
 
     /// <summary>Apply an edit that takes a while (OCR, Optimize, Repair…) off the UI thread.</summary>
     public async Task<bool> ApplyAsync(string name, string busy, Func<ZDocument, IProgress<double>?, byte[]?> edit,
-                                       Change kind = Change.Modify)
+                                       Change kind = Change.Content)
     {
         if (!EnsureAllowed(kind)) return false;
         // The document is captured before the await so the result can be checked against the one
@@ -246,13 +246,13 @@ public sealed class DocTab
             // silently drop that change.
             if (!ReferenceEquals(Doc, doc))
             {
-                AppModel.Shared.Show($"{name} was not applied because the document changed while it ran.", isError: true);
+                AppModel.Shared.Show($"{name} was not applied because the document changed while it ran.", error: true);
                 return false;
             }
             Commit(result, name);
             return true;
         }
-        catch (Exception e) { AppModel.Shared.Show(e.Message, isError: true); return false; }
+        catch (Exception e) { AppModel.Shared.Show(e.Message, error: true); return false; }
     }
 
     /// <summary>Permission check before an edit — if the file is encrypted without the
@@ -266,7 +266,7 @@ public sealed class DocTab
         // saved, or since moved, cannot be unlocked.
         if (Path is null || !File.Exists(Path))
         {
-            AppModel.Shared.Show("Can't check the password for an unsaved file.", isError: true);
+            AppModel.Shared.Show("Can't check the password for an unsaved file.", error: true);
             return false;
         }
         try
@@ -276,7 +276,7 @@ public sealed class DocTab
             // explicitly.
             if (!sec.OpenedAsOwner)
             {
-                AppModel.Shared.Show("That is not the permissions password.", isError: true);
+                AppModel.Shared.Show("That is not the permissions password.", error: true);
                 return false;
             }
             // The owner security is kept so later checks on this tab pass without asking again.
@@ -284,7 +284,7 @@ public sealed class DocTab
             Notify();
             return true;
         }
-        catch { AppModel.Shared.Show("That is not the permissions password.", isError: true); return false; }
+        catch { AppModel.Shared.Show("That is not the permissions password.", error: true); return false; }
     }
 
     public void Undo()
@@ -321,7 +321,7 @@ public sealed class DocTab
         if (SelectedAnnot is { } id && Annots.Find(Doc, id) is null) SelectedAnnot = null;
         AfterDocChange(pagesBefore);
         Notify();
-        AppModel.Shared.Show(what, isError: false);
+        AppModel.Shared.Show(what, error: false);
     }
 
     public void MarkSaved(string path)
@@ -339,7 +339,7 @@ public sealed class DocTab
 
     public void Rotate(IEnumerable<int> pages, int delta)
         => Apply(delta > 0 ? "Rotate Right" : "Rotate Left",
-                 d => PageOps.Rotate(d.Bytes, pages, delta), Change.PageOrganization);
+                 d => PageOps.Rotate(d.Bytes, pages, delta), Change.Pages);
 
     public void DeletePages(IEnumerable<int> pages)
     {
@@ -348,11 +348,11 @@ public sealed class DocTab
         // repeats may be refused early.
         if (list.Count >= PageCount)
         {
-            AppModel.Shared.Show("A document needs at least one page.", isError: true);
+            AppModel.Shared.Show("A document needs at least one page.", error: true);
             return;
         }
         if (Apply(list.Count == 1 ? "Delete Page" : "Delete Pages",
-                  d => PageOps.Delete(d.Bytes, list), Change.PageOrganization))
+                  d => PageOps.Delete(d.Bytes, list), Change.Pages))
             SelectedPages.Clear();
     }
 
@@ -371,20 +371,20 @@ public sealed class DocTab
             // is given.
             foreach (var p in list) { bytes = PageOps.Duplicate(bytes, p, count); count++; }
             return bytes;
-        }, Change.PageOrganization);
+        }, Change.Pages);
     }
 
     public void InsertBlank(int at) => Apply("Insert Blank Page",
-        d => PageOps.InsertBlank(d.Bytes, at, 0, 0), Change.PageOrganization);
+        d => PageOps.InsertBlank(d.Bytes, at, 0, 0), Change.Pages);
 
     public void Reverse() => Apply("Reverse Pages",
-        d => PageOps.Reverse(d.Bytes, d.PageCount), Change.PageOrganization);
+        d => PageOps.Reverse(d.Bytes, d.PageCount), Change.Pages);
 
     public void Move(IReadOnlyCollection<int> pages, int to)
     {
         var moving = pages.Distinct().ToList();
         // The selection only changes after the move actually committed.
-        if (!Apply("Move Pages", d => PageOps.Move(d.Bytes, moving, to, d.PageCount), Change.PageOrganization)) return;
+        if (!Apply("Move Pages", d => PageOps.Move(d.Bytes, moving, to, d.PageCount), Change.Pages)) return;
         // They land as a run starting at the target (given the document the drop saw).
         var first = Enumerable.Range(0, to).Count(i => !moving.Contains(i));
         SelectedPages.Clear();

@@ -200,7 +200,7 @@ public static class ToolsSidebar
         p.Children.Add(U.PanelButton("\uE8EF", "Add page numbers", "\"Page 1 of N\" at the bottom", () =>
         {
             // The message is shown only when Apply reports success.
-            if (tab.Apply("Add Page Numbers", d => Stamping.AddPageNumbers(d, "Page <<page>> of <<total>>"), Change.Marks)) App.Show("Page numbers added");
+            if (tab.Apply("Add Page Numbers", d => Stamping.AddPageNumbers(d, "Page <<page>> of <<total>>"), Change.Content)) App.Show("Page numbers added");
         }, 0xFF0A84FF));
         p.Children.Add(U.PanelButton("\uE946", "Document properties", "Title, author, keywords", () => Dialogs.Metadata(tab), 0xFF8E8E93));
     }
@@ -333,7 +333,7 @@ public static class ToolsSidebar
         wrap.Children.Add(U.Primary("Apply Redactions", () => Actions.ApplyRedactions(tab)));
         // Removes only Redact annotations, leaving other comments in place. It goes through Apply
         // so the change can be undone.
-        var clear = U.Secondary("Clear Marks", () => tab.Apply("Clear Redaction Marks", d => Annots.DeleteWhere(d, a => a.Kind == AnnotKind.Redact), Change.Marks), null);
+        var clear = U.Secondary("Clear Marks", () => tab.Apply("Clear Redaction Marks", d => Annots.DeleteWhere(d, a => a.Kind == AnnotKind.Redact), Change.Comments), null);
         clear.Margin = new Thickness(8, 0, 0, 0);
         wrap.Children.Add(clear);
         p.Children.Add(wrap);
@@ -366,7 +366,7 @@ public static class ToolsSidebar
         p.Children.Add(U.PanelButton("\uE785", "Remove security", "Save without a password", () => Actions.RemoveSecurity(tab)));
 
         p.Children.Add(U.Section("Privacy"));
-        p.Children.Add(U.PanelButton("\uED1A", "Remove hidden information", "Metadata, comments, scripts, attachments", () => Actions.Sanitize(tab), U.Red));
+        p.Children.Add(U.PanelButton("\uED1A", "Remove hidden information", "Metadata, scripts, authors, hidden content", () => Actions.Sanitize(tab), U.Red));
         p.Children.Add(U.PanelButton("\uED1A", "Redact content", "Black out and delete", () => App.Select(ToolCategory.Redact), U.Red));
         p.Children.Add(U.PanelButton("\uE946", "Document properties", null, () => Dialogs.Metadata(tab), U.Muted));
         // Marks the tab dirty so the flatten choice is saved even when nothing else changed.

@@ -34,6 +34,7 @@ public static class Server
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
+        builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         var app = builder.Build();
         // Models held, by name, with the time they were pulled.
         var held = new ConcurrentDictionary<string, DateTime>(models.Select(m => KeyValuePair.Create(m, DateTime.UtcNow)));
@@ -48,8 +49,10 @@ public static class Server
             }),
         }));
 
-        app.MapPost("/api/pull", async (HttpContext ctx, PullRequest req) =>
+        app.MapPost("/api/pull", async (HttpContext ctx) =>
         {
+            // Like Ollama, the body is read as JSON whatever its content type.
+            var req = await Body<PullRequest>(ctx);
             var name = req.Model ?? req.Name ?? "";
             ctx.Response.ContentType = "application/x-ndjson";
             await Line(ctx, new { status = "pulling manifest" });
@@ -69,8 +72,9 @@ public static class Server
             await Line(ctx, new { status = "success" });
         });
 
-        app.MapPost("/api/chat", async (HttpContext ctx, ChatRequest req) =>
+        app.MapPost("/api/chat", async (HttpContext ctx) =>
         {
+            var req = await Body<ChatRequest>(ctx);
             var model = req.Model ?? "";
             if (!held.ContainsKey(model))
             {
@@ -113,6 +117,9 @@ public static class Server
 
     static HashSet<string> Words(string text) =>
         Regex.Matches(text.ToLowerInvariant(), @"[\p{L}\p{N}]{3,}").Select(m => m.Value).ToHashSet();
+
+    static async Task<T> Body<T>(HttpContext ctx) =>
+        (await JsonSerializer.DeserializeAsync<T>(ctx.Request.Body, JsonSerializerOptions.Web, ctx.RequestAborted))!;
 
     static async Task Line(HttpContext ctx, object value)
     {

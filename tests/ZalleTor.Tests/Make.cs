@@ -23,6 +23,29 @@ static class Make
         return PdfSharpBridge.Save(doc);
     }
 
+    /// <summary>
+    /// A Letter page with a 20 pt bold Arial heading over 12 pt paragraphs; a paragraph's lines
+    /// are split at '\n' and set 16 pt apart, paragraphs 36 pt apart.
+    /// </summary>
+    public static byte[] Headed(string heading, params string[] paragraphs)
+    {
+        PdfSharpBridge.EnsureFonts();
+        using var doc = new PdfDocument();
+        var page = doc.AddPage();
+        page.Width = XUnit.FromPoint(612); page.Height = XUnit.FromPoint(792);
+        using (var g = XGraphics.FromPdfPage(page))
+        {
+            g.DrawString(heading, new XFont("Arial", 20, XFontStyleEx.Bold), XBrushes.Black, 72, 100);
+            double y = 140;
+            foreach (var para in paragraphs)
+            {
+                foreach (var line in para.Split('\n')) { g.DrawString(line, new XFont("Arial", 12), XBrushes.Black, 72, y); y += 16; }
+                y += 20;
+            }
+        }
+        return PdfSharpBridge.Save(doc);
+    }
+
     /// <summary>A document whose pages each hold one line of text.</summary>
     public static byte[] Pages(params string[] texts) => Pdf(texts.Select(t => new[] { t }).ToArray());
 

@@ -102,7 +102,8 @@ public static class TextLayout
 
     static void Emit(TextChar[] chars, int s, int e, PageGeometry g, List<WordBox> outp)
     {
-        string text = new(chars[s..e].Select(c => c.Ch).ToArray());
+        // PDFium reports a hyphen that ends a line as U+0002; it is given back as '-'.
+        string text = new(chars[s..e].Select(c => c.Ch == '\u0002' ? '-' : c.Ch).ToArray());
         double l = double.MaxValue, b = double.MaxValue, r = double.MinValue, t = double.MinValue;
         int bold = 0, italic = 0, n = 0; double size = 0; string font = "";
         for (int i = s; i < e; i++)
