@@ -1,7 +1,8 @@
 namespace ZalleTor;
 
-/// <summary>The kinds of edit that a restricted document's permission flags allow or refuse.</summary>
-public enum Change { Pages, Content, Comments, Forms }
+/// <summary>The kinds of edit that a restricted document's permission flags allow or refuse;
+/// a change of its security (Permissions) needs the owner password.</summary>
+public enum Change { Pages, Content, Comments, Forms, Permissions }
 
 /// <summary>是否允许某一类编辑(对结构化文档是权威判断)。</summary>
 public static class DocSecurity

@@ -230,7 +230,7 @@ public static class Actions
         if (!tab.Security.WasEncrypted && tab.NewSecurity == null)
         { App.Show("This document has no password.", false); return; }
         // A denied permission check stops removal only for restricted documents.
-        if (!tab.EnsureAllowed(Change.Pages) && tab.Security.Restricted) return;
+        if (!tab.EnsureAllowed(Change.Permissions) && tab.Security.Restricted) return;
         // Removal is deferred to save: any newly chosen security is dropped and the flag makes the
         // save write the file without encryption.
         tab.NewSecurity = null;

@@ -89,6 +89,7 @@ public class EngineTests
         Assert.False(DocSecurity.Allows(sec, Change.Content));
         Assert.True(DocSecurity.Allows(sec, Change.Comments));
         Assert.True(DocSecurity.Allows(sec, Change.Forms));
+        Assert.False(DocSecurity.Allows(sec, Change.Permissions));
         var (_, owner) = ZDocument.Open(locked, "owner");
         Assert.False(owner.Restricted);
         Assert.True(DocSecurity.Allows(owner, Change.Pages));

@@ -7,8 +7,8 @@ public class ExportTests
 {
     // The second paragraph wraps with a hyphen, which the export rejoins.
     static ZDocument Report() => Make.Doc(Make.Headed("Annual Report",
-        "The first paragraph tells of the café.", "The second paragraph wraps onto a sec-\nond line here."));
-    static readonly string[] Paras = ["Annual Report", "The first paragraph tells of the café.", "The second paragraph wraps onto a second line here."];
+        "The first paragraph tells of Łódź café.", "The second paragraph wraps onto a sec-\nond line here."));
+    static readonly string[] Paras = ["Annual Report", "The first paragraph tells of Łódź café.", "The second paragraph wraps onto a second line here."];
 
     [Fact]
     public void WordKeepsParagraphsAndHeading()

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace ZalleTor.Convert;
@@ -158,8 +159,8 @@ public static class Exporter
         using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
             foreach (var (name, xml) in parts)
             {
-                using var s = zip.CreateEntry(name).Open();
-                new XDocument(new XDeclaration("1.0", "UTF-8", "yes"), xml).Save(s);
+                using var w = XmlWriter.Create(zip.CreateEntry(name).Open(), new XmlWriterSettings { Encoding = new UTF8Encoding(false), CloseOutput = true });
+                new XDocument(new XDeclaration("1.0", "UTF-8", "yes"), xml).Save(w);
             }
         return ms.ToArray();
     }
