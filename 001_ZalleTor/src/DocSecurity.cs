@@ -168,7 +168,8 @@ public static class DocSecurity
             {
                 // A missing or unreadable Subtype becomes "", which counts as a comment and is
                 // dropped when Comments is set.
-                var sub = updater.Dict(r)?.NameOf("Subtype") ?? "";
+                var ad = updater.Dict(r);
+                var sub = ad?.NameOf("Subtype") ?? "";
 
                 // Comments covers every subtype except Link and Widget, including FileAttachment,
                 // so attachments on pages go when either option is set.
@@ -176,7 +177,8 @@ public static class DocSecurity
                     (o.Links && sub == "Link")
                     || (o.FormFields && sub == "Widget")
                     || (o.Comments && sub is not ("Link" or "Widget"))
-                    || (o.Attachments && sub == "FileAttachment");
+                    || (o.Attachments && sub == "FileAttachment")
+                    || (o.Hidden && ((int)(ad?.NumOf("F") ?? 0) & 2) != 0);
 
                 if (drop)
                 {
@@ -189,6 +191,16 @@ public static class DocSecurity
                 }
                 else
                 {
+                    // A widget's /T is its field name, and the whiteout and redaction tags name no author.
+                    if (o.AnnotationAuthors && sub != "Widget" && r is Pdf.PdfRef ar && updater.Resolve(ad?["T"]) is Pdf.PdfString t
+                        && t.Text() is not (Annotations.Annots.WhiteoutTag or Annotations.Annots.LegacyRedactionTag))
+                    {
+                        var c = ad!.Clone();
+                        c.Remove("T");
+                        updater.Set(ar.Num, c);
+                        removed++;
+                    }
+
                     keep.Add(r);
                 }
             }
@@ -211,6 +223,8 @@ public static class DocSecurity
         bool Bookmarks = false,
         bool FormFields = false,
         bool Scripts = true,
-        bool Attachments = true
+        bool Attachments = true,
+        bool AnnotationAuthors = false,
+        bool Hidden = false
     );
 }

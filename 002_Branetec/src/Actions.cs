@@ -250,11 +250,11 @@ public static class Actions
         {
             // Attachments, layers and actions are left in place; only metadata, scripts,
             // annotation authors and hidden content are removed.
-            var (bytes, n) = DocSecurity.Sanitize(d, new DocSecurity.SanitizeOptions(RemoveMetadata: true, RemoveScripts: true,
-                RemoveAttachments: false, RemoveHiddenLayers: false, RemoveActions: false, RemoveAnnotationAuthors: true, RemoveHidden: true));
+            var (bytes, n) = DocSecurity.Sanitize(d, new DocSecurity.SanitizeOptions(Metadata: true, Scripts: true,
+                Comments: false, Attachments: false, AnnotationAuthors: true, Hidden: true));
             removed = n;
             return bytes;
-        }, Change.Edit))
+        }, Change.Content))
             App.Show($"Removed {removed} hidden item(s)", false);
     }
 

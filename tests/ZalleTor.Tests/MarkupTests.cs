@@ -1,9 +1,9 @@
 using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 using ZalleTor.Annotations;
 using ZalleTor.Convert;
 using ZalleTor.Editing;
 using ZalleTor.Pdf;
+using PageRect = ZalleTor.Editing.PageRect;
 
 namespace ZalleTor.Tests;
 
@@ -32,8 +32,8 @@ public class MarkupTests
         var png = Raster.Encode(new RasterImage(4, 4, Enumerable.Repeat((byte)0x80, 64).ToArray()), ImageFormat.Png);
         var (sw, sh) = Annots.RubberStampSize("Approved");
         var box = Annots.FittedTextRect("A text box", 14, 72, 600);
-        var cjk = Annots.FittedTextRect("日本語のテキスト", 14, 300, 600);
-        Assert.True(cjk.W > 40 && box.H > 14);
+        var cyr = Annots.FittedTextRect("Привет, мир", 14, 300, 600);
+        Assert.True(cyr.W > 60 && box.W > 60 && box.H > 14);
         var specs = new AnnotSpec[]
         {
             new() { Kind = AnnotKind.Highlight, Quads = [Quad(plain, "Highlight")] },
@@ -42,7 +42,7 @@ public class MarkupTests
             new() { Kind = AnnotKind.Squiggly, Quads = [Quad(plain, "Squiggle")], Color = 0xFF00FF00 },
             new() { Kind = AnnotKind.Note, Rect = new PRect(500, 680, 520, 700), Contents = "Check this" },
             new() { Kind = AnnotKind.FreeText, Rect = box, Contents = "A text box", Color = 0xFF0000FF },
-            new() { Kind = AnnotKind.FreeText, Rect = cjk, Contents = "日本語のテキスト", Color = 0xFF0000FF },
+            new() { Kind = AnnotKind.FreeText, Rect = cyr, Contents = "Привет, мир", Color = 0xFF0000FF, Width = 0 },
             new() { Kind = AnnotKind.Square, Rect = new PRect(72, 400, 172, 500), Color = 0xFFFF0000 },
             new() { Kind = AnnotKind.Circle, Rect = new PRect(200, 400, 300, 500), Color = 0xFF00FF00 },
             new() { Kind = AnnotKind.Line, LineStart = new PPoint(320, 410), LineEnd = new PPoint(420, 490) },
@@ -67,8 +67,11 @@ public class MarkupTests
 
         Assert.Equal(objs[7], Annots.HitTest(doc, 0, 120, 450)!.Obj);
         Assert.Equal(AnnotKind.Note, Annots.Find(doc, objs[4])!.Kind);
-        using var moved = Make.Doc(Annots.SetRect(pdf2, objs[7], new PRect(72, 100, 122, 150)));
-        Assert.Equal(new PRect(72, 100, 122, 150), Annots.Find(moved, objs[7])!.Rect);
+        var to = new PRect(72, 100, 122, 150);
+        var movedPdf = Annots.SetRect(pdf2, objs[7], to);
+        using var moved = Make.Doc(movedPdf);
+        Assert.Equal(to, Annots.Find(moved, objs[7])!.Rect);
+        Assert.NotEqual(Pixels(pdf, to), Pixels(movedPdf, to));
         Assert.Null(Annots.HitTest(moved, 0, 160, 480));
         using var fewer = Make.Doc(Annots.DeleteWhere(Make.Doc(Annots.Delete(pdf2, [objs[0]])), a => a.Kind == AnnotKind.Link));
         Assert.Equal(13, Annots.List(fewer, 0).Count);
@@ -103,7 +106,7 @@ public class MarkupTests
     static byte[] Placed(params (string Text, double X, double Y)[] strings)
     {
         PdfSharpBridge.EnsureFonts();
-        using var doc = new PdfDocument();
+        using var doc = new PdfSharp.Pdf.PdfDocument();
         var page = doc.AddPage();
         page.Width = XUnit.FromPoint(612); page.Height = XUnit.FromPoint(792);
         using (var g = XGraphics.FromPdfPage(page))
@@ -138,6 +141,8 @@ public class MarkupTests
         EditErrorKind Kind(PageRect r, string old) => Assert.Throws<EditException>(() => ContentEditor.EditLine(doc, 0, r, old, "x", font)).Kind;
         Assert.Equal(EditErrorKind.Unreadable, Kind(new PageRect(72, 690, 150, 704), "\uE001\uE002\uE003"));
         Assert.Equal(EditErrorKind.NoTextFound, Kind(new PageRect(72, 300, 150, 314), "nothing"));
+        var rent = ContentEditor.EditableLine(doc, 0, 100, 696)!;
+        Assert.Equal(EditErrorKind.TextStillPresent, Kind(rent.Rect, "Monthly rent and deposit"));
         var row = ContentEditor.VisualLine(doc, 0, 100, 696)!;
         Assert.Equal(EditErrorKind.WouldRemoveOtherText, Kind(row.Rect, "rent"));
     }
@@ -145,12 +150,13 @@ public class MarkupTests
     [Fact]
     public void RedactsFoundTextAndPatternsAndBurnsImages()
     {
-        var pdf = Make.Pdf(["Secret plan for Ada", "Mail ada@example.com or call (555) 123-4567", "Keep this line"]);
+        var pdf = Make.Pdf(["Secret plan for Ada", "Mail ada@example.com or call (555) 123-4567", "Keep this line",
+            "SSN 123-45-6789", "Card 4111 1111 1111 1111", "Due 12/31/2024"]);
         using var doc = Make.Doc(pdf);
         Assert.Single(Redaction.FindText(doc, "secret plan", false));
         Assert.Empty(Redaction.FindText(doc, "secret plan", true));
         Assert.Equal(2, Redaction.FindText(doc, "ada", false).Count);
-        foreach (var (name, pattern) in Redaction.Patterns.Take(2)) Assert.Single(Redaction.FindPattern(doc, pattern));
+        foreach (var (_, pattern) in Redaction.Patterns) Assert.Single(Redaction.FindPattern(doc, pattern));
         var hits = Redaction.FindText(doc, "Secret plan", true).Concat(Redaction.FindPattern(doc, Redaction.Patterns[0].Pattern));
         Assert.False(Redaction.HasMarks(doc));
         var (marked, _) = Annots.AddMany(pdf, hits.Select(m => (m.Page, new AnnotSpec { Kind = AnnotKind.Redact, Quads = m.Rects.Select(P).ToList() })));
@@ -198,16 +204,15 @@ public class MarkupTests
         var cat = u.EditableCatalog();
         cat["OpenAction"] = new PdfDict { ["S"] = new PdfName("JavaScript"), ["JS"] = PdfString.Text("app.alert(1)") };
         u.Set(u.File.Root, cat);
-        pdf = u.ToBytes();
-        pdf = Metadata.Write(pdf, new DocInfo { Title = "T", Author = "A" });
-        using var doc = Make.Doc(pdf);
+        using var doc = Make.Doc(new Metadata(Title: "T", Author: "A").Write(u.ToBytes()));
+        var info = doc.File.Dict(doc.File.Trailer["Info"])!.Count;
         var (clean, n) = DocSecurity.Sanitize(doc, new DocSecurity.SanitizeOptions(Metadata: true, Scripts: true, Comments: false,
             Attachments: false, AnnotationAuthors: true, Hidden: true));
         using var d = Make.Doc(clean);
         var left = Annots.List(d, 0);
         Assert.Equal(("Keep me", ""), (left.Single().Contents, left.Single().Author));
         Assert.False(d.File.Catalog.Has("OpenAction"));
-        Assert.Null(Metadata.Read(d).Title);
-        Assert.Equal(2 + 1 + 1 + 1, n);
+        Assert.Equal(("", ""), (Metadata.Read(d).Title, Metadata.Read(d).Author));
+        Assert.Equal(info + 3, n);                      // the Info entries, the script, one author, one hidden comment
     }
 }

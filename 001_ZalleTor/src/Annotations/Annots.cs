@@ -124,7 +124,7 @@ public static class Annots
                 uri = PdfEncoding.Latin1((f.Resolve(act["URI"]) as PdfString)?.Bytes ?? []);
             // A direct /Dest wins over a GoTo action's /D.
             var dest = a["Dest"] ?? (act?.NameOf("S") == "GoTo" ? act["D"] : null);
-            destPage = Outline.ResolveDest(f, dest);
+            destPage = Outline.ResolveDest(f, dest) + 1;
         }
 
         // FreeText uses DA for font size and colour; prefer stored text colour over /C
