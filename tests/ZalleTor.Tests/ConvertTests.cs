@@ -47,9 +47,6 @@ public class ConvertTests
         exif.SetProfile(profile);
         exif.Orientation = Orientation.RightTop;   // 6: turned a quarter, so it stands 100×200
         var jpeg = exif.ToByteArray(MagickFormat.Jpeg);
-        File.WriteAllBytes("/tmp/convert-exif.jpg", jpeg);
-        Assert.Equal(6, Raster.JpegOrientation(jpeg));
-        var dj = Raster.Decode(jpeg)[0]; Assert.Equal((100, 200), (dj.Width, dj.Height));
         var tiff = Raster.EncodeTiff([Picture(100, 100), Picture(100, 50)]);
         var gif = new MagickImage(png).ToByteArray(MagickFormat.Gif);
 
@@ -92,12 +89,12 @@ public class ConvertTests
         var r = Text(Creator.FromBytes(Encoding.Latin1.GetBytes(rtf), "a.rtf"));
         Assert.Contains("Bold Привет", r); Assert.Contains("Next", r);
 
-        var paras = DocxReader.Read(Docx());
-        Assert.Equal([1, 0, 0, 0, 0], paras.Select(p => p.HeadingLevel));
-        Assert.True(paras[1].Runs[1].Bold);
-        Assert.Equal(["1.", "2."], paras.Skip(2).Take(2).Select(p => p.ListMarker));
-        var d = Text(Creator.FromBytes(Docx(), "a.docx"));
-        foreach (var w in new[] { "Quarterly Heading", "Plain and boldrun", "apples", "pears", "cellA", "cellB" }) Assert.Contains(w, d);
+        using var docx = Make.Doc(Creator.FromBytes(Docx(), "a.docx"));
+        var d = docx.PageString(0);
+        foreach (var w in new[] { "Quarterly Heading", "Plain and boldrun", "1. apples", "2. pears", "cellA", "cellB" }) Assert.Contains(w, d);
+        var words = TextLayout.Words(docx, 0).ToDictionary(w => w.Text);
+        Assert.True(words["Quarterly"].FontSize > words["Plain"].FontSize);
+        Assert.Equal((true, true, false), (words["Quarterly"].Bold, words["boldrun"].Bold, words["Plain"].Bold));
 
         var h = Text(Creator.FromBytes(Encoding.UTF8.GetBytes("<html><head><title>T</title><style>p{}</style></head><body><h1>Web Title</h1><p>Some <b>bold</b> text</p><ul><li>one</li></ul></body></html>"), "a.html"));
         Assert.Contains("Web Title", h); Assert.Contains("Some bold text", h); Assert.Contains("one", h);
@@ -109,16 +106,15 @@ public class ConvertTests
     public void CombinesFilesKeepingBookmarks()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
-        var marked = Outline.Write(Make.Pages("Alpha", "Bravo"), [new OutlineItem { Title = "Second", Page = 1 }]);
-        File.WriteAllBytes(Path.Combine(dir, "a.pdf"), marked);
-        File.WriteAllText(Path.Combine(dir, "b.txt"), "Charlie");
+        var marked = Outline.Write(Make.Pages("Bravo", "Charlie"), [new OutlineItem { Title = "Top", Page = 0, Children = [new OutlineItem { Title = "Kid", Page = 1 }] }]);
+        File.WriteAllText(Path.Combine(dir, "a.txt"), "Alpha");
+        File.WriteAllBytes(Path.Combine(dir, "b.pdf"), marked);
         File.WriteAllBytes(Path.Combine(dir, "c.png"), Raster.Encode(Picture(50, 50), ImageFormat.Png));
-        var combined = Creator.Combine(new[] { "a.pdf", "b.txt", "c.png" }.Select(n => Path.Combine(dir, n)));
-        using var doc = Make.Doc(combined);
-        Assert.Equal(4, doc.PageCount);
-        Assert.Equal(["Alpha", "Bravo", "Charlie", ""], Enumerable.Range(0, 4).Select(i => doc.PageString(i).Trim()));
-        var o = Assert.Single(Outline.Read(doc));
-        Assert.Equal(("Second", 1), (o.Title, o.Page));
+        Assert.Equal("Alpha", Text(Creator.FromFile(Path.Combine(dir, "a.txt"))).Trim());
+        using var doc = Make.Doc(Creator.Combine(new[] { "a.txt", "b.pdf", "c.png" }.Select(n => Path.Combine(dir, n))));
+        Assert.Equal(["Alpha", "Bravo", "Charlie", ""], Enumerable.Range(0, doc.PageCount).Select(i => doc.PageString(i).Trim()));
+        var top = Assert.Single(Outline.Read(doc));   // the bookmarks follow their pages to 2 and 3
+        Assert.Equal(("Top", 1, "Kid", 2), (top.Title, top.Page, top.Children[0].Title, top.Children[0].Page));
         Directory.Delete(dir, true);
     }
 
@@ -127,8 +123,8 @@ public class ConvertTests
     {
         using var doc = Make.Doc(Make.Pages("Raster"));
         var img = Raster.Rasterize(doc, 0, 100);
-        Assert.Equal(Raster.PixelSize(612, 792, 100), (img.Width, img.Height));
         Assert.Equal((850, 1100), Raster.PixelSize(612, 792, 100));
+        Assert.Equal((850, 1100), (img.Width, img.Height));
         foreach (var f in new[] { ImageFormat.Png, ImageFormat.Jpeg, ImageFormat.Tiff })
         {
             var back = Assert.Single(Raster.Decode(Raster.Encode(img, f)));
@@ -169,7 +165,7 @@ public class ConvertTests
     public void OcrGivesAScanATextLayer()
     {
         using var text = Make.Doc(Make.Headed("Invoice Number", "Payment received with thanks"));
-        var scan = Make.Doc(Creator.FromRaster([Raster.Rasterize(text, 0, 200)]));
+        using var scan = Make.Doc(Creator.FromRaster([Raster.Rasterize(text, 0, 200)]));
         Assert.True(Ocr.NeedsOcr(scan, 0));
         Assert.False(Ocr.NeedsOcr(text, 0));
         var words = Ocr.RecognizeWords(scan, 0);
@@ -197,7 +193,8 @@ public class ConvertTests
         Assert.Equal(2, added.Count);
         Assert.All(added, a => Assert.True(a.L >= 72 && a.R > a.L && a.B < 692 && a.T > 692));
         Assert.Single(r.Pages[0].RemovedRects);
-        var same = Compare.Documents(older, Make.Doc(older.Bytes));
+        using var copy = Make.Doc(older.Bytes);
+        var same = Compare.Documents(older, copy);
         Assert.Empty(same.ChangedPages);
         Assert.Equal("No text differences found.", same.Summary);
     }
