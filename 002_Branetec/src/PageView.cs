@@ -151,9 +151,9 @@ public sealed class PageView : Grid
     {
         scale = Math.Clamp(scale, 0.1, 8);
         if (Math.Abs(scale - tab.Scale) < 0.0005) return;
-        // The point in the middle of the view stays there.
-        var fx = (scroller.HorizontalOffset + scroller.ViewportWidth / 2) / Math.Max(1, Surface.Width);
-        var fy = (scroller.VerticalOffset + scroller.ViewportHeight / 2) / Math.Max(1, Surface.Height);
+        // The point in the middle of the view stays there; before the first layout the view starts at the top.
+        var fx = Surface.Width > 0 ? (scroller.HorizontalOffset + scroller.ViewportWidth / 2) / Surface.Width : 0.5;
+        var fy = Surface.Height > 0 ? (scroller.VerticalOffset + scroller.ViewportHeight / 2) / Surface.Height : 0;
         tab.Scale = scale;
         Build();
         scroller.ScrollToHorizontalOffset(fx * Surface.Width - scroller.ViewportWidth / 2);
@@ -679,10 +679,10 @@ public sealed class PageView : Grid
                 if (string.IsNullOrEmpty(to) || to == "https://") return;
                 var link = new AnnotSpec { Kind = AnnotKind.Link, Rect = r };
                 if (int.TryParse(to, out var n)) link.DestPage = n - 1; else link.Uri = to;
-                Add("Add Link", page, link, Change.Content);
+                Add("Add Link", page, link, Change.Comments);
                 break;
             case Tool.RedactArea:
-                Add("Mark for Redaction", page, new AnnotSpec { Kind = AnnotKind.Redact, Rect = r }, Change.Content);
+                Add("Mark for Redaction", page, new AnnotSpec { Kind = AnnotKind.Redact, Rect = r }, Change.Comments);
                 break;
             case Tool.Crop:
                 // The selected pages when the drag was on one of them, else the page dragged on.
@@ -747,7 +747,7 @@ public sealed class PageView : Grid
         if (quads.Count == 0) return false;
         var page = selPage;
         selPage = -1;
-        Add("Mark for Redaction", page, new AnnotSpec { Kind = AnnotKind.Redact, Quads = quads }, Change.Content);
+        Add("Mark for Redaction", page, new AnnotSpec { Kind = AnnotKind.Redact, Quads = quads }, Change.Comments);
         return true;
     }
 

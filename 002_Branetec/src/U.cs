@@ -150,18 +150,19 @@ public static class U
         box.Loaded += (_, _) =>
         {
             if (hint != null || AdornerLayer.GetAdornerLayer(box) is not { } layer) return;
-            hint = new Hint(box, text);
+            hint = new Hint(box, text) { IsHitTestVisible = false };
             layer.Add(hint);
         };
         box.Unloaded += (_, _) => { if (hint != null) { AdornerLayer.GetAdornerLayer(box)?.Remove(hint); hint = null; } };
         box.TextChanged += (_, _) => hint?.InvalidateVisual();
+        box.IsVisibleChanged += (_, _) => hint?.InvalidateVisual();
     }
 
     sealed class Hint(TextBox box, string text) : Adorner(box)
     {
         protected override void OnRender(DrawingContext dc)
         {
-            if (box.Text.Length > 0) return;
+            if (box.Text.Length > 0 || !box.IsVisible) return;
             var ft = new FormattedText(text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
                 new Typeface(box.FontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
                 box.FontSize, Dim, VisualTreeHelper.GetDpi(box).PixelsPerDip);
