@@ -288,7 +288,7 @@ public static class Actions
 
     #region Export
 
-    public static async void QuickExport(DocTab tab, ZalleTor.Convert.ExportFormat f)
+    public static async void QuickExport(DocTab tab, ZalleTor.Convert.ExportFormat f, IEnumerable<int>? pages = null)
     {
         if (tab.Security.Restricted && !tab.Security.Permissions.Copying)
         {
@@ -301,7 +301,7 @@ public static class Actions
             if (dlg.ShowDialog() != true) return;
             var folder = dlg.FolderName;
             // A null result means the work did not finish, so nothing is reported.
-            var names = await App.Work("Exporting images...", p => Exporter.ExportImages(tab.Doc, null, f, folder: folder,
+            var names = await App.Work("Exporting images...", p => Exporter.ExportImages(tab.Doc, pages, f, folder: folder,
                                                                                          baseName: tab.Title, progress: p));
             if (names != null) App.Show($"Saved {names.Count} file(s) to {folder}", false);
             return;
@@ -312,7 +312,7 @@ public static class Actions
         if (save.ShowDialog() != true) return;
         // The document is converted before writing, so a failed conversion leaves any existing
         // file untouched.
-        var bytes = await App.Work("Exporting...", _ => Exporter.Document(tab.Doc, f, null, tab.Title));
+        var bytes = await App.Work("Exporting...", _ => Exporter.Document(tab.Doc, f, pages, tab.Title));
         if (bytes == null) return;
         try { File.WriteAllBytes(save.FileName, bytes); App.Show($"Saved {Path.GetFileName(save.FileName)}", false); }
         catch (Exception ex) { App.Show($"Export failed: {AppModel.WriteError(ex, save.FileName)}", true); }
