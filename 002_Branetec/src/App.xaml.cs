@@ -21,7 +21,9 @@ public partial class App : Application
         if (args.Contains("--selftest"))  // headless engine round-trip
         {
             // Only the argument right after --selftest is passed on, or null when there is none;
-            // exit code 0 means the round-trip passed.
+            // exit code 0 means the round-trip passed. The test closes its own window, so only
+            // the explicit Shutdown below may end the app.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             bool ok = SelfTest.Run(args.SkipWhile(a => a != "--selftest").Skip(1).FirstOrDefault());
             Shutdown(ok ? 0 : 1);
             return;

@@ -161,7 +161,7 @@ public static class Integration
                         // The cover is one unit larger on every side so the edges of the old
                         // glyphs are hidden too.
                         var cover = new PRect(r.L - 1, r.B - 1, r.R + 1, r.T + 1);
-                        Annots.Add(doc, page, new AnnotSpec { Kind = AnnotKind.Square, Rect = cover });
+                        Annots.Add(doc, page, new AnnotSpec { Kind = AnnotKind.Whiteout, Rect = cover });
                         if (text.Trim().Length > 0)
                         {
                             // The retyped box starts just left of and above the old line and is at

@@ -177,7 +177,7 @@ public partial class MainWindow : Window
             // content changed (page marked up, undo, saved)
             lastRevision = t.Revision;
             BuildTopBar();
-            if (app.RightPanel is RightPanel.Bookmarks or RightPanel.Comments or RightPanel.AI or RightPanel.Properties)
+            if (app.RightPanel is RightPanel.Thumbnails or RightPanel.Bookmarks or RightPanel.Comments or RightPanel.AI or RightPanel.Properties)
                 BuildRight();
             if (app.Category is ToolCategory.PrepareForm or ToolCategory.Stamps)
                 BuildSidebar();

@@ -39,6 +39,7 @@ public sealed class PageView : Grid
     CancellationTokenSource? regionCts;
     string layoutKey = "";
     int shownRevision = -1;
+    DisplayMode? shownMode;
     /// <summary>True while a scroll asked for by Go settles, so it doesn't move CurrentPage.</summary>
     bool following;
 
@@ -155,9 +156,11 @@ public sealed class PageView : Grid
         var fx = Surface.Width > 0 ? (scroller.HorizontalOffset + scroller.ViewportWidth / 2) / Surface.Width : 0.5;
         var fy = Surface.Height > 0 ? (scroller.VerticalOffset + scroller.ViewportHeight / 2) / Surface.Height : 0;
         tab.Scale = scale;
+        var moved = shownMode != tab.DisplayMode;
         Build();
         scroller.ScrollToHorizontalOffset(fx * Surface.Width - scroller.ViewportWidth / 2);
-        scroller.ScrollToVerticalOffset(fy * Surface.Height - scroller.ViewportHeight / 2);
+        // After a new display mode, Build has already scrolled to the current page.
+        if (!moved) scroller.ScrollToVerticalOffset(fy * Surface.Height - scroller.ViewportHeight / 2);
         tab.Notify();
     }
 
@@ -185,6 +188,8 @@ public sealed class PageView : Grid
     void Build()
     {
         layoutKey = Fingerprint();
+        var moved = shownMode is { } m && m != tab.DisplayMode;
+        shownMode = tab.DisplayMode;
         if (tab.Revision != shownRevision) { shownRevision = tab.Revision; selPage = -1; }
         slots.Clear();
         pages.Children.Clear();
@@ -224,6 +229,8 @@ public sealed class PageView : Grid
         DrawOverlay();
         RenderVisible();
         PlaceEditor();
+        // A new display mode lays the pages out anew, so the current page is scrolled back into view.
+        if (moved) Reveal(tab.CurrentPage, null);
     }
 
     void Scrolled()
@@ -627,8 +634,8 @@ public sealed class PageView : Grid
             case Drag.Markup:
                 var chars = tab.Doc.Text(s.Page);
                 var (from, to) = selPage < 0 ? (-1, -1) : (selA, selB);
-                // A click marks the word under it.
-                if (!moved) (from, to) = TextGeometry.WordAt(chars, TextGeometry.CharAt(chars, downPdf.X, downPdf.Y));
+                // A click marks the word under it; the later clicks of a double click add nothing.
+                if (!moved) (from, to) = clicks > 1 ? (-1, -1) : TextGeometry.WordAt(chars, TextGeometry.CharAt(chars, downPdf.X, downPdf.Y));
                 selPage = -1;
                 DrawOverlay();
                 var quads = from < 0 || to < 0 ? new List<PRect>() : TextGeometry.LineRects(chars, Math.Min(from, to), Math.Abs(to - from) + 1);
