@@ -484,14 +484,16 @@ internal sealed partial class FormStore(PdfUpdate u)
         DetachNode(w.Num);
     }
 
-    private void DetachNode(int num)
+    private void DetachNode(int num, HashSet<int>? seen = null)
     {
+        // A node already detached on this walk means the Parent chain loops back; it stops there.
+        if (!(seen ??= []).Add(num)) return;
         if (ParentOf(num) is { } parent)
         {
             RemoveFromArray(parent, "Kids", num);
             // A parent left with no Kids is removed in turn, so empty branches do not remain; a
             // top node is taken out of AcroForm Fields and CO.
-            if (ArrayItems(D(parent)["Kids"]).Count == 0) DetachNode(parent);
+            if (ArrayItems(D(parent)["Kids"]).Count == 0) DetachNode(parent, seen);
         }
         else
         {

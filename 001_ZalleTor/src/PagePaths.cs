@@ -183,7 +183,7 @@ internal static class PagePaths
             double w = maxx - minx, h = maxy - miny;
             if (h <= 2.5 && w >= 6) hs.Add(new HLine((miny + maxy) / 2, minx, maxx));
             else if (w <= 2.5 && h >= 6) res.Verticals.Add(new VLine((minx + maxx) / 2, miny, maxy));
-            else if (stroke) res.Boxes.Add(new Box(minx, miny, maxx, maxy));
+            else if (stroke || fill) res.Boxes.Add(new Box(minx, miny, maxx, maxy));
             return;
         }
         // Unfilled polylines only count when stroked; a filled non-rectangle is ignored.

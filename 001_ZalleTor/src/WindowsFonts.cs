@@ -69,9 +69,9 @@ public sealed class WindowsFonts : IFontResolver
             // macStyle rather than replace it.
             if (nameSt.Contains("bold") || nameSt.Contains("black") || nameSt.Contains("heavy")) bold = true;
             if (nameSt.Contains("italic") || nameSt.Contains("oblique")) italic = true;
-            // An index of -1 marks a standalone file; GetFont only cuts a face out of the file
-            // when the index is 0 or higher.
-            var face = new Face(fam, sub ?? style ?? "Regular", bold, italic, path, offsets.Count > 1 ? fi : -1);
+            // An index of -1 marks a standalone file (its face starts at byte 0); GetFont only cuts
+            // a face out of a collection, where the index is 0 or higher.
+            var face = new Face(fam, sub ?? style ?? "Regular", bold, italic, path, offsets[fi] > 0 ? fi : -1);
             if (!byFamily.TryGetValue(fam, out var l)) byFamily[fam] = l = [];
             l.Add(face);
             // Register the face again under its legacy family name so lookups by either name find

@@ -51,7 +51,8 @@ public class ConvertTests
         var gif = new MagickImage(png).ToByteArray(MagickFormat.Gif);
 
         Assert.Equal([(144.0, 72.0)], Sizes(Creator.FromImages([png], ImageFit.ImageSize)));   // 300 px at 150 dpi
-        Assert.Equal([(612.0, 792.0)], Sizes(Creator.FromImages([jpeg], ImageFit.Fill)));
+        Assert.Equal([(612.0, 792.0)], Sizes(Creator.FromImages([jpeg], ImageFit.Fill, PaperSize.Letter)));
+        Assert.Equal([(595.0, 842.0)], Sizes(Creator.FromBytes(jpeg, "a.jpg")));   // the default options fill A4
         Assert.Equal([(595.0, 842.0), (842, 595)], Sizes(Creator.FromImages([tiff], ImageFit.A4)));
         Assert.Equal([(300.0, 150.0)], Sizes(Creator.FromBytes(gif, "a.gif", new CreateOptions { ImageFit = ImageFit.ImageSize })));
         using var upright = Make.Doc(Creator.FromImages([jpeg], ImageFit.ImageSize));
@@ -99,6 +100,9 @@ public class ConvertTests
         var h = Text(Creator.FromBytes(Encoding.UTF8.GetBytes("<html><head><title>T</title><style>p{}</style></head><body><h1>Web Title</h1><p>Some <b>bold</b> text</p><ul><li>one</li></ul></body></html>"), "a.html"));
         Assert.Contains("Web Title", h); Assert.Contains("Some bold text", h); Assert.Contains("one", h);
         Assert.DoesNotContain("p{}", h);
+        // a list item's word wider than the line is broken inside the indented box, within the right margin
+        using var list = Make.Doc(Creator.FromBytes(Encoding.UTF8.GetBytes($"<ul><li>{new string('W', 90)}</li></ul>"), "a.html"));
+        Assert.All(TextLayout.Words(list, 0), w => Assert.True(w.R <= 595 - 72 + 0.5, $"{w.Text} ends at {w.R}"));
         Assert.Throws<CreateException>(() => Creator.FromBytes([1, 2, 3], "a.xyz"));
     }
 

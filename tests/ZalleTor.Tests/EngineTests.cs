@@ -1,3 +1,5 @@
+using System.Text;
+using System.Text.RegularExpressions;
 using ZalleTor.Annotations;
 using ZalleTor.Convert;
 using ZalleTor.Pdf;
@@ -41,6 +43,43 @@ public class EngineTests
         Assert.True(sec.WasEncrypted);
         Assert.Equal("Bravo", doc.PageString(1).Trim());
         Assert.Throws<PdfPasswordException>(() => ZDocument.Open(locked, "wrong"));
+        // AES-128 (V 4) with its optional /Length left out has a 128-bit key all the same
+        var aes = Encoding.Latin1.GetString(PdfSharpBridge.Encrypt(Abc, new SaveSecurity("user", "owner", Permissions.All) { Aes256 = false }));
+        var noLength = Encoding.Latin1.GetBytes(aes.Replace("/V 4/Length 128", "/V 4           "));
+        Assert.NotEqual(aes, Encoding.Latin1.GetString(noLength));
+        using var opened = ZDocument.Open(noLength, "user").doc;
+        Assert.Equal("Bravo", opened.PageString(1).Trim());
+    }
+
+    /// <summary>Objects ("N G obj … endobj", numbered from 1 in order) under a classic xref table and the trailer.</summary>
+    static byte[] Classic(string trailer, params string[] objects)
+    {
+        var sb = new StringBuilder("%PDF-1.4\n");
+        var xref = new StringBuilder($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        foreach (var o in objects) { xref.Append($"{sb.Length:D10} {o.Split(' ')[1].PadLeft(5, '0')} n \n"); sb.Append(o).Append('\n'); }
+        var at = sb.Length;
+        return Encoding.Latin1.GetBytes(sb.Append(xref).Append($"trailer\n{trailer}\nstartxref\n{at}\n%%EOF\n").ToString());
+    }
+
+    [Fact]
+    public void RepairsADamagedFileAndKeepsReferencesToReusedObjects()
+    {
+        // a file with no xref or Root whose object stream can't be decoded is rebuilt around its catalog
+        var damaged = Encoding.Latin1.GetBytes("%PDF-1.5\n1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n"
+            + "2 0 obj\n<< /Type /Pages /Kids [3 0 R] /Count 1 >>\nendobj\n3 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] >>\nendobj\n"
+            + "4 0 obj\n<< /Type /ObjStm /N 1 /First 4 /Filter /FlateDecode /Length 5 >>\nstream\nAA\u0007\u0007\u0007\nendstream\nendobj\ntrailer\n<< /Size 5 >>\n%%EOF\n");
+        Assert.Equal(1, new PdfFile(damaged).Root);
+
+        // objects of generation 1: every reference in a rewrite or an update names an object as written
+        var reused = Classic("<< /Size 4 /Root 1 1 R >>", "1 1 obj\n<< /Type /Catalog /Pages 2 1 R >>\nendobj",
+            "2 1 obj\n<< /Type /Pages /Kids [3 0 R] /Count 1 >>\nendobj", "3 0 obj\n<< /Type /Page /Parent 2 1 R /MediaBox [0 0 200 200] >>\nendobj");
+        var u = new PdfUpdate(reused);
+        u.Set(3, u.Editable(3));
+        foreach (var pdf in new[] { new PdfUpdate(reused).ToBytes(forceRewrite: true), u.ToBytes() })
+        {
+            var text = Encoding.Latin1.GetString(pdf);
+            Assert.All(Regex.Matches(text, @"(\d+) (\d+) R\b"), r => Assert.Contains($"\n{r.Groups[1]} {r.Groups[2]} obj", text));
+        }
     }
 
     [Fact]

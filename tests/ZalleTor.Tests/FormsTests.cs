@@ -59,6 +59,14 @@ public class FormsTests
         var made = Make.Doc(Forms.CreateMany(doc.Bytes, found));
         Assert.Equal("Name", Assert.Single(Forms.Fields(made)).FullName);
         Assert.Empty(Forms.Detect(made));
+        // a shaded box with no border is a box too
+        var shaded = Make.Doc(PdfSharpBridge.Draw(612, 792, g =>
+        {
+            g.DrawString("City", new PdfSharp.Drawing.XFont("Arial", 12), PdfSharp.Drawing.XBrushes.Black, 72, 112);
+            g.DrawRectangle(PdfSharp.Drawing.XBrushes.LightGray, 110, 96, 200, 22);
+        }));
+        var box = Assert.Single(Forms.Detect(shaded));
+        Assert.Equal(("City", FieldKind.Text), (box.Name, box.Kind));
     }
 
     [Fact]
@@ -77,6 +85,14 @@ public class FormsTests
         Assert.Equal((10d, 30d), (Forms.Field(doc, "Agree")!.Widgets[0].L, Forms.Field(doc, "Agree")!.Widgets[0].T));
         Assert.Single(Forms.Field(doc, "Plan")!.Widgets);
         Assert.Null(Forms.Field(doc, "Notes"));
+
+        // a widget whose Parent chain loops back to it is still deleted
+        var u = new PdfUpdate(Form());
+        var w = Widget(u.File.B, "Name");
+        var loop = u.Add(new PdfDict(("T", PdfString.Text("Loop")), ("Kids", new PdfArray([new PdfRef(w, 0)])), ("Parent", new PdfRef(w, 0))));
+        var wd = (PdfDict)u.Editable(w); wd["Parent"] = loop; u.Set(w, wd);
+        var gone = new PdfUpdate(Forms.Delete(u.ToBytes(), w));
+        Assert.DoesNotContain(gone.Annots(gone.File.Pages[0]), a => a.Ref?.Num == w);
 
         var cleared = Read(Make.Doc(Forms.ClearAll(Forms.Fill(Form(), Values))));
         Assert.All(Values.Keys, k => Assert.Contains(cleared[k], new[] { "", "Off" }));

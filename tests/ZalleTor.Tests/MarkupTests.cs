@@ -41,7 +41,7 @@ public class MarkupTests
             new() { Kind = AnnotKind.StrikeOut, Quads = [Quad(plain, "Strike")], Color = 0xFFFF0000 },
             new() { Kind = AnnotKind.Squiggly, Quads = [Quad(plain, "Squiggle")], Color = 0xFF00FF00 },
             new() { Kind = AnnotKind.Note, Rect = new PRect(500, 680, 520, 700), Contents = "Check this" },
-            new() { Kind = AnnotKind.FreeText, Rect = box, Contents = "A text box", Color = 0xFF0000FF },
+            new() { Kind = AnnotKind.FreeText, Rect = box, Contents = "A text box", Color = 0xFF0000FF, Interior = 0xFFFFFF00 },
             new() { Kind = AnnotKind.FreeText, Rect = cyr, Contents = "Привет, мир", Color = 0xFF0000FF, Width = 0 },
             new() { Kind = AnnotKind.Square, Rect = new PRect(72, 400, 172, 500), Color = 0xFFFF0000 },
             new() { Kind = AnnotKind.Circle, Rect = new PRect(200, 400, 300, 500), Color = 0xFF00FF00 },
@@ -60,7 +60,7 @@ public class MarkupTests
         Assert.Equal(["Highlight", "Underline", "Strikethrough", "Squiggly", "Sticky note", "Text box", "Text box", "Rectangle",
             "Oval", "Line", "Arrow", "Drawing", "Approved", "Signature", "Link", "Link"], list.Select(a => a.Label));
         Assert.Equal([0xFFFFD60A, 0xFF0000FF, 0xFFFF0000, 0xFF00FF00], list.Take(4).Select(a => a.Color));
-        Assert.Equal(0xFF0000FF, list[5].Color);
+        Assert.Equal((0xFF0000FF, (uint?)0xFFFFFF00), (list[5].Color, list[5].Interior));
         Assert.Equal(("https://example.com", (int?)2), (list[14].Uri, list[15].DestPage));
         // every appearance but the links' paints where its annotation is
         foreach (var a in list.Take(14)) Assert.NotEqual(Pixels(pdf, a.Rect), Pixels(pdf2, a.Rect));
@@ -73,6 +73,9 @@ public class MarkupTests
         Assert.Equal(to, Annots.Find(moved, objs[7])!.Rect);
         Assert.NotEqual(Pixels(pdf, to), Pixels(movedPdf, to));
         Assert.Null(Annots.HitTest(moved, 0, 160, 480));
+        // a text box keeps its fill when it is moved and redrawn
+        using (var movedBox = Make.Doc(Annots.SetRect(pdf2, objs[5], box with { B = box.B - 100, T = box.T - 100 })))
+            Assert.Equal(0xFFFFFF00, Annots.Find(movedBox, objs[5])!.Interior);
         using var fewer = Make.Doc(Annots.DeleteWhere(Make.Doc(Annots.Delete(pdf2, [objs[0]])), a => a.Kind == AnnotKind.Link));
         Assert.Equal(13, Annots.List(fewer, 0).Count);
         var summary = Annots.Summary(doc);

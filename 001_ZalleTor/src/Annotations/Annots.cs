@@ -60,7 +60,8 @@ public static class Annots
         var title = (f.Resolve(a["T"]) as PdfString)?.Text() ?? "";
         var contents = (f.Resolve(a["Contents"]) as PdfString)?.Text() ?? "";
         var color = ColorOf(f.Array(a["C"])) ?? 0xFF000000;
-        var icolor = ColorOf(f.Array(a["IC"]));
+        // FreeText keeps its fill in /C (see Build); every other kind keeps it in /IC.
+        var icolor = ColorOf(f.Array(a[sub == "FreeText" ? "C" : "IC"]));
         // Border width comes from /BS /W, then from the third entry of /Border, and falls back to
         // 1 when neither holds a number.
         var width = f.Num(f.Dict(a["BS"])?["W"]) ?? (f.Array(a["Border"]) is { Count: >= 3 } b ? f.Num(b[2]) ?? 1 : 1);

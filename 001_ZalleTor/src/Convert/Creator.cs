@@ -45,7 +45,7 @@ public static class Creator
             // Already a PDF (or content we name as one).
             if (ext == "pdf" || (ext.Length == 0 && data.AsSpan(0, Math.Min(1024, data.Length)).IndexOf("%PDF"u8) >= 0)) return data;
 
-            if (ImageExtensions.Contains(ext)) return FromImages(new[] { data }, o.ImageFit);
+            if (ImageExtensions.Contains(ext)) return FromImages(new[] { data }, o.ImageFit, o.Paper);
             // Latin1 maps every byte to exactly one char, so no RTF byte is lost or rejected
             // before the reader parses escapes.
             if (ext == "rtf") return FromRtf(Encoding.Latin1.GetString(data), o);
@@ -59,8 +59,8 @@ public static class Creator
     }
 
     /// <summary>Lays one or more raster pictures out, one per page, placed according to
-    /// <paramref name="fit"/>.</summary>
-    public static byte[] FromImages(IEnumerable<byte[]> images, ImageFit fit = ImageFit.ImageSize)
+    /// <paramref name="fit"/>; Fill uses <paramref name="paper"/>.</summary>
+    public static byte[] FromImages(IEnumerable<byte[]> images, ImageFit fit = ImageFit.ImageSize, PaperSize paper = PaperSize.A4)
     {
         var w = new PdfWriter();
         var pages = new List<PdfDict>();
@@ -76,7 +76,7 @@ public static class Creator
                 // decoded raster size.
                 PdfStream xobj = plainJpeg ? PdfBuild.JpegXObject(data, jpg!.Value.Width, jpg.Value.Height, jpg.Value.Components)
                     : PdfBuild.ImageXObject(raster, w.Add);
-                pages.Add(ImagePage(w, w.Add(xobj), raster.Width, raster.Height, raster.DpiX, raster.DpiY, fit));
+                pages.Add(ImagePage(w, w.Add(xobj), raster.Width, raster.Height, raster.DpiX, raster.DpiY, fit, paper));
             }
         }
         if (pages.Count == 0) throw new CreateException("No pictures to convert.", null);
@@ -84,10 +84,10 @@ public static class Creator
     }
 
     /// <summary>Lays already-decoded raster images out, one per page.</summary>
-    public static byte[] FromRaster(IEnumerable<RasterImage> images, ImageFit fit = ImageFit.ImageSize)
+    public static byte[] FromRaster(IEnumerable<RasterImage> images, ImageFit fit = ImageFit.ImageSize, PaperSize paper = PaperSize.A4)
     {
         var w = new PdfWriter();
-        var pages = images.Select(img => ImagePage(w, w.Add(PdfBuild.ImageXObject(img, w.Add)), img.Width, img.Height, img.DpiX, img.DpiY, fit)).ToList();
+        var pages = images.Select(img => ImagePage(w, w.Add(PdfBuild.ImageXObject(img, w.Add)), img.Width, img.Height, img.DpiX, img.DpiY, fit, paper)).ToList();
         if (pages.Count == 0) throw new CreateException("No pictures to convert.", null);
         return PdfWriter.Pages(w, pages);
     }
@@ -97,7 +97,7 @@ public static class Creator
     private static double Dpi(double declared) =>
         declared > 0 && declared < 2400 && Math.Abs(declared - 72) > 0.5 && Math.Abs(declared - 96) > 0.5 ? declared : 72.0;
 
-    private static PdfDict ImagePage(PdfWriter w, PdfRef im, int px, int py, double dpiX, double dpiY, ImageFit fit)
+    private static PdfDict ImagePage(PdfWriter w, PdfRef im, int px, int py, double dpiX, double dpiY, ImageFit fit, PaperSize paper)
     {
         // Page size in points comes from pixels and dpi, so 1200 px at 300 dpi gives 288 pt (4
         // in). At a declared 96 dpi, Dpi returns 72, so the page becomes 1200 pt.
@@ -105,7 +105,7 @@ public static class Creator
         double x = 0, y = 0, wOut = pw, hOut = ph;
         if (fit != ImageFit.ImageSize)
         {
-            var (tw, th) = TypesetOptions.Size(fit == ImageFit.A4 ? PaperSize.A4 : PaperSize.Letter);
+            var (tw, th) = TypesetOptions.Size(fit == ImageFit.A4 ? PaperSize.A4 : paper);
             // Paper is turned to landscape for wider-than-tall pictures so the picture fills more
             // of the sheet.
             if (pw > ph) (tw, th) = (th, tw);

@@ -6,7 +6,7 @@ public enum CompressLevel { Low, Medium, High }
 /// <summary>One word's fate between the old and the new version of a document.</summary>
 public enum DiffKind { Same, Inserted, Deleted }
 
-/// <summary>How a picture is placed: a page of the picture's own size, or scaled onto Letter (Fill) or A4 paper.</summary>
+/// <summary>How a picture is placed: a page of the picture's own size, or scaled onto the chosen paper (Fill) or A4.</summary>
 public enum ImageFit { Fill, ImageSize, A4 }
 
 public enum PaperSize { Letter, A4 }

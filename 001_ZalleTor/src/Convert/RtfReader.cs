@@ -279,12 +279,11 @@ public static class RtfReader
                 if (skipBytes > 0) { skipBytes--; i++; continue; }   // \uN fallback char
                 if (!st.Skip)
                 {
-                    FlushBytes();
                     // Characters above 0x7F are handled as single code-page bytes, so they are
                     // decoded with the \ansicpg encoding together with any neighbouring \'hh
                     // bytes. Values above 255 are clamped to 255.
                     if (c > 0x7F) bytes.Add((byte)Math.Min(255, (int)c));  // decoded with \ansicpg
-                    else AddText(c.ToString());
+                    else { FlushBytes(); AddText(c.ToString()); }
                 }
                 i++;
             }

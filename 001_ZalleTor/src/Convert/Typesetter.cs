@@ -112,11 +112,11 @@ public static class Typesetter
         if (w <= 0 && s.Trim().Length == 0) w = s.Length * f.Size * 0.28;
         return w;
     }
-    static IEnumerable<Piece> SplitWide(Ctx c, Piece pc, double firstAvail)
+    static IEnumerable<Piece> SplitWide(Ctx c, Piece pc, double firstAvail, double lineWidth)
     {
         // If the space left on the current line is no wider than one em, the first chunk starts on
         // a full line instead.
-        double avail = firstAvail > pc.Font.Size ? firstAvail : c.Width;
+        double avail = firstAvail > pc.Font.Size ? firstAvail : lineWidth;
         for (int i = 0; i < pc.Text.Length;)
         {
             // Every chunk holds at least one character, so the loop always advances even when a
@@ -125,7 +125,7 @@ public static class Typesetter
             while (j < pc.Text.Length && Measure(c, pc.Text[i..(j + 1)], pc.Font) <= avail) j++;
             var t = pc.Text[i..j];
             yield return pc with { Text = t, Width = Measure(c, t, pc.Font) };
-            i = j; avail = c.Width;
+            i = j; avail = lineWidth;
         }
     }
 #pragma warning restore CA1864
@@ -214,7 +214,7 @@ public static class Typesetter
                 lines.Add(cur); cur = new(); curW = 0;
             }
             if (!pc.Space && pc.Width > maxW)     // 상자보다 긴 단어: 단어 쪼개기
-                foreach (var sub in SplitWide(c, pc, maxW - curW))
+                foreach (var sub in SplitWide(c, pc, maxW - curW, maxW))
                 {
                     if (curW + sub.Width > maxW && cur.Count > 0) { lines.Add(cur); cur = new(); curW = 0; }
                     cur.Add(sub); curW += sub.Width;

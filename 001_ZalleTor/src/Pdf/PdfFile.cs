@@ -237,8 +237,12 @@ public sealed class PdfFile {
 			// Objects inside object streams are indexed first so that a catalog stored in one can
 			// still be found.
 			foreach (var num in xref.Keys.ToList()) {
+				// A stream that can't be decoded yet (still encrypted, say) is skipped.
 				if (Get(num) is PdfStream s && s.Dict.NameOf("Type") == "ObjStm") {
-					IndexObjStm(num);
+					try {
+						IndexObjStm(num);
+					} catch {
+					}
 				}
 			}
 			foreach (var num in xref.Keys) {

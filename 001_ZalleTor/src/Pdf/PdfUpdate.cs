@@ -73,7 +73,7 @@ public sealed class PdfUpdate
         };
     }
 
-    public bool HasChanges => changed.Count > 0 || deleted.Count > 0;
+    public bool HasChanges => changed.Count > 0 || deleted.Count > 0 || (InfoOverride is { } io && io != File.Info);
 
     /// <summary>
     /// Produce the output file. If nothing changed the original bytes are returned untouched.
@@ -133,8 +133,8 @@ public sealed class PdfUpdate
         // Size must cover the highest number ever handed out, including reserved ones with no
         // object.
         td["Size"] = new PdfNum(Math.Max(next, File.Size));
-        td["Root"] = new PdfRef(File.Root, 0);
-        if ((InfoOverride ?? File.Info) is int info) td["Info"] = new PdfRef(info, 0);
+        td["Root"] = new PdfRef(File.Root, File.GenOf(File.Root));
+        if ((InfoOverride ?? File.Info) is int info) td["Info"] = new PdfRef(info, File.GenOf(info));
         if (File.Trailer["ID"] is PdfObj id) td["ID"] = File.Resolve(id, 0) ?? id;
         // Prev links back to the original xref so readers still find unchanged objects.
         td["Prev"] = new PdfNum(File.StartXref);
@@ -178,8 +178,8 @@ public sealed class PdfUpdate
             if (o is PdfStream st && st.Dict.NameOf("Type") is "XRef" or "ObjStm") continue;
             written[n] = ms.Position;
             // Every object is written with generation 0, matching the 00000 entries in the table
-            // below.
-            WriteObject(ms, n, 0, o);
+            // below, and so is every reference to it.
+            WriteObject(ms, n, 0, Gen0(o));
         }
 
         // 3. classic xref + trailer
@@ -243,6 +243,16 @@ public sealed class PdfUpdate
             case PdfStream s: foreach (var n in Refs(s.Dict)) yield return n; yield break;
         }
     }
+
+    /// <summary>A copy of <paramref name="o"/> whose references all carry generation 0.</summary>
+    static PdfObj Gen0(PdfObj o) => o switch
+    {
+        PdfRef r => new PdfRef(r.Num, 0),
+        PdfArray a => new PdfArray(a.Items.Select(Gen0)),
+        PdfStream s => new PdfStream((PdfDict)Gen0(s.Dict), s.Raw),
+        PdfDict d => new PdfDict(d.Entries.Select(e => (e.Key, Gen0(e.Value))).ToArray()),
+        _ => o,
+    };
 
     // --- convenience for page editing --------------------------------------------------------
 

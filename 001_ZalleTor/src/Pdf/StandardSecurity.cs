@@ -68,6 +68,12 @@ public sealed class StandardSecurity
             s.StreamMethod = s.StringMethod = "AESV3";
         }
 
+        // V 4 (crypt filters, AES-128) keys are 128-bit when /Length is absent.
+        if (s.V == 4 && !enc.Has("Length"))
+        {
+            s.Length = 128;
+        }
+
         // V 1 always uses a 40-bit key, whatever /Length says.
         if (s.V == 1)
         {
