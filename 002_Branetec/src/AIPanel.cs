@@ -58,6 +58,7 @@ public sealed class AIPanel : DockPanel
                 // from now on.
                 savedModel = tag;
                 SaveModel(tag);
+                if (state == State.Choose) { state = State.Ready; Show(); }
             }
             else
             {
@@ -310,8 +311,9 @@ public sealed class AIPanel : DockPanel
 
         // Progress captures the UI context of the caller, so progress reports arrive on the
         // dispatcher, while the final PullChanged from the worker's finally block does not; the
-        // subscriber marshals with BeginInvoke for that reason.
-        var progress = new Progress<AIClient.PullProgress>(p => { pullLast = p; PullChanged?.Invoke(); });
+        // subscriber marshals with BeginInvoke for that reason. A report that lands after the pull
+        // ended is dropped, so it is not taken for a second completion.
+        var progress = new Progress<AIClient.PullProgress>(p => { if (pullName != tag) return; pullLast = p; PullChanged?.Invoke(); });
         _ = Task.Run(async () =>
         {
             try

@@ -44,8 +44,9 @@ public sealed class AppModel
         {
             speech = new SpeechSynthesizer();
             // SpeakCompleted can arrive off the UI thread, so the flag is reset through the
-            // dispatcher; during shutdown Current may be null and the update is skipped.
-            speech.SpeakCompleted += (_, _) => Application.Current?.Dispatcher.Invoke(() => { Speaking = false; Notify(); });
+            // dispatcher; during shutdown Current may be null and the update is skipped. A cancelled
+            // prompt was already stopped by whoever cancelled it, and speech started since goes on.
+            speech.SpeakCompleted += (_, e) => { if (!e.Cancelled) Application.Current?.Dispatcher.Invoke(() => { Speaking = false; Notify(); }); };
         }
         catch { speech = null; }
         // New annotations are stamped with the Windows user name.

@@ -273,7 +273,7 @@ public sealed class HomeView : ScrollViewer
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         // Case is ignored because Windows paths are case-insensitive. A folder under the user
         // profile like "<profile>\Docs" is shown as "~\Docs".
-        return dir.StartsWith(home, StringComparison.OrdinalIgnoreCase)
+        return dir.StartsWith(home, StringComparison.OrdinalIgnoreCase) && (dir.Length == home.Length || dir[home.Length] is '\\' or '/')
             ? "~" + dir[home.Length..]
             : dir;
     }

@@ -314,8 +314,7 @@ public sealed class PageView : Grid
 
     async void Show(int page, string key, Task<BitmapSource?> job)
     {
-        BitmapSource? bmp;
-        try { bmp = await job; } catch (OperationCanceledException) { return; }
+        var bmp = await job;
         if (bmp == null || wanted.GetValueOrDefault(page) != key) return;
         bitmaps[page] = bmp;
         if (images.TryGetValue(page, out var img)) img.Source = bmp;
@@ -334,13 +333,8 @@ public sealed class PageView : Grid
             if (s.Box.Width * s.Box.Height * dpi * dpi <= Budget || !s.Box.IntersectsWith(view)) continue;
             var r = Rect.Intersect(s.Box, view);
             if (r.Width < 1 || r.Height < 1) continue;
-            BitmapSource? bmp;
-            try
-            {
-                bmp = await Renderer.RenderRegionAsync(tab.Doc, s.Page, K * dpi, (r.X - s.Box.X) / K, (r.Y - s.Box.Y) / K,
-                    (int)Math.Ceiling(r.Width * dpi), (int)Math.Ceiling(r.Height * dpi), tab.NightMode, cts.Token);
-            }
-            catch (OperationCanceledException) { return; }
+            var bmp = await Renderer.RenderRegionAsync(tab.Doc, s.Page, K * dpi, (r.X - s.Box.X) / K, (r.Y - s.Box.Y) / K,
+                (int)Math.Ceiling(r.Width * dpi), (int)Math.Ceiling(r.Height * dpi), tab.NightMode, cts.Token);
             if (bmp == null || cts.IsCancellationRequested || key != layoutKey) return;
             if (!regions.TryGetValue(s.Page, out var img))
             {

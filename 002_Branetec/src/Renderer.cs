@@ -17,12 +17,12 @@ public static class Renderer
     /// </summary>
     public static BitmapSource ToBitmap(byte[] bgra, int w, int h, bool night = false)
     {
-        // Only the B, G and R bytes are inverted; alpha is left as is, so transparent pixels stay
-        // transparent.
+        // Only the B, G and R bytes are inverted, against their premultiplied alpha; alpha is left
+        // as is, so transparent pixels stay transparent.
         if (night)
         {
             for (int i = 0; i < bgra.Length; i += 4)
-            { bgra[i] = (byte)(255 - bgra[i]); bgra[i + 1] = (byte)(255 - bgra[i + 1]); bgra[i + 2] = (byte)(255 - bgra[i + 2]); }
+            { bgra[i] = (byte)(bgra[i + 3] - bgra[i]); bgra[i + 1] = (byte)(bgra[i + 3] - bgra[i + 1]); bgra[i + 2] = (byte)(bgra[i + 3] - bgra[i + 2]); }
         }
         var bmp = BitmapSource.Create(w, h, 96, 96, PixelFormats.Pbgra32, null, bgra, w * 4);
         // Freezing lets a bitmap built on a worker thread be used on the UI thread.
@@ -39,7 +39,7 @@ public static class Renderer
             if (ct.IsCancellationRequested) return null;
             try { return ToBitmap(doc.Pdfium.Render(page, w, h, annotations: true), w, h, night); }
             catch { return null; }
-        }, ct);
+        });
     }
 
     public static Task<BitmapSource?> RenderRegionAsync(ZDocument doc, int page, double scale,
@@ -50,7 +50,7 @@ public static class Renderer
             if (ct.IsCancellationRequested) return null;
             try { return ToBitmap(doc.Pdfium.RenderRegion(page, scale, x, y, w, h, true), w, h, night); }
             catch { return null; }
-        }, ct);
+        });
     }
 
     /// <summary>Thumbnail cache per document, keyed by page index and width.</summary>

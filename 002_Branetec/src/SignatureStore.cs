@@ -29,9 +29,8 @@ public static class SignatureStore
     public static void Add(byte[] png)
     {
         Directory.CreateDirectory(Dir);
-        // The name has one-second resolution, so two saves in the same second reuse the name and
-        // the second overwrites the first.
-        File.WriteAllBytes(Path.Combine(Dir, $"signature-{DateTime.Now:yyyyMMdd-HHmmss}.png"), png);
+        // The name has millisecond resolution, so two saves in the same second keep both files.
+        File.WriteAllBytes(Path.Combine(Dir, $"signature-{DateTime.Now:yyyyMMdd-HHmmss-fff}.png"), png);
     }
 
     public static void Delete(string path)

@@ -176,6 +176,7 @@ public sealed class DocTab
         // it, so undoing "X" restores what came before X.
         undo.Push((Doc, name));
         // A new edit invalidates every redo entry, because they branch from an older state.
+        foreach (var (d, _) in redo) d.Dispose();
         redo.Clear();
         Doc = Doc.With(bytes);
         IsDirty = true;
@@ -271,7 +272,8 @@ public sealed class DocTab
         }
         try
         {
-            var (_, sec) = ZDocument.Open(File.ReadAllBytes(Path), pw);
+            var (check, sec) = ZDocument.Open(File.ReadAllBytes(Path), pw);
+            check.Dispose();
             // Opening can succeed with the user password alone, so owner rights are checked
             // explicitly.
             if (!sec.OpenedAsOwner)
