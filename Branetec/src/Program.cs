@@ -44,9 +44,9 @@ public static class Program
         {
             string exe = System.Environment.ProcessPath!;
             // Everything is written under the current user, so no elevation is needed.
-            using var creds = Registry.CurrentUser.CreateSubKey(@"Software\Classes");
+            using var classes = Registry.CurrentUser.CreateSubKey(@"Software\Classes");
 
-            using (var prog = creds.CreateSubKey(ProgId))
+            using (var prog = classes.CreateSubKey(ProgId))
             {
                 prog.SetValue("", "PDF Document");
                 prog.SetValue("FriendlyTypeName", "PDF Document");
@@ -56,10 +56,10 @@ public static class Program
                     open.SetValue("", $"\"{exe}\" \"%1\"");
             }
 
-            using (var pdf = creds.CreateSubKey(@".pdf\OpenWithProgids"))
+            using (var pdf = classes.CreateSubKey(@".pdf\OpenWithProgids"))
                 pdf.SetValue(ProgId, Array.Empty<byte>(), RegistryValueKind.None);
 
-            using (var app = creds.CreateSubKey(@"Applications\Branetec.exe"))
+            using (var app = classes.CreateSubKey(@"Applications\Branetec.exe"))
             {
                 app.SetValue("FriendlyAppName", "Branetec");
                 using (var types = app.CreateSubKey(@"SupportedTypes"))
