@@ -369,8 +369,8 @@ public sealed class AppModel
             // A message about folder access is given only when the folder exists; otherwise the
             // exception's own text is shown.
             bool denied = e is UnauthorizedAccessException or FileNotFoundException;
-            bool lockedDown = dir != null && Directory.Exists(dir);
-            if (denied && lockedDown)
+            bool folderExists = dir != null && Directory.Exists(dir);
+            if (denied && folderExists)
             {
                 return "Windows did not let Branetec write there. The file may be read-only, or "
                      + "Controlled folder access may be blocking Branetec (Windows Security, Ransomware "
