@@ -34,7 +34,7 @@ public sealed class HomeView : ScrollViewer
             Text = "Tools", FontSize = 17, FontWeight = FontWeights.Bold, Foreground = U.Text,
             Margin = new Thickness(0, 26, 0, 12),
         });
-        var grid = new UniformGrid4();
+        var grid = new AutoFitGrid();
         foreach (var c in Featured) grid.Children.Add(ToolCard(c));
         col.Children.Add(grid);
 
@@ -280,7 +280,7 @@ public sealed class HomeView : ScrollViewer
 }
 
 /// <summary>Grid that fits as many 230-pixel-wide columns as the available width allows.</summary>
-public sealed class UniformGrid4 : Panel
+public sealed class AutoFitGrid : Panel
 {
     protected override Size MeasureOverride(Size available)
     {
