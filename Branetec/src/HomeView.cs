@@ -94,8 +94,8 @@ public sealed class HomeView : ScrollViewer
     {
         var shell = new DockPanel();
 
-        var dz = new Grid { Width = 180, Height = 120 };
-        dz.Children.Add(new Rectangle
+        var dropZone = new Grid { Width = 180, Height = 120 };
+        dropZone.Children.Add(new Rectangle
         {
             RadiusX = 14, RadiusY = 14,
             Stroke = U.Solid(0x40FFFFFFu), StrokeThickness = 1.5,
@@ -108,11 +108,11 @@ public sealed class HomeView : ScrollViewer
             Text = "Drop files anywhere", Foreground = U.Dim, FontSize = 12, FontWeight = FontWeights.Medium,
             HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 0),
         });
-        dz.Children.Add(drop);
+        dropZone.Children.Add(drop);
         // The drop zone and logo are docked before the text block is added, so the text takes the
         // remaining middle width.
-        DockPanel.SetDock(dz, Dock.Right);
-        shell.Children.Add(dz);
+        DockPanel.SetDock(dropZone, Dock.Right);
+        shell.Children.Add(dropZone);
 
         var logo = U.BranetecLogo(64);
         logo.VerticalAlignment = VerticalAlignment.Top;
