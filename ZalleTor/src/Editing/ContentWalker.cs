@@ -131,7 +131,7 @@ public static class ContentWalker
                 case "Tj": case "TJ":
                     // The string is taken as the last operand, so for a TJ the array token itself
                     // is recorded, delimiters included.
-                    Show(operands.Count > 0 ? operands[^1] : (Token?)null);
+                    Show(operands.Count > 0 ? operands[^1] : null);
                     Settle(tok);
                     break;
                 case "'":

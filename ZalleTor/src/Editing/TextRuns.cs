@@ -385,7 +385,7 @@ public static class TextRuns
     {
         // TJ adjustments subtract from the advance: a value of 1000 moves back one font-size unit
         // before horizontal scaling.
-        if (Items(bytes[op.OperandStart..op.OperandEnd].ToArray(), op.IsArray) is not { } items)
+        if (Items(bytes[op.OperandStart..op.OperandEnd], op.IsArray) is not { } items)
             return null;
 
         var advance = 0.0;
@@ -424,7 +424,7 @@ public static class TextRuns
     public static TextOp Split(TextOp op, byte[] bytes, FontMetrics metrics,
         Func<double, double, bool> keep, bool keepFlow = false)
     {
-        var span     = bytes[op.OperandStart..op.OperandEnd].ToArray();
+        var span     = bytes[op.OperandStart..op.OperandEnd];
         // Glyphs are tested at a fixed height of 0.3 of the font size above the baseline.
         var baseline = 0.3 * op.TfSize;
 
