@@ -77,13 +77,13 @@ public static class FontMatcher
         // The prefix is stripped only when the plus sits at index 6, the length of a subset tag;
         // other plus signs stay in the name.
         int plus = name.IndexOf('+'); if (plus == 6) name = name[(plus + 1)..];   // strip "ABCDEE+" subset prefix
-        string lse = name.ToLowerInvariant();
+        string lower = name.ToLowerInvariant();
         // "Black" and "Heavy" count as bold too; a semibold name is also bold here, since
         // "semibold" contains "bold".
-        bool bold = lse.Contains("bold") || lse.Contains("heavy") || lse.Contains("black");
-        bool semi = lse.Contains("semibold") || lse.Contains("demi");
-        bool italic = lse.Contains("italic") || lse.Contains("oblique");
-        if (lse.StartsWith(".") || lse.Contains("sfns") || lse.Contains("sfui") || lse.Contains("sfpro") || lse.Contains("systemui"))   // Apple: .SFNS-Regular etc.
+        bool bold = lower.Contains("bold") || lower.Contains("heavy") || lower.Contains("black");
+        bool semi = lower.Contains("semibold") || lower.Contains("demi");
+        bool italic = lower.Contains("italic") || lower.Contains("oblique");
+        if (lower.StartsWith(".") || lower.Contains("sfns") || lower.Contains("sfui") || lower.Contains("sfpro") || lower.Contains("systemui"))   // Apple: .SFNS-Regular etc.
             return IsInstalled("Segoe UI Semibold") && semi ? new FontChoice("Segoe UI Semibold", size, false, italic)
                  : IsInstalled("Segoe UI") ? new FontChoice("Segoe UI", size, bold || semi, italic) : null;
         // Only the part before the first hyphen or comma is matched: "Arial,BoldItalic" and
@@ -98,7 +98,7 @@ public static class FontMatcher
         // fragment takes Arial.
         foreach (var (frag, fam) in new[] { ("helvetica","Arial"),("arial","Arial"),("times","Times New Roman"),("courier","Courier New"),
             ("calibri","Calibri"),("georgia","Georgia"),("verdana","Verdana"),("garamond","Garamond"),("cambria","Cambria"),("segoe","Segoe UI"),("tahoma","Tahoma"),("consolas","Consolas") })
-            if (lse.Contains(frag) && IsInstalled(fam)) return new FontChoice(fam, size, bold, italic);
+            if (lower.Contains(frag) && IsInstalled(fam)) return new FontChoice(fam, size, bold, italic);
         return null;
     }
 }

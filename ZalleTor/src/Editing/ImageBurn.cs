@@ -126,8 +126,8 @@ public static class ImageBurn
 
         // Each row holds stride bytes, which may exceed width times channels, so offsets use
         // stride and not the width.
-        var row = new byte[stride * h];
-        Marshal.Copy(buf, row, 0, row.Length);
+        var rows = new byte[stride * h];
+        Marshal.Copy(buf, rows, 0, rows.Length);
 
         // BGRx and BGRA both become three-byte RGB, so the fourth byte is dropped.
         var outCh = ch == 1 ? 1 : 3;
@@ -137,9 +137,9 @@ public static class ImageBurn
             {
                 var s = y * stride + x * ch;
                 var d = (y * w + x) * outCh;
-                if (outCh == 1) { data[d] = row[s]; continue; }
+                if (outCh == 1) { data[d] = rows[s]; continue; }
                 // pdfium orders bytes as B, G, R, so they are swapped into R, G, B.
-                data[d] = row[s + 2]; data[d + 1] = row[s + 1]; data[d + 2] = row[s];
+                data[d] = rows[s + 2]; data[d + 1] = rows[s + 1]; data[d + 2] = rows[s];
             }
         return new ImagePixels(w, h, outCh, data);
     }

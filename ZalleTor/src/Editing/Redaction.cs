@@ -164,8 +164,8 @@ public static class Redaction
 				{
 					// Only real, boxed, non-blank glyphs whose centre lies inside a mark count as
 					// leftovers; synthesized characters and spaces never force another pass.
-					List<(double X, double Y)> removed = check.Text(pageNum).Where(c => !c.Generated && c.HasBox && !char.IsWhiteSpace(c.Ch) && rects.Any(r => r.Contains(c.MidX, c.MidY))).Select(c => (c.MidX, c.MidY)).ToList();
-					if (removed.Count > 0)foundRemovals[pageNum] = removed;
+					List<(double X, double Y)> leftovers = check.Text(pageNum).Where(c => !c.Generated && c.HasBox && !char.IsWhiteSpace(c.Ch) && rects.Any(r => r.Contains(c.MidX, c.MidY))).Select(c => (c.MidX, c.MidY)).ToList();
+					if (leftovers.Count > 0)foundRemovals[pageNum] = leftovers;
 				}
 				if (foundRemovals.Count == 0)return bytesAttempt;
 			}
@@ -270,7 +270,7 @@ public static class Redaction
 				// size plus char spacing) times horizontal scale wide, from 0.3 below to 1.1 above
 				// the baseline in text space. Example: 5 codes, size 10, em 0.6, no spacing, scale
 				// 1 give a width of 30.
-				PageRect boxes(double em)
+				PageRect Box(double em)
 				{
 					double dx = Math.Max(1, codes) * (em * op.TfSize + Math.Abs(op.CharSpacing)) * op.HScale;
 					// Each glyph is kept only if no placement of its form puts its origin inside a
@@ -282,7 +282,7 @@ public static class Redaction
 				}
 				// A point left over from an earlier pass empties the whole operation, keeping the
 				// operator so the content stream still parses.
-				if (kill.Count > 0 && kill.Any(k => boxes(1.2).Inflate(1, 1).Contains(k.X, k.Y)))
+				if (kill.Count > 0 && kill.Any(k => Box(1.2).Inflate(1, 1).Contains(k.X, k.Y)))
 				{
 					ctx.Edits.Add((op.OperandStart, op.OperandEnd, ZalleTor.Pdf.PdfEncoding.Latin1(op.IsArray ? "[]" : "()")));
 					continue;
@@ -310,7 +310,7 @@ public static class Redaction
 							? (op.OperandStart, replacement.End, replacement.Replacement)
 							: (op.OperandStart, replacement.OperandEnd, replacement.Replacement));
 				}
-				else if (Touches(boxes(generous ? 1.2 : 0.6)))
+				else if (Touches(Box(generous ? 1.2 : 0.6)))
 					ctx.Edits.Add((op.OperandStart, op.OperandEnd, ZalleTor.Pdf.PdfEncoding.Latin1(op.IsArray ? "[]" : "()")));
 			}
 			foreach (InlineImageUse op in ctx.Walk.InlineImages)

@@ -314,9 +314,9 @@ public static class TextRuns
         var r       = new List<RunItem>();
         var i       = 1;
         // The closing ']' is excluded, so scanning stops before it.
-        var content = t.Length - 1;
+        var end     = t.Length - 1;
 
-        while (i < content)
+        while (i < end)
         {
             var c = t[i];
 
@@ -329,7 +329,7 @@ public static class TextRuns
                 var depth = 0;
                 int j;
 
-                for (j = i; j < content; j++)
+                for (j = i; j < end; j++)
                 {
                     // A backslash skips the next byte, so escaped parentheses do not change the
                     // nesting depth.
@@ -343,7 +343,7 @@ public static class TextRuns
 
                 // An unbalanced string ends the scan as malformed rather than running past the
                 // array.
-                if (j >= content)
+                if (j >= end)
                     return null;
 
                 r.Add(new Codes(Lexer.DecodeString(t, i, j + 1)));
@@ -354,7 +354,7 @@ public static class TextRuns
                 var j = Array.IndexOf(t, (byte)'>', i);
 
                 // The closing '>' must lie inside the brackets.
-                if (j < 0 || j >= content + 1)
+                if (j < 0 || j >= end + 1)
                     return null;
 
                 r.Add(new Codes(Lexer.DecodeString(t, i, j + 1)));
@@ -363,7 +363,7 @@ public static class TextRuns
             else
             {
                 var k = i;
-                while (k < content && "+-.0123456789".IndexOf((char)t[k]) >= 0) k++;
+                while (k < end && "+-.0123456789".IndexOf((char)t[k]) >= 0) k++;
                 if (k == i || !double.TryParse(Encoding.ASCII.GetString(t, i, k - i),
                     NumberStyles.Float, CultureInfo.InvariantCulture, out var adjust))
                     return null;
