@@ -108,12 +108,12 @@ public static class Annots
                     for (var i = 0; i + 1 < v.Length; i += 2) pts.Add(new(v[i], v[i + 1]));
                     ink.Add(pts);
                 }
-        PPoint? ls = null, le2 = null;
+        PPoint? lineStart = null, lineEnd = null;
         // /L needs at least four numbers; a shorter array leaves both line endpoints null.
         if (f.Array(a["L"]) is { Count: >= 4 } lline)
         {
             var v = lline.Items.Select(i => f.Num(i) ?? 0).ToArray();
-            ls = new(v[0], v[1]); le2 = new(v[2], v[3]);
+            lineStart = new(v[0], v[1]); lineEnd = new(v[2], v[3]);
         }
 
         string? uri = null;
@@ -156,7 +156,7 @@ public static class Annots
             Color = color, Interior = icolor, Width = width, Opacity = opac,
             Contents = contents, Author = title, Modified = ParseDate((f.Resolve(a["M"]) as PdfString)?.Text()),
             Uri = uri, DestPage = destPage, Quads = quads, Ink = ink,
-            LineStart = ls, LineEnd = le2, FontSize = fontSize,
+            LineStart = lineStart, LineEnd = lineEnd, FontSize = fontSize,
             Hidden = (flags & 0x02) != 0, FieldName = fieldName,
             PopupObj = a["Popup"]?.Ref?.Num,
         };
@@ -332,10 +332,10 @@ public static class Annots
                 if (s.Width > 0) d["IC"] = null;
                 break;
             case AnnotKind.Ink:
-                var pts0 = s.Ink.SelectMany(p => p).ToList();
+                var points = s.Ink.SelectMany(p => p).ToList();
                 // The ink rect is the bounding box of all points, grown by half the stroke width
                 // plus 2 so that round caps stay inside.
-                if (pts0.Count > 0) rect = new PRect(pts0.Min(p => p.X), pts0.Min(p => p.Y), pts0.Max(p => p.X), pts0.Max(p => p.Y)).Inflate(s.Width / 2 + 2);
+                if (points.Count > 0) rect = new PRect(points.Min(p => p.X), points.Min(p => p.Y), points.Max(p => p.X), points.Max(p => p.Y)).Inflate(s.Width / 2 + 2);
                 d["InkList"] = new PdfArray(s.Ink.Select(p => new PdfArray(p.SelectMany(q => new double[] { q.X, q.Y }).ToArray())));
                 d["C"] = Rgb(s.Color);
                 d["BS"] = new PdfDict { ["W"] = new PdfNum(s.Width) };
@@ -477,14 +477,14 @@ public static class Annots
                 // The shape is inset by half the border width so that the stroke stays inside
                 // /Rect. Whiteout always has no border.
                 var inset = new PRect(rect.L + hw / 2, rect.B + hw / 2, rect.R - hw / 2, rect.T - hw / 2);
-                var whiteoutFill = s.Kind == AnnotKind.Whiteout ? (uint?)0xFFFFFFFF : s.Interior;
-                if (whiteoutFill is { } fill) cb.FillColor(fill);
+                var fillColor = s.Kind == AnnotKind.Whiteout ? (uint?)0xFFFFFFFF : s.Interior;
+                if (fillColor is { } fill) cb.FillColor(fill);
                 if (hw > 0) cb.StrokeColor(s.Color).LineWidth(hw);
                 if (s.Kind == AnnotKind.Circle) cb.Ellipse(inset.L, inset.B, inset.W, inset.H);
                 else cb.Rect(inset.L, inset.B, inset.W, inset.H);
                 // The paint operator depends on the case: B fills and strokes, f only fills, S
                 // only strokes, and n ends the path unpainted.
-                cb.Raw(whiteoutFill is { } && hw > 0 ? "B" : whiteoutFill is { } ? "f" : hw > 0 ? "S" : "n");
+                cb.Raw(fillColor is { } && hw > 0 ? "B" : fillColor is { } ? "f" : hw > 0 ? "S" : "n");
                 if (s.Opacity < 1) { res = AlphaRes(s.Opacity); cb = new ContentBuilder().GState("GSa").Raw(cb.ToString()); }
                 break;
             case AnnotKind.Line or AnnotKind.Arrow:
