@@ -311,8 +311,8 @@ public static class Annots
                 if (s.Kind == AnnotKind.Redact) { d["C"] = Rgb(0xFFE5252A); d["IC"] = Rgb(0xFF000000); d["OC"] = null; }
                 else d["C"] = Rgb(s.Color);
                 // Highlight /CA is kept at 1 here; a lower opacity is applied through the multiply
-                // ExtGState in the appearance, and line 324 still overrides /CA when Opacity is
-                // below 1.
+                // ExtGState in the appearance, and the Opacity check after the switch still
+                // overrides /CA when Opacity is below 1.
                 if (s.Kind == AnnotKind.Highlight) d["CA"] = new PdfNum(1);
                 break;
             case AnnotKind.Note:
