@@ -284,7 +284,7 @@ public static class Redaction
 				// operator so the content stream still parses.
 				if (kill.Count > 0 && kill.Any(k => Box(1.2).Inflate(1, 1).Contains(k.X, k.Y)))
 				{
-					ctx.Edits.Add((op.OperandStart, op.OperandEnd, ZalleTor.Pdf.PdfEncoding.Latin1(op.IsArray ? "[]" : "()")));
+					ctx.Edits.Add((op.OperandStart, op.OperandEnd, PdfEncoding.Latin1(op.IsArray ? "[]" : "()")));
 					continue;
 				}
 				// Drop only the marked glyphs.
@@ -304,14 +304,14 @@ public static class Redaction
 					// Split returning the same operation means every glyph was marked, so the
 					// operand is emptied whole.
 					if (ReferenceEquals(replacement, op))
-						ctx.Edits.Add((op.OperandStart, op.OperandEnd, ZalleTor.Pdf.PdfEncoding.Latin1(op.IsArray ? "[]" : "()")));
+						ctx.Edits.Add((op.OperandStart, op.OperandEnd, PdfEncoding.Latin1(op.IsArray ? "[]" : "()")));
 					else if (replacement is not null)
 						ctx.Edits.Add(replacement is { ReplacesOperator: true }
 							? (op.OperandStart, replacement.End, replacement.Replacement)
 							: (op.OperandStart, replacement.OperandEnd, replacement.Replacement));
 				}
 				else if (Touches(Box(generous ? 1.2 : 0.6)))
-					ctx.Edits.Add((op.OperandStart, op.OperandEnd, ZalleTor.Pdf.PdfEncoding.Latin1(op.IsArray ? "[]" : "()")));
+					ctx.Edits.Add((op.OperandStart, op.OperandEnd, PdfEncoding.Latin1(op.IsArray ? "[]" : "()")));
 			}
 			foreach (InlineImageUse op in ctx.Walk.InlineImages)
 				if (ctx.Placements.Any(p => Touches(op.Ctm.Then(p).MapRect(0, 0, 1, 1))))
@@ -434,7 +434,7 @@ public static class Redaction
 			PdfDict rootXobjects = EditableRes()["XObject"] as PdfDict ?? Xobjects(EditableRes());
 			foreach (var (name, xobject) in root.NewXObjects)rootXobjects[name] = xobject;
 		}
-		string pageText = ZalleTor.Pdf.PdfEncoding.Latin1(ContentWalker.Splice(root.Bytes, root.Edits));
+		string pageText = PdfEncoding.Latin1(ContentWalker.Splice(root.Bytes, root.Edits));
 		{
 			// The edited page content is wrapped in q/Q so its graphics state cannot leak into the
 			// black fill drawn after it over every mark.
