@@ -181,8 +181,8 @@ public sealed class PdfiumDocument : IDisposable
                 {
                     // With no boxes at all, the page size from PDFium is used with the origin at
                     // 0, 0.
-                    x1 = (float)Native.FPDF_GetPageWidthF(page);
-                    y1 = (float)Native.FPDF_GetPageHeightF(page);
+                    x1 = Native.FPDF_GetPageWidthF(page);
+                    y1 = Native.FPDF_GetPageHeightF(page);
                 }
 
                 // The crop box is the region that is actually shown, the media
