@@ -200,10 +200,10 @@ public sealed class PdfiumDocument : IDisposable
                 int rotation = Native.FPDFPage_GetRotation(page) % 4 * 90;
                 // Widths and heights are forced to at least one point, so an empty or inverted
                 // crop still yields a usable page.
-                var meta = new PageGeometry(x0, y0,
+                var geom = new PageGeometry(x0, y0,
                     Math.Max(x1, x0 + 1), Math.Max(y1, y0 + 1), rotation);
-                geometry[index] = meta;
-                return meta;
+                geometry[index] = geom;
+                return geom;
             }
             finally
             {
@@ -366,7 +366,7 @@ public sealed class PdfiumDocument : IDisposable
                     return [];
                 }
                 int n = Native.FPDFText_CountChars(tp);
-                var out_ = new TextChar[Math.Max(0, n)];
+                var chars = new TextChar[Math.Max(0, n)];
                 for (int i = 0; i < n; i++)
                 {
                     uint unicode = Native.FPDFText_GetUnicode(tp, i);
@@ -410,11 +410,11 @@ public sealed class PdfiumDocument : IDisposable
                         }
                         fontName = FontName(tp, i);
                     }
-                    out_[i] = new TextChar(ch, l, b, r, t, ox, oy, size, fontName, weight,
+                    chars[i] = new TextChar(ch, l, b, r, t, ox, oy, size, fontName, weight,
                         generated, fill, angle);
                 }
-                textCache[index] = out_;
-                return out_;
+                textCache[index] = chars;
+                return chars;
             }
             finally
             {
