@@ -17,21 +17,21 @@ public static class ContentText
         var edits = new List<(int start, int end, string repl)>();
         while (lx.NextOperandOrOperator() is { } t)
         {
-            if (t.Kind == TokKind.Name && names.TryGetValue(t.Text!, out var na))
-                edits.Add((t.Start, t.End, na));
+            if (t.Kind == TokKind.Name && names.TryGetValue(t.Text!, out var newName))
+                edits.Add((t.Start, t.End, newName));
             if (t.Kind == TokKind.Op && t.Text == "BI") lx.SkipInlineImage();
         }
         if (edits.Count == 0) return content;
-        var sb = new List<byte>(content.Length + edits.Count * 8);
+        var buf = new List<byte>(content.Length + edits.Count * 8);
         int pos = 0;
         foreach (var (start, end, r) in edits)
         {
-            sb.AddRange(content.AsSpan(pos, start - pos).ToArray());
-            sb.AddRange(PdfEncoding.Latin1("/" + PdfName.Escape(r)));
+            buf.AddRange(content.AsSpan(pos, start - pos).ToArray());
+            buf.AddRange(PdfEncoding.Latin1("/" + PdfName.Escape(r)));
             pos = end;
         }
-        sb.AddRange(content.AsSpan(pos).ToArray());
-        return sb.ToArray();
+        buf.AddRange(content.AsSpan(pos).ToArray());
+        return buf.ToArray();
     }
 
     public static string F(double v) => PdfNum.Fmt(Math.Round(v, 4));
