@@ -150,7 +150,7 @@ public sealed class PdfUpdate
 
     byte[] Rewrite()
     {
-        // 1. garbage-collect: only objects reachable from root / info survive
+        // garbage-collect: only objects reachable from root / info survive
         var live = new SortedSet<int>();
         var queue = new Queue<int>();
         void Mark(PdfObj o) { if (o != null) foreach (var n in Refs(o)) if (live.Add(n)) queue.Enqueue(n); }
@@ -165,7 +165,7 @@ public sealed class PdfUpdate
             if (o is PdfStream st) Mark(st.Dict); else Mark(o);
         }
 
-        // 2. write, converting any xref/objstream bookkeeping away.
+        // write, converting any xref/objstream bookkeeping away.
         using var ms = new MemoryStream(File.B.Length + 4096);
         ms.Write("%PDF-1.7\n%âãÏÓ\n"u8);
         var written = new SortedDictionary<int, long>();
@@ -182,7 +182,7 @@ public sealed class PdfUpdate
             WriteObject(ms, n, 0, Gen0(o));
         }
 
-        // 3. classic xref + trailer
+        // classic xref + trailer
         int size = Math.Max(next, (written.Count == 0 ? 0 : written.Keys.Max()) + 1);
         long xrefPos = ms.Position;
         var t = new StringBuilder("xref\n0 ").Append(size).Append('\n');
