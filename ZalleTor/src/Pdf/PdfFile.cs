@@ -157,8 +157,7 @@ public sealed class PdfFile {
 		// Skips the object number and generation that come before "obj".
 		lx.Next();
 		lx.Next();
-		var t = lx.Next();
-		if (t?.Text != "obj") {
+		if (lx.Next()?.Text != "obj") {
 			throw new PdfParseException("xref stream");
 		}
 		var st = ParseStreamAt(ref lx, null) as PdfStream ?? throw new PdfParseException("xref stream not a stream");
