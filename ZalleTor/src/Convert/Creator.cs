@@ -147,7 +147,7 @@ public static class Creator
         return Typesetter.Render(paras, o.Typeset(plain: false));
     }
 
-    /// <summary>A.1 — a PDF of <paramref name="pages"/> empty pages of the given paper size.</summary>
+    /// <summary>A PDF of <paramref name="pages"/> empty pages of the given paper size.</summary>
     public static byte[] Blank(PaperSize paper = PaperSize.Letter, int pages = 1)
     {
         var (pw, ph) = TypesetOptions.Size(paper);
@@ -158,7 +158,7 @@ public static class Creator
         return PdfWriter.Pages(w, pageObjs);
     }
 
-    /// <summary>A.1 — combines several files (each converted first) into one PDF, keeping
+    /// <summary>Combines several files (each converted first) into one PDF, keeping
     /// bookmarks when available. Files in the list order.</summary>
     public static byte[] Combine(IEnumerable<string> paths, CreateOptions? o = null, bool keepBookmarks = true) =>
         Combine(paths.Select(p => (Path.GetFileName(p), File.ReadAllBytes(p))), o, keepBookmarks);
