@@ -71,7 +71,7 @@ public static class TextLayout
     public static List<WordBox> Words(TextChar[] chars, PageGeometry g)
     {
         List<WordBox> boxes = [];
-        int start = -1; double pr = 0, size = 0, lineY = 0;
+        int start = -1; double prevRight = 0, size = 0, lineY = 0;
         // The loop runs one past the end so the final word is emitted by the same break path as a
         // space.
         for (int i = 0; i <= chars.Length; i++)
@@ -79,17 +79,17 @@ public static class TextLayout
             bool brk = i == chars.Length || IsSpace(chars[i]);
             if (!brk && start >= 0 && chars[i].HasBox && size > 0)
             {
-                var (l, b, r, t) = g.RectToDisplay(chars[i].L, chars[i].B, chars[i].R, chars[i].T);
+                var (x, y, w, h) = g.RectToDisplay(chars[i].L, chars[i].B, chars[i].R, chars[i].T);
                 // A vertical drift of more than 0.6 of the font size, a horizontal gap of more
                 // than 0.6 of it, or a jump back left by more than twice it splits the word even
                 // without a space between.
-                if (Math.Abs(b + t / 2 - lineY) > size * 0.6 || l - pr > size * 0.6 || l < pr - size * 2) { Emit(chars, start, i, g, boxes); start = -1; }
+                if (Math.Abs(y + h / 2 - lineY) > size * 0.6 || x - prevRight > size * 0.6 || x < prevRight - size * 2) { Emit(chars, start, i, g, boxes); start = -1; }
             }
             if (brk) { if (start >= 0) Emit(chars, start, i, g, boxes); start = -1; continue; }
             if (start < 0) start = i;
             // Only characters with a box update the reference position, so boxless characters
             // inside a word never reset it.
-            if (chars[i].HasBox) { var (l, b, r, t) = g.RectToDisplay(chars[i].L, chars[i].B, chars[i].R, chars[i].T); pr = l + r; lineY = b + t / 2; size = Math.Max(t, Size(chars[i])); }
+            if (chars[i].HasBox) { var (x, y, w, h) = g.RectToDisplay(chars[i].L, chars[i].B, chars[i].R, chars[i].T); prevRight = x + w; lineY = y + h / 2; size = Math.Max(h, Size(chars[i])); }
         }
         return boxes;
     }
@@ -116,11 +116,11 @@ public static class TextLayout
         // A word whose characters all lack a box, or that is only whitespace, is dropped rather
         // than given an empty rectangle.
         if (n == 0 || string.IsNullOrWhiteSpace(text)) return;
-        var (dl, db, dr, dt) = g.RectToDisplay(l, b, r, t);
+        var (x, y, w, h) = g.RectToDisplay(l, b, r, t);
         // Size is rounded to the nearest half point, so 11.3 becomes 11.5, which lets the
         // body-size histogram group near-equal sizes; bold and italic need a strict majority of
         // boxed characters.
-        outp.Add(new WordBox(text, l, b, r, t, dl, db, dr, dt, Math.Round(size * 2) / 2, bold * 2 > n, italic * 2 > n, font, s));
+        outp.Add(new WordBox(text, l, b, r, t, x, y, w, h, Math.Round(size * 2) / 2, bold * 2 > n, italic * 2 > n, font, s));
     }
 
     public static List<TextLine> Lines(ZDocument doc, int page) => Lines(Words(doc, page));
