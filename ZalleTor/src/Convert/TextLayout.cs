@@ -151,7 +151,7 @@ public static class TextLayout
     }
     static bool SameLine(TextLine line, WordBox w)
     {
-        double a = line.Y, bo = line.Bottom, overlap = Math.Min(bo, w.Bottom) - Math.Max(a, w.Y), shorter = Math.Min(bo - a, w.H);
+        double top = line.Y, bottom = line.Bottom, overlap = Math.Min(bottom, w.Bottom) - Math.Max(top, w.Y), shorter = Math.Min(bottom - top, w.H);
         // Vertical overlap must cover at least half the shorter of the two heights.
         if (shorter <= 0 || overlap < shorter * 0.5) return false;
         // A word more than a font size, at least 2 points, left of the last word starts a new
