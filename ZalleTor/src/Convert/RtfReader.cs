@@ -46,7 +46,7 @@ public static class RtfReader
         var cur = new RichParagraph();
         var sb = new StringBuilder();
         var st = new State();
-        var b = new Stack<State>();
+        var groups = new Stack<State>();
         var fonts = new Dictionary<int, string>();  // \f index -> font name
         var fontName = new StringBuilder();
         int tblFont = -1;
@@ -111,7 +111,7 @@ public static class RtfReader
             if (c == '{')
             {
                 FlushBytes();
-                b.Push(st.Copy());
+                groups.Push(st.Copy());
                 i++;
             }
             else if (c == '}')
@@ -129,10 +129,10 @@ public static class RtfReader
                 }
                 // A group close only ends the run when the restored outer style differs from the
                 // text's style, so `{\b x}{\b y}` stays one run.
-                if (sb.Length > 0 && b.Count > 0 && !SameStyle(styleAtText, b.Peek()))
+                if (sb.Length > 0 && groups.Count > 0 && !SameStyle(styleAtText, groups.Peek()))
                     FlushRun();
                 // An unbalanced '}' resets the state to the defaults instead of throwing an error.
-                st = b.Count > 0 ? b.Pop() : new State();
+                st = groups.Count > 0 ? groups.Pop() : new State();
                 i++;
             }
             else if (c == '\\' && i + 1 < rtf.Length)
