@@ -192,10 +192,10 @@ public static class Compressor
         }
 
         // An existing JPEG that keeps its size is only worth re-encoding when it's large.
-        bool resizedAlpha = tw != w || th != h;
+        bool resized = tw != w || th != h;
         // A same-size JPEG under 100,000 bytes is kept, because re-encoding it gains little and
         // loses quality again.
-        if (isDct && !resizedAlpha && s.Raw.Length < 100_000) return;
+        if (isDct && !resized && s.Raw.Length < 100_000) return;
         byte[] jpeg;
         if (comps == 1)
         {
@@ -225,7 +225,7 @@ public static class Compressor
         u.Set(num, new PdfStream(nd, jpeg));
 
         // An image with an 8-bit SMask gets its mask resampled to the new size too.
-        if (resizedAlpha && d["SMask"] is PdfRef mr && f.Get(mr.Num) is PdfStream m
+        if (resized && d["SMask"] is PdfRef mr && f.Get(mr.Num) is PdfStream m
             && Filters.CanDecode(m)
             && (int?)f.Num(m.Dict["Width"]) is > 0 and var mw
             && (int?)f.Num(m.Dict["Height"]) is > 0 and var mh
