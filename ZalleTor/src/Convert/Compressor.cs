@@ -204,8 +204,7 @@ public static class Compressor
             for (int i = 0; i < gray.Length; i++) gray[i] = img.Bgra[i * 4];
             jpeg = Raster.EncodeGrayJpeg(tw, th, gray, JpegQuality);
             // If the writer didn't produce a one-component JPEG, keep the existing stream.
-            var g = Raster.JpegInfo(jpeg);
-            if (g is not { Components: 1 }) return;
+            if (Raster.JpegInfo(jpeg) is not { Components: 1 }) return;
         }
         else
             jpeg = Raster.Encode(new RasterImage(tw, th, img.Bgra, 72, 72), ImageFormat.Jpeg, JpegQuality);
