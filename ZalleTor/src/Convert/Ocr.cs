@@ -143,14 +143,14 @@ public static class Ocr
             var pd = (Pdf.PdfDict)up.Get(pi);
             // The existing content is wrapped in q...Q so any graphics state it leaves behind is
             // restored before the invisible text is drawn with the page's default coordinates.
-            var contents = new List<Pdf.PdfObj> { (Pdf.PdfObj)up.Add(Pdf.PdfStream.Plain("q\n"u8.ToArray())) };
+            var contents = new List<Pdf.PdfObj> { up.Add(Pdf.PdfStream.Plain("q\n"u8.ToArray())) };
             var existing = pd["Contents"];
             // Contents may be a single stream or an array of streams; both forms are flattened
             // between the q and Q streams.
             if (up.Resolve(existing) is Pdf.PdfArray arr) contents.AddRange(arr.Items);
             else if (existing != null) contents.Add(existing);
             string ops = "Q\n" + PdfBuild.InvisibleText(runs, doc.Geometry(page), name);
-            contents.Add((Pdf.PdfObj)up.Add(Pdf.PdfStream.Compressed(Pdf.PdfEncoding.Latin1(ops))));
+            contents.Add(up.Add(Pdf.PdfStream.Compressed(Pdf.PdfEncoding.Latin1(ops))));
             pd["Contents"] = new Pdf.PdfArray(contents);
             up.Set(pi, pd);
         }
