@@ -1,5 +1,5 @@
-using TBitmapFormat = Windows.Graphics.Imaging.BitmapPixelFormat;
-using TOcrEngine = Windows.Media.Ocr.OcrEngine;
+using BitmapPixelFormat = Windows.Graphics.Imaging.BitmapPixelFormat;
+using OcrEngine = Windows.Media.Ocr.OcrEngine;
 
 namespace ZalleTor.Convert;
 
@@ -49,11 +49,11 @@ public static class Ocr
         await RecognizeWith(Engine(language) ?? throw new OcrUnavailableException(), doc, page, Dpi(accuracy));
 
     /// <summary>The page's recognized words, scaled from image pixels to PDF points, ready to emit as a text layer.</summary>
-    static async Task<IReadOnlyList<TextRun>> RecognizeWith(TOcrEngine engine, ZDocument doc, int page, double dpi)
+    static async Task<IReadOnlyList<TextRun>> RecognizeWith(OcrEngine engine, ZDocument doc, int page, double dpi)
     {
         var geo = doc.Geometry(page);
         // the largest dpi for which both sides stay inside Windows.Media.Ocr's image size cap
-        double cap = TOcrEngine.MaxImageDimension;
+        double cap = OcrEngine.MaxImageDimension;
         // The dpi is capped so the page's longer side stays within the engine's pixel limit. With
         // a cap of 10000 px and a 792 pt page, the result is 10000*72/792, about 909 dpi.
         dpi = Math.Min(dpi, cap * 72 / Math.Max(geo.Width, geo.Height));
@@ -61,7 +61,7 @@ public static class Ocr
         var w = new Windows.Storage.Streams.DataWriter();
         w.WriteBytes(img.Bgra);
         using var bmp = Windows.Graphics.Imaging.SoftwareBitmap.CreateCopyFromBuffer(w.DetachBuffer(),
-            TBitmapFormat.Bgra8, img.Width, img.Height,
+            BitmapPixelFormat.Bgra8, img.Width, img.Height,
             Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
         var result = await engine.RecognizeAsync(bmp).AsTask();
         double unit = 72.0 / dpi; // image pixels -> PDF points
