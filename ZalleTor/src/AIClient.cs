@@ -270,7 +270,7 @@ public sealed class AIClient
                 model = Model,
                 stream = true,
                 think = false,
-                @options = new { num_ctx = ContextFor(list) },
+                options = new { num_ctx = ContextFor(list) },
                 messages = list.Select(static m => new { role = m.Role, content = m.Content }).ToArray(),
             }),
         };
@@ -304,7 +304,7 @@ public sealed class AIClient
             {
                 model = Model,
                 stream = true,
-                @options = new { num_ctx = ContextFor(list) },
+                options = new { num_ctx = ContextFor(list) },
                 messages = list.Select(static m => new { role = m.Role, content = m.Content }).ToArray(),
             }),
         };
