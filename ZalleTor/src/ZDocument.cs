@@ -79,12 +79,12 @@ public sealed class ZDocument : IDisposable
         }
         if (!se.Authenticate(password ?? ""))
             throw new PdfPasswordException();
-        bool vacant = !TryEmpty(new PdfFile(bytes));
-        string effective = vacant ? (se.IsOwner ? se.RecoveredUserPassword ?? password! : password!) : "";
+        bool hasUserPassword = !TryEmpty(new PdfFile(bytes));
+        string effective = hasUserPassword ? (se.IsOwner ? se.RecoveredUserPassword ?? password! : password!) : "";
         var info = new SecurityInfo(true, se.IsOwner, se.Permissions, se.R, effective,
                                     se.IsOwner ? password : null)
         {   // opened with the owner password while the user password couldn't be recovered
-            OpenPasswordUnknown = vacant && se.IsOwner && se.RecoveredUserPassword == null,
+            OpenPasswordUnknown = hasUserPassword && se.IsOwner && se.RecoveredUserPassword == null,
         };
         var d = new ZDocument(StandardSecurity.DecryptFile(f, se));
         _ = d.Pdfium;
