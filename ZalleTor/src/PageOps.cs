@@ -81,20 +81,20 @@ public static class PageOps
 
 		// Drop field refs that point at a widget or field that isn't reachable from any kept page.
 		// Entries that are neither a widget nor a field are left alone.
-		var seen = fields.Items.Where(x =>
-			x is not PdfRef r || live.Contains(r.Num) || !HasWidgetKids(u, r)).ToList();
+		var kept = fields.Items.Where(x =>
+			x is not PdfRef r || live.Contains(r.Num) || !IsWidgetOrField(u, r)).ToList();
 		// Nothing was dropped, so the AcroForm is left untouched and no new object is written.
-		if (seen.Count == fields.Count) return;
+		if (kept.Count == fields.Count) return;
 
 		var af = acroForm.Clone();
-		af["Fields"] = new PdfArray(seen);
+		af["Fields"] = new PdfArray(kept);
 		// An indirect AcroForm is replaced in place; an inline one is rewritten inside the catalog
 		// instead.
 		if (acroRef is PdfRef ar) u.Set(ar.Num, af);
 		else { var c = u.EditableCatalog(); c["AcroForm"] = af; u.Set(f.Root, c); }
 	}
 
-	private static bool HasWidgetKids(PdfUpdate u, PdfRef field)
+	private static bool IsWidgetOrField(PdfUpdate u, PdfRef field)
 	{
 		var d = u.Dict(field);
 		return d != null && (d.NameOf("Subtype") == "Widget" || d.Has("Kids")
