@@ -143,7 +143,7 @@ internal sealed partial class FormStore
                 ["Ff"] = new PdfNum(Flags(nums[0]) | FfRadio | FfNoToggleOff),
                 ["T"] = PdfString.Text(group.Key),
                 ["V"] = new PdfName(state),
-                ["Kids"] = new PdfArray(nums.Select(n => (PdfObj)new PdfRef(n, 0)).ToList<PdfObj>())
+                ["Kids"] = new PdfArray(nums.Select(n => new PdfRef(n, 0)))
             });
             var onStates = nums.Select(OnState).Where(s => s != null).ToHashSet();
             foreach (var n in nums)

@@ -532,7 +532,7 @@ internal sealed partial class FormStore
         if (ti >= opts.Count) ti = 0;
         Update(field, d =>
         {
-            if (selected.Count > 0) d["I"] = new PdfArray(selected.Select(i => (PdfObj)new PdfNum(i)).ToList<PdfObj>());
+            if (selected.Count > 0) d["I"] = new PdfArray(selected.Select(i => new PdfNum(i)));
             else d.Remove("I");
             if (ti > 0) d["TI"] = new PdfNum(ti);
             else d.Remove("TI");

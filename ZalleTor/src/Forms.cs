@@ -156,7 +156,7 @@ public static class Forms
         field["T"] = PdfString.Text(name);
         if (o?.MaxLength is > 0 and var max) field["MaxLen"] = new PdfNum(max);
         if (o?.Tooltip is { Length: > 0 } tu) field["TU"] = PdfString.Text(tu);
-        if (kind.NeedsOptions()) field["Opt"] = new PdfArray((o?.Choices ?? []).Select(c => (PdfObj)PdfString.Text(c)));
+        if (kind.NeedsOptions()) field["Opt"] = new PdfArray((o?.Choices ?? []).Select(c => PdfString.Text(c)));
         if (kind is FieldKind.CheckBox or FieldKind.Radio) field["V"] = new PdfName("Off");
 
         string? on = null;
@@ -339,7 +339,7 @@ public static class Forms
         s.Update(term, d =>
         {
             if (ff != s.Flags(term)) d["Ff"] = new PdfNum(ff);
-            if (e.Choices != null) d["Opt"] = new PdfArray(e.Choices.Select(c => (PdfObj)PdfString.Text(c)));
+            if (e.Choices != null) d["Opt"] = new PdfArray(e.Choices.Select(c => PdfString.Text(c)));
             if (e.MaxLength is > 0 and var max) d["MaxLen"] = new PdfNum(max);
             else if (e.MaxLength != null) d.Remove("MaxLen");
             if (e.Tooltip is { Length: > 0 }) d["TU"] = PdfString.Text(e.Tooltip);

@@ -32,7 +32,7 @@ public static class PageOps
 			u.Set(n, p);
 		}
 		var pages = new PdfDict { ["Type"] = new PdfName("Pages"),
-			["Kids"] = new PdfArray(order.Select(n => (PdfObj)new PdfRef(n, 0))),
+			["Kids"] = new PdfArray(order.Select(n => new PdfRef(n, 0))),
 			["Count"] = new PdfNum(order.Count) };
 		u.Set(root, pages);
 		if (cat["Pages"]?.Ref?.Num != root) { cat["Pages"] = new PdfRef(root, 0); u.Set(f.Root, cat); }
@@ -351,7 +351,7 @@ public static class PageOps
 		// Only top-level source fields whose object number appears in the page map are linked in,
 		// renumbered through that map.
 		var kids = srcFields.Items.OfType<PdfRef>().Where(r => map.ContainsKey(r.Num))
-			.Select(r => (PdfObj)new PdfRef(map[r.Num], 0)).ToList();
+			.Select(r => new PdfRef(map[r.Num], 0)).ToList();
 		if (kids.Count == 0) return;
 
 		var cat = u.EditableCatalog();
