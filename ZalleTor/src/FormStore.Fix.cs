@@ -97,10 +97,10 @@ internal sealed partial class FormStore
             }
         }
 
-        var birth = Catalog["AcroForm"];
+        var acro = Catalog["AcroForm"];
         // The flag is cleared only after the appearances exist.
-        if (!needsNa || birth == null) return;
-        switch (birth)
+        if (!needsNa || acro == null) return;
+        switch (acro)
         {
             case PdfRef r:
                 Update(r.Num, d => d.Remove("NeedAppearances"));

@@ -44,16 +44,16 @@ internal sealed partial class FormStore
                     color = $"{Fm(r)} {Fm(g)} {Fm(b)} rg";
                     break;
                 case "k":
-                    var k1 = N(4);
+                    var kc = N(4);
                     var km = N(3);
                     var ky = N(2);
                     var kk = N(1);
                     // CMYK is converted to RGB for the Unicode path, e.g. k 0 0 0 0.5 gives
                     // r=g=b=0.5.
-                    r = (1 - k1) * (1 - kk);
+                    r = (1 - kc) * (1 - kk);
                     g = (1 - km) * (1 - kk);
                     b = (1 - ky) * (1 - kk);
-                    color = $"{Fm(k1)} {Fm(km)} {Fm(ky)} {Fm(kk)} k";
+                    color = $"{Fm(kc)} {Fm(km)} {Fm(ky)} {Fm(kk)} k";
                     break;
             }
 
@@ -360,18 +360,18 @@ internal sealed partial class FormStore
         }
 
         var auto = size <= 0;
-        var before = auto ? 12 : size;
+        var trySize = auto ? 12 : size;
         IReadOnlyList<string> wrapped;
         while (true)
         {
-            wrapped = Wrap(text, before, avail, measure);
+            wrapped = Wrap(text, trySize, avail, measure);
             // Auto size starts at 12 and drops by 0.5 until the wrapped lines fit the height or
             // the size reaches 4.
-            if (!auto || before <= 4 || wrapped.Count * before * 1.15 <= h - 2 * inset) break;
-            before -= 0.5;
+            if (!auto || trySize <= 4 || wrapped.Count * trySize * 1.15 <= h - 2 * inset) break;
+            trySize -= 0.5;
         }
 
-        size = before;
+        size = trySize;
         var lead = size * 1.15;
         var y0 = h - inset - 0.85 * size;
         for (var i = 0; i < wrapped.Count; i++)
