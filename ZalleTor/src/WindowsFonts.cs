@@ -96,7 +96,7 @@ public sealed class WindowsFonts : IFontResolver
         // Read at most 1 MiB of the name table.
         var t = Read(fs, off, Math.Min(len, 1 << 20));
         int count = (t[2] << 8) | t[3], strOff = (t[4] << 8) | t[5];
-        string My(int id)
+        string NameString(int id)
         {
             string? best = null;
             for (int i = 0; i < count; i++)
@@ -114,7 +114,7 @@ public sealed class WindowsFonts : IFontResolver
             }
             return best;
         }
-        return (My(1), My(2), My(16), My(17));
+        return (NameString(1), NameString(2), NameString(16), NameString(17));
     }
 
     private static byte[] Read(FileStream fs, long at, int len)
