@@ -9,5 +9,5 @@ public static class Lang
     };
 
     /// <summary>The display word for a key; an unknown key is shown as it is.</summary>
-    public static string N(string key) => words.TryGetValue(key, out var w) ? w : key;
+    public static string Word(string key) => words.TryGetValue(key, out var w) ? w : key;
 }

@@ -83,9 +83,9 @@ public sealed class AnnotInfo
     /// <summary>Comment-style annotations, as opposed to links, form widgets and whiteout.</summary>
     public bool IsComment => Kind is not (AnnotKind.Link or AnnotKind.Widget or AnnotKind.Popup or AnnotKind.Whiteout) && !IsWhiteout;
     /// <summary>
-    /// Lang.N supplies the whiteout label; every other kind has its display name.
+    /// Lang.Word supplies the whiteout label; every other kind has its display name.
     /// </summary>
-    public string Label => IsWhiteout ? Lang.N("whiteout") : Kind switch
+    public string Label => IsWhiteout ? Lang.Word("whiteout") : Kind switch
     {
         AnnotKind.Highlight => "Highlight", AnnotKind.Underline => "Underline", AnnotKind.StrikeOut => "Strikethrough",
         AnnotKind.Squiggly => "Squiggly", AnnotKind.Note => "Sticky note", AnnotKind.FreeText => "Text box",
