@@ -17,7 +17,7 @@ public static class PageOps
 		var f = u.File;
 		var cat = u.EditableCatalog();
 		// Falls back to a freshly reserved number only when the catalog has no /Pages reference;
-		// line 38 then points the catalog at it.
+		// the check at the end then points the catalog at it.
 		int root = cat["Pages"]?.Ref?.Num ?? u.Reserve();
 		// Distinct guards against writing the same page object twice, but Kids below still lists
 		// every entry of the order.
