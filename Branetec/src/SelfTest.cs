@@ -205,7 +205,7 @@ public static class SelfTest
 			Settle(3500); // leave room for a slow model load
 			Snap("10-ai");
 
-			// Regression (35.md): opening the AI side panel while the tab is in
+			// Regression: opening the AI side panel while the tab is in
 			// fit-to-width left a needless horizontal scrollbar.
 			var wide = app.OpenNew(ZalleTor.Convert.Creator.Blank(ZalleTor.Convert.PaperSize.Letter, 3), "Portrait");
 			wide.FitWidth = true;
@@ -243,7 +243,7 @@ public static class SelfTest
 			tab.CommitPendingEdit?.Invoke();
 			Check(typed == "Still typing", "a text box being typed in is committed first");
 
-			// Regression (35.md): a text box made by the tool is selected straight away,
+			// Regression: a text box made by the tool is selected straight away,
 			// so it can be moved and resized or deleted without first clicking it again.
 			var boxCount = Annots.List(tab.Doc, 0).Count;
 			win.ActiveView.AddTextBox(0, 300, 300, "Movable box");
@@ -270,7 +270,7 @@ public static class SelfTest
 			// Leaves the page as it was before the new text box.
 			tab.Undo();
 
-			// Regression (34.md): a text box being typed in is kept when the user opens
+			// Regression: a text box being typed in is kept when the user opens
 			// a menu, switches tools, or follows a link instead of clicking on the page.
 			string? kept = null;
 			win.ActiveView.OpenEditor(0, new PRect(72, 420, 240, 440), "Focus moved", s => kept = s);
@@ -286,7 +286,7 @@ public static class SelfTest
 
 			// Undo and redo while a text box is still being typed take back what is
 			// visible. They never have to decide whether the box stays: a new box is
-			// never on the page until it is committed (34.md).
+			// never on the page until it is committed.
 			var boxesBefore = Annots.List(tab.Doc, 0).Count;
 			// The commit callback is what adds the box, so nothing reaches the page until the
 			// editor commits.
@@ -309,7 +309,7 @@ public static class SelfTest
 			// Removes the box if redo put it back, so later counts start from the same state.
 			if (Annots.List(tab.Doc, 0).Count > boxesBefore) tab.Undo();
 
-			// Regression (half-made.md part 2): an edit keeps the current search result.
+			// Regression: an edit keeps the current search result.
 			// It shifts the list of matches, so the index used to be put back by counting
 			// where the match was in the document — and another match in the page could
 			// answer instead.
@@ -349,7 +349,7 @@ public static class SelfTest
 
 			// Long work (a watermark over a long document, a background task) is dropped if
 			// the document changed while it ran — what it would overwrite now includes that
-			// change (EDITOR.md "Undo and redo"). Clearing the note does not wait for the
+			// change. Clearing the note does not wait for the
 			// busy one, so edits stay possible while it is still there.
 			geo = tab.Doc.Geometry(0);
 			var rotation0 = geo.Rotation;
@@ -378,7 +378,7 @@ public static class SelfTest
 			app.Select(ToolCategory.Edit);
 
 			// The tab strip: open a lot of documents and look at what the window
-			// gives them. A theatre script opened seventeen tabs (33.md Part 10.4).
+			// gives them. A theatre script opened seventeen tabs.
 			for (int i = 1; i <= 14; i++)
 				app.OpenNew(PageOps.InsertBlank(PdfSharpBridge.Draw(612, 792, _ => { }), 1, 0, 0), $"Quarterly statement {i}");
 			// Fourteen extra tabs do not fit at this width, so the overflow arrows and the tab
@@ -401,7 +401,7 @@ public static class SelfTest
 			// Ctrl+Tab reaches every document and Home, wrapping both ways — and it works
 			// while the document has the keyboard, where KeyTyped does not. Home counts as
 			// a place: choosing it covers the one making the change, so it is not stranded
-			// behind the document's own Ctrl+Tab (34.md).
+			// behind the document's own Ctrl+Tab.
 			app.Activate(app.Tabs[^1]);
 			// Starts from the last tab so each step crosses a wrap: last tab to Home, then Home to
 			// the first tab.
