@@ -413,8 +413,7 @@ public partial class MainWindow : Window
         menu.Items.Add(new Separator());
         foreach (var t in app.Tabs)
         {
-            var tt = t;
-            menu.Items.Add(Item((t.IsDirty ? t.Title + "  •" : t.Title), ReferenceEquals(app.Active, t), () => app.Activate(tt)));
+            menu.Items.Add(Item((t.IsDirty ? t.Title + "  •" : t.Title), ReferenceEquals(app.Active, t), () => app.Activate(t)));
         }
         menu.IsOpen = true;
     }
@@ -573,8 +572,7 @@ public partial class MainWindow : Window
             (RightPanel.Properties, "\uE946", "Properties"), (RightPanel.AI, "\uE945", "AI Assistant")
         })
         {
-            var pp = p;
-            var btn = U.IconButton(glyph, tip, () => TogglePanel(pp), 32, next: () => app.RightPanel == pp);
+            var btn = U.IconButton(glyph, tip, () => TogglePanel(p), 32, next: () => app.RightPanel == p);
             btn.Margin = new Thickness(0, 0, 0, 6);
             stack.Children.Add(btn);
         }
@@ -642,8 +640,7 @@ public partial class MainWindow : Window
         }, t.DisplayMode, m => { t.DisplayMode = m; if (t.FitWidth) t.RequestZoom(); t.Notify(); }, 160);
         mode.Height = 24;
         tools.Children.Add(mode);
-        var nm = U.IconButton("\uE708", "Night mode", () => { t.NightMode = !t.NightMode; t.Notify(); }, 24, next: () => t.NightMode);
-        tools.Children.Add(nm);
+        tools.Children.Add(U.IconButton("\uE708", "Night mode", () => { t.NightMode = !t.NightMode; t.Notify(); }, 24, next: () => t.NightMode));
         tools.Children.Add(new Border { Width = 1, Height = 16, Background = U.LineBrush, Margin = new Thickness(8, 0, 8, 0) });
         tools.Children.Add(U.IconButton("\uE71F", "Zoom out (Ctrl+-)", () => Zoom(0.8), 24));
         var zoom = new Button { Style = (Style)FindResource("FlatButton"), Content = $"{Math.Round(t.Scale * 100)}%", Width = 58, FontSize = 11.5, Foreground = U.Text };

@@ -68,9 +68,7 @@ public static class ToolsSidebar
             // No category chosen: show every category as a list to pick from.
             foreach (var cc in Categories.All)
             {
-                // A per-iteration copy captured by the click lambda.
-                var cat2 = cc;
-                stack.Children.Add(U.PanelButton(Categories.Glyph(cc), Categories.Title(cc), Categories.Blurb(cc), () => Pick(cat2), Categories.Tint(cc)));
+                stack.Children.Add(U.PanelButton(Categories.Glyph(cc), Categories.Title(cc), Categories.Blurb(cc), () => Pick(cc), Categories.Tint(cc)));
             }
         }
 
@@ -320,9 +318,7 @@ public static class ToolsSidebar
         p.Children.Add(U.Section("Sensitive info"));
         foreach (var (name, pattern) in Redaction.Patterns)
         {
-            // Copied into loop-scoped locals before the lambda captures them.
-            string pt = pattern, label = name;
-            p.Children.Add(U.PanelButton("\uE721", label, null, () => Actions.RedactPattern(tab, pt, label), 0xFFFF9500));
+            p.Children.Add(U.PanelButton("\uE721", name, null, () => Actions.RedactPattern(tab, pattern, name), 0xFFFF9500));
         }
 
         p.Children.Add(U.Section("Apply"));
@@ -417,8 +413,7 @@ public static class ToolsSidebar
         // changes.
         foreach (var f in (ZalleTor.Convert.ExportFormat[])Enum.GetValues(typeof(ZalleTor.Convert.ExportFormat)))
         {
-            var ff = f;
-            p.Children.Add(U.PanelButton(ZalleTor.Convert.Exporter.IsImage(f) ? "\uE8B9" : "\uE8A5", ZalleTor.Convert.Exporter.DisplayName(f), null, () => Actions.QuickExport(tab, ff), 0xFFFF9500));
+            p.Children.Add(U.PanelButton(ZalleTor.Convert.Exporter.IsImage(f) ? "\uE8B9" : "\uE8A5", ZalleTor.Convert.Exporter.DisplayName(f), null, () => Actions.QuickExport(tab, f), 0xFFFF9500));
         }
         p.Children.Add(U.PanelButton("\uE712", "More options...", null, () => Dialogs.Export(tab), 0xFF8E8E93));
     }
@@ -429,18 +424,15 @@ public static class ToolsSidebar
         var grid = new UniformGrid { Columns = 2 };
         foreach (var (name, color) in ZalleTor.Annotations.Annots.StandardStamps)
         {
-            // Per-iteration copies for the click lambda. The second copy, t and col, duplicates
-            // them.
-            string s = name; uint c = color;
             var txt = new TextBlock
             {
-                Text = s.ToUpperInvariant(), FontSize = 11, FontWeight = FontWeights.Black,
-                Foreground = U.Solid(c), HorizontalAlignment = HorizontalAlignment.Center,
+                Text = name.ToUpperInvariant(), FontSize = 11, FontWeight = FontWeights.Black,
+                Foreground = U.Solid(color), HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center, FontFamily = new FontFamily("Arial Black"),
             };
             var box = new Border
             {
-                BorderBrush = U.Solid(c), BorderThickness = new Thickness(2.5), CornerRadius = new CornerRadius(6),
+                BorderBrush = U.Solid(color), BorderThickness = new Thickness(2.5), CornerRadius = new CornerRadius(6),
                 Child = txt, Padding = new Thickness(6, 3, 6, 3), HorizontalAlignment = HorizontalAlignment.Center,
             };
             var card = new Border
@@ -448,8 +440,7 @@ public static class ToolsSidebar
                 Background = U.Solid(0xEBFFFFFF), CornerRadius = new CornerRadius(8), Padding = new Thickness(6),
                 Child = box, Cursor = Cursors.Hand, Height = 44, Margin = new Thickness(0, 0, 8, 8),
             };
-            string t = s; uint col = c;
-            card.MouseLeftButtonUp += (_, _) => Actions.PlaceStamp(tab, t, col);
+            card.MouseLeftButtonUp += (_, _) => Actions.PlaceStamp(tab, name, color);
             grid.Children.Add(card);
         }
         p.Children.Add(grid);
