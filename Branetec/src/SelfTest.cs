@@ -214,11 +214,11 @@ public static class SelfTest
 			Settle(600);
 			// True when the view is still fine with the thumbnails panel open, so a failure can be
 			// put down to the AI panel rather than the starting state.
-			var thumbNeedless = !win.ActiveView.ScrollsSidewaysNeedlessly;
+			var fitsWithThumbnails = !win.ActiveView.ScrollsSidewaysNeedlessly;
 			app.RightPanel = RightPanel.AI;
 			app.Notify();
 			Settle(600);
-			Check(thumbNeedless && !win.ActiveView.ScrollsSidewaysNeedlessly,
+			Check(fitsWithThumbnails && !win.ActiveView.ScrollsSidewaysNeedlessly,
 				"fit to width leaves no needless sideways scrollbar after a side panel opens (" + win.ActiveView.WidthReport + ")");
 			// Cleared so closing the tab does not stop to ask about saving.
 			wide.IsDirty = false;

@@ -344,12 +344,12 @@ public static class ToolsSidebar
         // An explicit RemoveSecurity overrides everything. Otherwise pending NewSecurity wins over
         // the preserved original, and the ?. together with == true counts a null result as
         // unprotected.
-        bool fresh = !tab.RemoveSecurity && (tab.NewSecurity ?? DocSecurity.Preserved(tab.Security))?.IsEncrypted == true;
+        bool encryptedOnSave = !tab.RemoveSecurity && (tab.NewSecurity ?? DocSecurity.Preserved(tab.Security))?.IsEncrypted == true;
         var st = new StackPanel { Orientation = Orientation.Horizontal };
-        st.Children.Add(U.Icon(fresh ? "\uE72E" : "\uE785", 13, fresh ? U.Solid(0xFF39A064) : U.Dim));
+        st.Children.Add(U.Icon(encryptedOnSave ? "\uE72E" : "\uE785", 13, encryptedOnSave ? U.Solid(0xFF39A064) : U.Dim));
         st.Children.Add(new TextBlock
         {
-            Text = fresh ? (tab.IsDirty ? "Password protection on save" : "Password protected")
+            Text = encryptedOnSave ? (tab.IsDirty ? "Password protection on save" : "Password protected")
                          : (tab.RemoveSecurity ? "Security removed on save" : "Not protected"),
             FontSize = 12.5, Foreground = U.Text, Margin = new Thickness(8, 0, 0, 0),
         });
