@@ -206,7 +206,7 @@ public partial class MainWindow : Window
         logo.ToolTip = "Branetec " + AppModel.VersionText;
         left.Children.Add(logo);
         left.Children.Add(new TextBlock { Text = "Branetec", FontSize = 14.5, FontWeight = FontWeights.Heavy, Foreground = U.Text, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 12, 0), ToolTip = "Branetec " + AppModel.VersionText });
-        left.Children.Add(TabChip("Home", "\uE80F", app.Active == null, false, () => app.Activate(null), null));
+        left.Children.Add(TabChip("Home", Ic.Home, app.Active == null, false, () => app.Activate(null), null));
         DockPanel.SetDock(left, Dock.Left);
         row.Children.Add(left);
 
@@ -216,18 +216,18 @@ public partial class MainWindow : Window
         var t = app.Active;
         if (t != null)
         {
-            var undoBtn = U.IconButton("\uE7A7", t.UndoName != null ? "Undo " + t.UndoName + " (Ctrl+Z)" : "Undo (Ctrl+Z)", t.Undo, 30);
+            var undoBtn = U.IconButton(Ic.Undo, t.UndoName != null ? "Undo " + t.UndoName + " (Ctrl+Z)" : "Undo (Ctrl+Z)", t.Undo, 30);
             undoBtn.IsEnabled = t.UndoName != null;
             undoBtn.Refresh();
-            var redoBtn = U.IconButton("\uE7A6", t.RedoName != null ? "Redo " + t.RedoName + " (Ctrl+Y)" : "Redo (Ctrl+Y)", t.Redo, 30);
+            var redoBtn = U.IconButton(Ic.Redo, t.RedoName != null ? "Redo " + t.RedoName + " (Ctrl+Y)" : "Redo (Ctrl+Y)", t.Redo, 30);
             redoBtn.IsEnabled = t.RedoName != null;
             redoBtn.Refresh();
             right.Children.Add(undoBtn);
             right.Children.Add(redoBtn);
             right.Children.Add(new Border { Width = 1, Height = 18, Background = U.LineBrush, Margin = new Thickness(6, 0, 6, 0) });
-            right.Children.Add(U.IconButton("\uE74E", "Save (Ctrl+S)", () => app.Save(t), 30));
-            right.Children.Add(U.IconButton("\uE749", "Print (Ctrl+P)", () => Printing.Print(t), 30));
-            right.Children.Add(U.IconButton("\uE721", "Search (Ctrl+F)", () => TogglePanel(RightPanel.Search), 30, next: () => app.RightPanel == RightPanel.Search));
+            right.Children.Add(U.IconButton(Ic.Save, "Save (Ctrl+S)", () => app.Save(t), 30));
+            right.Children.Add(U.IconButton(Ic.Print, "Print (Ctrl+P)", () => Printing.Print(t), 30));
+            right.Children.Add(U.IconButton(Ic.Search, "Search (Ctrl+F)", () => TogglePanel(RightPanel.Search), 30, next: () => app.RightPanel == RightPanel.Search));
             var ai = new Button { Style = (Style)FindResource("FlatButton"), Margin = new Thickness(6, 0, 6, 0), Padding = new Thickness(0) };
             ai.Content = new Border
             {
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
         FrameworkElement? activeChip = null;
         foreach (var tt in app.Tabs)
         {
-            var chip = TabChip(tt.Title, "\uE8A5", app.Active == tt, tt.IsDirty, () => app.Activate(tt), () => app.Close(tt));
+            var chip = TabChip(tt.Title, Ic.Document, app.Active == tt, tt.IsDirty, () => app.Activate(tt), () => app.Close(tt));
             if (app.Active == tt) activeChip = chip;   // remembered so it can be scrolled into view once laid out
             tabs.Children.Add(chip);
         }
@@ -274,10 +274,10 @@ public partial class MainWindow : Window
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = w });
 
         var sv = new ScrollViewer { Content = tabs, HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, CanContentScroll = false, Focusable = false };
-        var prev = U.IconButton("\uE76B", "Show earlier tabs", () => ScrollBy(-1), 24);
-        var next = U.IconButton("\uE76C", "Show later tabs", () => ScrollBy(1), 24);
+        var prev = U.IconButton(Ic.ChevronLeft, "Show earlier tabs", () => ScrollBy(-1), 24);
+        var next = U.IconButton(Ic.ChevronRight, "Show later tabs", () => ScrollBy(1), 24);
         IconBtn? all = null;
-        all = U.IconButton("\uE70D", "All open tabs", () => TabMenu(all!), 24);
+        all = U.IconButton(Ic.ChevronDown, "All open tabs", () => TabMenu(all!), 24);
         prev.Visibility = next.Visibility = Visibility.Collapsed;
         all.Visibility = app.Tabs.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
         all.Margin = new Thickness(2, 0, 0, 0);
@@ -438,7 +438,7 @@ public partial class MainWindow : Window
         content.Children.Add(new TextBlock { Text = title, FontSize = 12, FontWeight = active ? FontWeights.SemiBold : FontWeights.Normal, Foreground = active ? U.Text : U.Dim, Margin = new Thickness(6, 0, 6, 0), MaxWidth = 170, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center });
         if (close != null)
         {
-            var closeBtn = U.IconButton("\uE711", "Close (Ctrl+W)", close, 18);
+            var closeBtn = U.IconButton(Ic.Close, "Close (Ctrl+W)", close, 18);
             if (dirty)
             {
                 // unsaved-changes dot that swaps to the close X on hover (no dot for the non-closable Home)
@@ -519,8 +519,8 @@ public partial class MainWindow : Window
         foreach (var tool in new[] { Tool.Select, Tool.Hand, Tool.Highlight, Tool.Note, Tool.Text, Tool.Draw, Tool.Rectangle, Tool.EditText })
             col.Children.Add(U.IconButton(ToolInfo.Glyph(tool), ToolInfo.Title(tool), () => { t.Tool = tool; t.SelectedAnnot = null; t.Notify(); }, 32, next: () => t.Tool == tool));
         col.Children.Add(new Border { Height = 1, Width = 24, Background = U.LineBrush, Margin = new Thickness(0, 3, 0, 3) });
-        col.Children.Add(U.IconButton("\uEE56", "Sign", () => Dialogs.Signature(t), 32));
-        col.Children.Add(U.IconButton("\uE8EC", "Stamp", () => app.Select(ToolCategory.Stamps), 32));
+        col.Children.Add(U.IconButton(Ic.Signature, "Sign", () => Dialogs.Signature(t), 32));
+        col.Children.Add(U.IconButton(Ic.Stamp, "Stamp", () => app.Select(ToolCategory.Stamps), 32));
         return new Border
         {
             Child = col, Padding = new Thickness(5), CornerRadius = new CornerRadius(12),
@@ -561,15 +561,15 @@ public partial class MainWindow : Window
         rail.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         if (!show) return;
         var col = new DockPanel { Margin = new Thickness(0, 10, 0, 10) };
-        var toggle = U.IconButton("\uE8A0", "Show or hide tools panel", () => { app.ShowToolsPanel = !app.ShowToolsPanel; app.Notify(); }, 32);
+        var toggle = U.IconButton(Ic.Sidebar, "Show or hide tools panel", () => { app.ShowToolsPanel = !app.ShowToolsPanel; app.Notify(); }, 32);
         DockPanel.SetDock(toggle, Dock.Bottom);
         col.Children.Add(toggle);
         var stack = new StackPanel();
         foreach (var (p, glyph, tip) in new[]
         {
-            (RightPanel.Thumbnails, "\uE80A", "Pages"), (RightPanel.Bookmarks, "\uE8A4", "Bookmarks"),
-            (RightPanel.Comments, "\uE90A", "Comments"), (RightPanel.Search, "\uE721", "Search"),
-            (RightPanel.Properties, "\uE946", "Properties"), (RightPanel.AI, "\uE945", "AI Assistant")
+            (RightPanel.Thumbnails, Ic.Grid, "Pages"), (RightPanel.Bookmarks, Ic.Bookmark, "Bookmarks"),
+            (RightPanel.Comments, Ic.Comment, "Comments"), (RightPanel.Search, Ic.Search, "Search"),
+            (RightPanel.Properties, Ic.Info, "Properties"), (RightPanel.AI, Ic.Sparkle, "AI Assistant")
         })
         {
             var btn = U.IconButton(glyph, tip, () => TogglePanel(p), 32, next: () => app.RightPanel == p);
@@ -600,8 +600,8 @@ public partial class MainWindow : Window
         var row = new DockPanel { Margin = new Thickness(12, 0, 12, 0) };
 
         var nav = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        nav.Children.Add(U.IconButton("\uE892", "First page", () => t.Go(0), 24));
-        nav.Children.Add(U.IconButton("\uE76B", "Previous page", () => t.Go(t.CurrentPage - 1), 24));
+        nav.Children.Add(U.IconButton(Ic.First, "First page", () => t.Go(0), 24));
+        nav.Children.Add(U.IconButton(Ic.ChevronLeft, "Previous page", () => t.Go(t.CurrentPage - 1), 24));
         var pageBox = new TextBox
         {
             Text = (t.CurrentPage + 1).ToString(), Width = 40, Height = 22, Padding = new Thickness(2, 0, 2, 0),
@@ -616,15 +616,15 @@ public partial class MainWindow : Window
         };
         nav.Children.Add(pageBox);
         nav.Children.Add(new TextBlock { Text = $"of {t.PageCount}", Foreground = U.Dim, FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) });
-        nav.Children.Add(U.IconButton("\uE76C", "Next page", () => t.Go(t.CurrentPage + 1), 24));
-        nav.Children.Add(U.IconButton("\uE893", "Last page", () => t.Go(t.PageCount - 1), 24));
+        nav.Children.Add(U.IconButton(Ic.ChevronRight, "Next page", () => t.Go(t.CurrentPage + 1), 24));
+        nav.Children.Add(U.IconButton(Ic.Last, "Last page", () => t.Go(t.PageCount - 1), 24));
         nav.Children.Add(new Border { Width = 1, Height = 16, Background = U.LineBrush, Margin = new Thickness(10, 0, 10, 0) });
         nav.Children.Add(new TextBlock { Text = ToolInfo.Title(t.Tool), Foreground = U.Accent, FontSize = 11, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
         if (t.Security.Restricted)
-            nav.Children.Add(new TextBlock { Text = "  \uE72E", FontFamily = U.IconFont, Foreground = U.Dim, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, ToolTip = "Secured: the owner restricts some changes" });
+            nav.Children.Add(new TextBlock { Text = "  " + Ic.Lock, FontFamily = U.IconFont, Foreground = U.Dim, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, ToolTip = "Secured: the owner restricts some changes" });
         if (app.Speaking)
         {
-            var stop = U.Secondary("Stop reading", app.ToggleSpeech, "\uE71A");
+            var stop = U.Secondary("Stop reading", app.ToggleSpeech, Ic.Stop);
             stop.Margin = new Thickness(10, 0, 0, 0);
             stop.Padding = new Thickness(8, 2, 8, 2);
             nav.Children.Add(stop);
@@ -640,9 +640,9 @@ public partial class MainWindow : Window
         }, t.DisplayMode, m => { t.DisplayMode = m; if (t.FitWidth) t.RequestZoom(); t.Notify(); }, 160);
         mode.Height = 24;
         tools.Children.Add(mode);
-        tools.Children.Add(U.IconButton("\uE708", "Night mode", () => { t.NightMode = !t.NightMode; t.Notify(); }, 24, next: () => t.NightMode));
+        tools.Children.Add(U.IconButton(Ic.Moon, "Night mode", () => { t.NightMode = !t.NightMode; t.Notify(); }, 24, next: () => t.NightMode));
         tools.Children.Add(new Border { Width = 1, Height = 16, Background = U.LineBrush, Margin = new Thickness(8, 0, 8, 0) });
-        tools.Children.Add(U.IconButton("\uE71F", "Zoom out (Ctrl+-)", () => Zoom(0.8), 24));
+        tools.Children.Add(U.IconButton(Ic.ZoomOut, "Zoom out (Ctrl+-)", () => Zoom(0.8), 24));
         var zoom = new Button { Style = (Style)FindResource("FlatButton"), Content = $"{Math.Round(t.Scale * 100)}%", Width = 58, FontSize = 11.5, Foreground = U.Text };
         // Redraw directly, BuildStatus is too clumsy for updates (zoom)
         Ticker.Every(zoom, () => zoom.Content = $"{Math.Round(t.Scale * 100)}%");
@@ -670,7 +670,7 @@ public partial class MainWindow : Window
             menu.IsOpen = true;
         };
         tools.Children.Add(zoom);
-        tools.Children.Add(U.IconButton("\uE8A3", "Zoom in (Ctrl++)", () => Zoom(1.25), 24));
+        tools.Children.Add(U.IconButton(Ic.ZoomIn, "Zoom in (Ctrl++)", () => Zoom(1.25), 24));
         row.Children.Add(tools);
 
         statusBar.Child = row;
@@ -699,7 +699,7 @@ public partial class MainWindow : Window
                 Orientation = Orientation.Horizontal,
                 Children =
                 {
-                    U.Icon(error ? "\uE7BA" : "\uE73E", 13, U.Solid(error ? 0xFFFF9F0A : 0xFF30D158)),
+                    U.Icon(error ? Ic.Warning : Ic.Check, 13, U.Solid(error ? 0xFFFF9F0A : 0xFF30D158)),
                     new TextBlock { Text = text, FontSize = 12.5, FontWeight = FontWeights.Medium, Foreground = U.Text, Margin = new Thickness(8, 0, 0, 0), MaxWidth = 700, TextWrapping = TextWrapping.Wrap }
                 }
             };

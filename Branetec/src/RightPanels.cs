@@ -24,17 +24,17 @@ public static class RightPanels
         var root = new DockPanel();
         var (icon, title) = panel switch
         {
-            RightPanel.Thumbnails => ("\uE80A", "Pages"),
-            RightPanel.Bookmarks => ("\uE8A4", "Bookmarks"),
-            RightPanel.Comments => ("\uE90A", "Comments"),
-            RightPanel.Search => ("\uE721", "Search"),
-            RightPanel.Properties => ("\uE946", "Properties"),
-            _ => ("\uE945", "AI Assistant"),
+            RightPanel.Thumbnails => (Ic.Grid, "Pages"),
+            RightPanel.Bookmarks => (Ic.Bookmark, "Bookmarks"),
+            RightPanel.Comments => (Ic.Comment, "Comments"),
+            RightPanel.Search => (Ic.Search, "Search"),
+            RightPanel.Properties => (Ic.Info, "Properties"),
+            _ => (Ic.Sparkle, "AI Assistant"),
         };
 
         var head = new DockPanel { Height = 46, Margin = new Thickness(12, 0, 8, 0) };
         // Clearing the panel and notifying lets the window rebuild without this panel.
-        var close = U.IconButton("\uE711", "Close panel", () => { App.RightPanel = null; App.Notify(); });
+        var close = U.IconButton(Ic.Close, "Close panel", () => { App.RightPanel = null; App.Notify(); });
         DockPanel.SetDock(close, Dock.Right);
         head.Children.Add(close);
         var titleRow = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -177,7 +177,7 @@ public static class RightPanels
     {
         var items = Outline.Read(tab.Doc);
         var root = new DockPanel();
-        var add = U.Secondary("Add", () => AddBookmark(tab, items, null), "\uE8A4");
+        var add = U.Secondary("Add", () => AddBookmark(tab, items, null), Ic.Bookmark);
         add.HorizontalAlignment = HorizontalAlignment.Left; add.Margin = new Thickness(10);
         DockPanel.SetDock(add, Dock.Top);
         root.Children.Add(add);
@@ -195,7 +195,7 @@ public static class RightPanels
                 row.Children.Add(pg);
             }
             var label = new StackPanel { Orientation = Orientation.Horizontal };
-            label.Children.Add(U.Icon("\uE8A4", 10, U.Accent));
+            label.Children.Add(U.Icon(Ic.Bookmark, 10, U.Accent));
             label.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(it.Title) ? "Untitled" : it.Title, FontSize = 12.5,
                 Foreground = U.Text, Margin = new Thickness(6, 0, 0, 0), TextWrapping = TextWrapping.Wrap, MaxWidth = 210 });
             row.Children.Add(label);
@@ -274,7 +274,7 @@ public static class RightPanels
         var head = new DockPanel { Margin = new Thickness(10) };
         // The empty action is a placeholder; the menu is opened from the Click handler added
         // below.
-        var more = U.IconButton("\uE712", "More", () => { });
+        var more = U.IconButton(Ic.More, "More", () => { });
         more.Click += (_, _) =>
         {
             var m = new ContextMenu { PlacementTarget = more };
@@ -299,7 +299,7 @@ public static class RightPanels
         if (annots.Count == 0)
         {
             var empty = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            empty.Children.Add(U.Icon("\uE90A", 30, U.Dim));
+            empty.Children.Add(U.Icon(Ic.Comment, 30, U.Dim));
             empty.Children.Add(new TextBlock { Text = "No comments yet", Foreground = U.Dim, FontSize = 12.5,
                 HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 0) });
             root.Children.Add(empty);
@@ -333,7 +333,7 @@ public static class RightPanels
                 TextWrapping = TextWrapping.Wrap, MaxHeight = 70, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 4, 0, 0) });
 
         var foot = new DockPanel { Margin = new Thickness(0, 4, 0, 0) };
-        var del = U.IconButton("\uE74D", "Delete", () => tab.RemoveAnnot(a.Obj), 22);
+        var del = U.IconButton(Ic.Delete, "Delete", () => tab.RemoveAnnot(a.Obj), 22);
         DockPanel.SetDock(del, Dock.Right);
         foot.Children.Add(del);
         // Empty parts are dropped, so no stray separator is left when the author or the date is
@@ -388,8 +388,8 @@ public static class RightPanels
         root.Children.Add(opts);
 
         var nav = new DockPanel { Margin = new Thickness(0, 6, 0, 6) };
-        var next = U.IconButton("\uE70D", "Next (Enter)", () => tab.NextResult(1));
-        var prev = U.IconButton("\uE70E", "Previous (Shift+Enter)", () => tab.NextResult(-1));
+        var next = U.IconButton(Ic.ChevronDown, "Next (Enter)", () => tab.NextResult(1));
+        var prev = U.IconButton(Ic.ChevronUp, "Previous (Shift+Enter)", () => tab.NextResult(-1));
         DockPanel.SetDock(next, Dock.Right);
         DockPanel.SetDock(prev, Dock.Right);
         nav.Children.Add(next);

@@ -27,10 +27,10 @@ public static class ToolsSidebar
             // Leaving a category also leaves its modes, so organizing and form preparation are
             // turned off and the tool goes back to Select. The tab is notified before the app so
             // its state is settled first.
-            var back = U.IconButton("\uE76B", "All tools", () => { App.Category = null; var a = App.Active; if (a != null) { a.Organizing = false; a.PreparingForm = false; a.Tool = Tool.Select; a.Notify(); } App.Notify(); }, 24);
+            var back = U.IconButton(Ic.ChevronLeft, "All tools", () => { App.Category = null; var a = App.Active; if (a != null) { a.Organizing = false; a.PreparingForm = false; a.Tool = Tool.Select; a.Notify(); } App.Notify(); }, 24);
             DockPanel.SetDock(back, Dock.Left); header.Children.Add(back);
         }
-        var close = U.IconButton("\uE8A0", "Hide panel", () => { App.ShowToolsPanel = false; App.Notify(); }, 24);
+        var close = U.IconButton(Ic.Sidebar, "Hide panel", () => { App.ShowToolsPanel = false; App.Notify(); }, 24);
         DockPanel.SetDock(close, Dock.Right); header.Children.Add(close);
         // Added after the docked buttons so it fills the space left between them. A DockPanel's
         // last child takes the remaining room.
@@ -110,10 +110,10 @@ public static class ToolsSidebar
             case ToolCategory.View: View(p, tab!, win); break;
             case ToolCategory.Combine: p.Children.Add(U.Primary("Choose Files to Combine", Dialogs.Combine)); break;
             case ToolCategory.Create:
-                p.Children.Add(U.PanelButton("\uE8A5", "From files", "Images, Word, RTF, text, HTML", Actions.CreateFromFiles));
-                p.Children.Add(U.PanelButton("\uE8C8", "From clipboard", null, App.CreateFromClipboard));
-                p.Children.Add(U.PanelButton("\uE8A5", "Blank page", null, App.NewBlank));
-                p.Children.Add(U.PanelButton("\uF0E2", "Combine files", null, Dialogs.Combine));
+                p.Children.Add(U.PanelButton(Ic.Document, "From files", "Images, Word, RTF, text, HTML", Actions.CreateFromFiles));
+                p.Children.Add(U.PanelButton(Ic.Copy, "From clipboard", null, App.CreateFromClipboard));
+                p.Children.Add(U.PanelButton(Ic.Document, "Blank page", null, App.NewBlank));
+                p.Children.Add(U.PanelButton(Ic.Combine, "Combine files", null, Dialogs.Combine));
                 break;
         }
     }
@@ -172,9 +172,9 @@ public static class ToolsSidebar
         p.Children.Add(U.Stepper("Text size", () => tab.FontSize, v => tab.FontSize = v, 6, 96, 1, " pt"));
 
         p.Children.Add(U.Section("Manage"));
-        p.Children.Add(U.PanelButton("\uE90A", "Show all comments", null, () => { App.RightPanel = RightPanel.Comments; App.Notify(); }));
-        p.Children.Add(U.PanelButton("\uE8A5", "Export comment summary", null, () => Actions.ExportCommentSummary(tab)));
-        p.Children.Add(U.PanelButton("\uE74D", "Delete all comments", null, () => Actions.DeleteAllComments(tab), 0xFFFF3B30));
+        p.Children.Add(U.PanelButton(Ic.Comment, "Show all comments", null, () => { App.RightPanel = RightPanel.Comments; App.Notify(); }));
+        p.Children.Add(U.PanelButton(Ic.Document, "Export comment summary", null, () => Actions.ExportCommentSummary(tab)));
+        p.Children.Add(U.PanelButton(Ic.Delete, "Delete all comments", null, () => Actions.DeleteAllComments(tab), 0xFFFF3B30));
         var tip = U.Label("Tip: drag across text with a markup tool. Double-click a text box or note to edit it. Drag to move, use the corner handles to resize, Delete removes.", 11, true, null, true);
         tip.Margin = new Thickness(0, 8, 0, 0);
         p.Children.Add(tip);
@@ -183,24 +183,24 @@ public static class ToolsSidebar
     static void Edit(StackPanel p, DocTab tab)
     {
         p.Children.Add(U.Section("Edit content"));
-        p.Children.Add(U.PanelButton("\uE70F", "Edit text", "Click any line to rewrite it", () => SetTool(tab, Tool.EditText), 0xFFED2E40, () => tab.Tool == Tool.EditText));
-        p.Children.Add(U.PanelButton("\uE8D2", "Add text", "Click anywhere to type", () => SetTool(tab, Tool.Text), 0xFFED2E40, () => tab.Tool == Tool.Text));
-        p.Children.Add(U.PanelButton("\uE8B9", "Add image", "Place a picture or logo", () => Actions.PlaceImageFromFile(tab)));
-        p.Children.Add(U.PanelButton("\uE71B", "Add link", "Drag a box, link to web or page", () => SetTool(tab, Tool.Link), 0xFFED2E40, () => tab.Tool == Tool.Link));
-        p.Children.Add(U.PanelButton("\uE7A8", "Crop pages", "Drag the area to keep", () => SetTool(tab, Tool.Crop), 0xFFED2E40, () => tab.Tool == Tool.Crop));
+        p.Children.Add(U.PanelButton(Ic.Edit, "Edit text", "Click any line to rewrite it", () => SetTool(tab, Tool.EditText), 0xFFED2E40, () => tab.Tool == Tool.EditText));
+        p.Children.Add(U.PanelButton(Ic.Text, "Add text", "Click anywhere to type", () => SetTool(tab, Tool.Text), 0xFFED2E40, () => tab.Tool == Tool.Text));
+        p.Children.Add(U.PanelButton(Ic.Image, "Add image", "Place a picture or logo", () => Actions.PlaceImageFromFile(tab)));
+        p.Children.Add(U.PanelButton(Ic.Link, "Add link", "Drag a box, link to web or page", () => SetTool(tab, Tool.Link), 0xFFED2E40, () => tab.Tool == Tool.Link));
+        p.Children.Add(U.PanelButton(Ic.Crop, "Crop pages", "Drag the area to keep", () => SetTool(tab, Tool.Crop), 0xFFED2E40, () => tab.Tool == Tool.Crop));
         // A null crop box for every page index from 0 to PageCount-1 removes the crop from all
         // pages.
-        p.Children.Add(U.PanelButton("\uE7A7", "Remove crop", "Restore full pages", () => tab.Apply("Remove Crop", d => PageOps.Crop(d.Bytes, Enumerable.Range(0, d.PageCount), null), Change.Pages)));
+        p.Children.Add(U.PanelButton(Ic.Undo, "Remove crop", "Restore full pages", () => tab.Apply("Remove Crop", d => PageOps.Crop(d.Bytes, Enumerable.Range(0, d.PageCount), null), Change.Pages)));
 
         p.Children.Add(U.Section("Page design"));
-        p.Children.Add(U.PanelButton("\uEB42", "Watermark", "Text or image across pages", () => Dialogs.Watermark(tab), 0xFF0A84FF));
-        p.Children.Add(U.PanelButton("\uE8E9", "Header & footer", "Page numbers, dates, Bates", () => Dialogs.HeaderFooter(tab), 0xFF0A84FF));
-        p.Children.Add(U.PanelButton("\uE8EF", "Add page numbers", "\"Page 1 of N\" at the bottom", () =>
+        p.Children.Add(U.PanelButton(Ic.Drop, "Watermark", "Text or image across pages", () => Dialogs.Watermark(tab), 0xFF0A84FF));
+        p.Children.Add(U.PanelButton(Ic.Header, "Header & footer", "Page numbers, dates, Bates", () => Dialogs.HeaderFooter(tab), 0xFF0A84FF));
+        p.Children.Add(U.PanelButton(Ic.Number, "Add page numbers", "\"Page 1 of N\" at the bottom", () =>
         {
             // The message is shown only when Apply reports success.
             if (tab.Apply("Add Page Numbers", d => Stamping.AddPageNumbers(d, "Page <<page>> of <<total>>"), Change.Content)) App.Show("Page numbers added");
         }, 0xFF0A84FF));
-        p.Children.Add(U.PanelButton("\uE946", "Document properties", "Title, author, keywords", () => Dialogs.Metadata(tab), 0xFF8E8E93));
+        p.Children.Add(U.PanelButton(Ic.Info, "Document properties", "Title, author, keywords", () => Dialogs.Metadata(tab), 0xFF8E8E93));
     }
 
     /// <summary>
@@ -213,18 +213,18 @@ public static class ToolsSidebar
     {
         p.Children.Add(U.Section("Fill"));
         p.Children.Add(U.Label("Click any form field on the page to fill it in. Tab moves between fields.", 11.5, true, null, true));
-        p.Children.Add(U.PanelButton("\uE8D2", "Add text", "Type on non-fillable forms", () => SetTool(tab, Tool.Text), 0xFFED2E40, () => tab.Tool == Tool.Text));
+        p.Children.Add(U.PanelButton(Ic.Text, "Add text", "Type on non-fillable forms", () => SetTool(tab, Tool.Text), 0xFFED2E40, () => tab.Tool == Tool.Text));
         // Prefills the text tool with today's local date, for example "Mar 4, 2025". The date is
         // placed at the next page click.
-        p.Children.Add(U.PanelButton("\uE787", "Add today's date", null, () => { SetTool(tab, Tool.Text); tab.TextPrefill = System.DateTime.Now.ToString("MMM d, yyyy"); App.Show("Click where the date goes"); }));
-        p.Children.Add(U.PanelButton("\uE73E", "Checkmark", null, () => Actions.PlaceSymbol(tab, "✓")));
-        p.Children.Add(U.PanelButton("\uE711", "Cross", null, () => Actions.PlaceSymbol(tab, "✗")));
-        p.Children.Add(U.PanelButton("\uEA3B", "Dot", null, () => Actions.PlaceSymbol(tab, "●")));
+        p.Children.Add(U.PanelButton(Ic.Calendar, "Add today's date", null, () => { SetTool(tab, Tool.Text); tab.TextPrefill = System.DateTime.Now.ToString("MMM d, yyyy"); App.Show("Click where the date goes"); }));
+        p.Children.Add(U.PanelButton(Ic.Check, "Checkmark", null, () => Actions.PlaceSymbol(tab, "✓")));
+        p.Children.Add(U.PanelButton(Ic.Cross, "Cross", null, () => Actions.PlaceSymbol(tab, "✗")));
+        p.Children.Add(U.PanelButton(Ic.Dot, "Dot", null, () => Actions.PlaceSymbol(tab, "●")));
 
         p.Children.Add(U.Section("Sign"));
         // Clears any chosen signature field so the dialog places a free signature rather than
         // filling a field.
-        p.Children.Add(U.PanelButton("\uEE56", "Add signature", "Draw, type or import", () => { tab.SignatureField = null; Dialogs.Signature(tab); }, 0xFFAF52DE));
+        p.Children.Add(U.PanelButton(Ic.Signature, "Add signature", "Draw, type or import", () => { tab.SignatureField = null; Dialogs.Signature(tab); }, 0xFFAF52DE));
 
         // Every signature you have kept, one click away.
         SavedSignatures(p, tab);
@@ -252,7 +252,7 @@ public static class ToolsSidebar
             };
             // A full rebuild is needed so the deleted card disappears from this statically built
             // list.
-            var del = U.IconButton("\uE74D", "Delete", () => { SignatureStore.Delete(file); App.Notify(); (System.Windows.Application.Current.MainWindow as MainWindow)?.Rebuild(); }, 26);
+            var del = U.IconButton(Ic.Delete, "Delete", () => { SignatureStore.Delete(file); App.Notify(); (System.Windows.Application.Current.MainWindow as MainWindow)?.Rebuild(); }, 26);
             var row = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
             DockPanel.SetDock(del, Dock.Right);
             row.Children.Add(del);
@@ -276,29 +276,29 @@ public static class ToolsSidebar
         p.Children.Add(status);
 
         p.Children.Add(U.Section("Pages"));
-        p.Children.Add(U.PanelButton("\uE80C", "Rotate left", null, () => tab.Rotate(tab.Targets, -90), 0xFF34C759));
-        p.Children.Add(U.PanelButton("\uE7AD", "Rotate right", null, () => tab.Rotate(tab.Targets, 90), 0xFF34C759));
-        p.Children.Add(U.PanelButton("\uE74D", "Delete", null, () => tab.DeletePages(tab.Targets), 0xFFFF3B30));
-        p.Children.Add(U.PanelButton("\uE8C8", "Duplicate", null, () => tab.Duplicate(tab.Targets), 0xFF34C759));
+        p.Children.Add(U.PanelButton(Ic.RotateLeft, "Rotate left", null, () => tab.Rotate(tab.Targets, -90), 0xFF34C759));
+        p.Children.Add(U.PanelButton(Ic.Rotate, "Rotate right", null, () => tab.Rotate(tab.Targets, 90), 0xFF34C759));
+        p.Children.Add(U.PanelButton(Ic.Delete, "Delete", null, () => tab.DeletePages(tab.Targets), 0xFFFF3B30));
+        p.Children.Add(U.PanelButton(Ic.Duplicate, "Duplicate", null, () => tab.Duplicate(tab.Targets), 0xFF34C759));
         // Inserts after the highest targeted page, so with pages 2 and 5 selected (0-based) the
         // blank goes in at index 6. Max() throws on an empty set, so this relies on Targets never
         // being empty.
-        p.Children.Add(U.PanelButton("\uE710", "Insert blank page", null, () => tab.InsertBlank(tab.Targets.Max() + 1), 0xFF34C759));
+        p.Children.Add(U.PanelButton(Ic.Add, "Insert blank page", null, () => tab.InsertBlank(tab.Targets.Max() + 1), 0xFF34C759));
         // Uses the same insertion point as the blank page, so imported pages land right after the
         // last targeted page.
-        p.Children.Add(U.PanelButton("\uE8A5", "Insert from file", "PDF, images, Word, text", () => Actions.InsertFromFile(tab, tab.Targets.Max() + 1), 0xFF34C759));
-        p.Children.Add(U.PanelButton("\uE8CB", "Reverse page order", null, tab.Reverse, 0xFF34C759));
+        p.Children.Add(U.PanelButton(Ic.Insert, "Insert from file", "PDF, images, Word, text", () => Actions.InsertFromFile(tab, tab.Targets.Max() + 1), 0xFF34C759));
+        p.Children.Add(U.PanelButton(Ic.Reverse, "Reverse page order", null, tab.Reverse, 0xFF34C759));
 
         p.Children.Add(U.Section("Split & extract"));
-        p.Children.Add(U.PanelButton("\uE7C3", "Extract selected pages", "Opens them in a new tab", () => Actions.Extract(tab, tab.Targets), 0xFF34C759));
-        p.Children.Add(U.PanelButton("\uE8C6", "Split document", "By page count or ranges", () => Dialogs.Split(tab), 0xFF34C759));
+        p.Children.Add(U.PanelButton(Ic.Extract, "Extract selected pages", "Opens them in a new tab", () => Actions.Extract(tab, tab.Targets), 0xFF34C759));
+        p.Children.Add(U.PanelButton(Ic.Split, "Split document", "By page count or ranges", () => Dialogs.Split(tab), 0xFF34C759));
     }
 
     static void Redact(StackPanel p, DocTab tab)
     {
         p.Children.Add(U.Section("Mark"));
-        p.Children.Add(U.PanelButton("\uE739", "Mark areas", "Drag over text or images", () => SetTool(tab, Tool.RedactArea), 0xFFFF3B30, () => tab.Tool == Tool.RedactArea));
-        p.Children.Add(U.PanelButton("\uE8D2", "Mark selected text", "Select text first with the Select tool", () => Actions.MarkSelectionForRedaction(tab), 0xFFFF3B30));
+        p.Children.Add(U.PanelButton(Ic.Rect, "Mark areas", "Drag over text or images", () => SetTool(tab, Tool.RedactArea), 0xFFFF3B30, () => tab.Tool == Tool.RedactArea));
+        p.Children.Add(U.PanelButton(Ic.Text, "Mark selected text", "Select text first with the Select tool", () => Actions.MarkSelectionForRedaction(tab), 0xFFFF3B30));
 
         p.Children.Add(U.Section("Find text & redact"));
         var find = U.Field("", "Word or phrase", 170);
@@ -318,7 +318,7 @@ public static class ToolsSidebar
         p.Children.Add(U.Section("Sensitive info"));
         foreach (var (name, pattern) in Redaction.Patterns)
         {
-            p.Children.Add(U.PanelButton("\uE721", name, null, () => Actions.RedactPattern(tab, pattern, name), 0xFFFF9500));
+            p.Children.Add(U.PanelButton(Ic.Search, name, null, () => Actions.RedactPattern(tab, pattern, name), 0xFFFF9500));
         }
 
         p.Children.Add(U.Section("Apply"));
@@ -346,7 +346,7 @@ public static class ToolsSidebar
         // unprotected.
         bool encryptedOnSave = !tab.RemoveSecurity && (tab.NewSecurity ?? DocSecurity.Preserved(tab.Security))?.IsEncrypted == true;
         var st = new StackPanel { Orientation = Orientation.Horizontal };
-        st.Children.Add(U.Icon(encryptedOnSave ? "\uE72E" : "\uE785", 13, encryptedOnSave ? U.Solid(0xFF39A064) : U.Dim));
+        st.Children.Add(U.Icon(encryptedOnSave ? Ic.Lock : Ic.Unlock, 13, encryptedOnSave ? U.Solid(0xFF39A064) : U.Dim));
         st.Children.Add(new TextBlock
         {
             Text = encryptedOnSave ? (tab.IsDirty ? "Password protection on save" : "Password protected")
@@ -358,13 +358,13 @@ public static class ToolsSidebar
             p.Children.Add(U.Label("The owner restricts some changes. Branetec asks for the permissions password when needed.", 11, true, null, true));
 
         p.Children.Add(U.Section("Protect"));
-        p.Children.Add(U.PanelButton("\uE72E", "Protect with password", "Open password and permissions", () => Dialogs.Protect(tab)));
-        p.Children.Add(U.PanelButton("\uE785", "Remove security", "Save without a password", () => Actions.RemoveSecurity(tab)));
+        p.Children.Add(U.PanelButton(Ic.Lock, "Protect with password", "Open password and permissions", () => Dialogs.Protect(tab)));
+        p.Children.Add(U.PanelButton(Ic.Unlock, "Remove security", "Save without a password", () => Actions.RemoveSecurity(tab)));
 
         p.Children.Add(U.Section("Privacy"));
-        p.Children.Add(U.PanelButton("\uED1A", "Remove hidden information", "Metadata, scripts, authors, hidden content", () => Actions.Sanitize(tab), U.Red));
-        p.Children.Add(U.PanelButton("\uED1A", "Redact content", "Black out and delete", () => App.Select(ToolCategory.Redact), U.Red));
-        p.Children.Add(U.PanelButton("\uE946", "Document properties", null, () => Dialogs.Metadata(tab), U.Muted));
+        p.Children.Add(U.PanelButton(Ic.EyeOff, "Remove hidden information", "Metadata, scripts, authors, hidden content", () => Actions.Sanitize(tab), U.Red));
+        p.Children.Add(U.PanelButton(Ic.EyeOff, "Redact content", "Black out and delete", () => App.Select(ToolCategory.Redact), U.Red));
+        p.Children.Add(U.PanelButton(Ic.Info, "Document properties", null, () => Dialogs.Metadata(tab), U.Muted));
         // Marks the tab dirty so the flatten choice is saved even when nothing else changed.
         var flat = U.Toggle("Flatten comments and form fields on save", tab.FlattenOnSave, v => { tab.FlattenOnSave = v; tab.IsDirty = true; tab.Notify(); });
         // Replaces the plain label with a wrapping TextBlock so the long text fits the panel width
@@ -413,9 +413,9 @@ public static class ToolsSidebar
         // changes.
         foreach (var f in (ZalleTor.Convert.ExportFormat[])Enum.GetValues(typeof(ZalleTor.Convert.ExportFormat)))
         {
-            p.Children.Add(U.PanelButton(ZalleTor.Convert.Exporter.IsImage(f) ? "\uE8B9" : "\uE8A5", ZalleTor.Convert.Exporter.DisplayName(f), null, () => Actions.QuickExport(tab, f), 0xFFFF9500));
+            p.Children.Add(U.PanelButton(ZalleTor.Convert.Exporter.IsImage(f) ? Ic.Image : Ic.Document, ZalleTor.Convert.Exporter.DisplayName(f), null, () => Actions.QuickExport(tab, f), 0xFFFF9500));
         }
-        p.Children.Add(U.PanelButton("\uE712", "More options...", null, () => Dialogs.Export(tab), 0xFF8E8E93));
+        p.Children.Add(U.PanelButton(Ic.More, "More options...", null, () => Dialogs.Export(tab), 0xFF8E8E93));
     }
 
     static void Stamps(StackPanel p, DocTab tab)
@@ -446,8 +446,8 @@ public static class ToolsSidebar
         p.Children.Add(grid);
         p.Children.Add(U.Section("Custom"));
         // Blank or whitespace input, or a cancelled prompt, places nothing.
-        p.Children.Add(U.PanelButton("\uE8D2", "Custom text stamp", null, () => { var s = Dialogs.Prompt("Custom stamp", "Stamp text", "PAID"); if (!string.IsNullOrWhiteSpace(s)) Actions.PlaceStamp(tab, s!, 0xFFD9262E); }, 0xFFFF9500));
-        p.Children.Add(U.PanelButton("\uE8B9", "Image stamp", null, () => Actions.PlaceImageFromFile(tab), 0xFFFF9500));
+        p.Children.Add(U.PanelButton(Ic.Text, "Custom text stamp", null, () => { var s = Dialogs.Prompt("Custom stamp", "Stamp text", "PAID"); if (!string.IsNullOrWhiteSpace(s)) Actions.PlaceStamp(tab, s!, 0xFFD9262E); }, 0xFFFF9500));
+        p.Children.Add(U.PanelButton(Ic.Image, "Image stamp", null, () => Actions.PlaceImageFromFile(tab), 0xFFFF9500));
     }
 
     static void View(StackPanel p, DocTab tab, MainWindow win)
@@ -468,10 +468,10 @@ public static class ToolsSidebar
 
         p.Children.Add(U.Section("Reading"));
         p.Children.Add(U.Toggle("Night mode", tab.NightMode, v => { tab.NightMode = v; tab.Notify(); }));
-        p.Children.Add(U.PanelButton("\uE767", App.Speaking ? "Stop reading" : "Read out loud", "From the current page",
+        p.Children.Add(U.PanelButton(Ic.Speaker, App.Speaking ? "Stop reading" : "Read out loud", "From the current page",
             () => { App.ToggleSpeech(); win.Rebuild(); }, 0xFF8E8E93));
-        p.Children.Add(U.PanelButton("\uE82D", "Read mode", "Hide panels (Ctrl+Shift+R, Esc to leave)", () => { App.ReadMode = true; App.Notify(); }, 0xFF8E8E93));
-        p.Children.Add(U.PanelButton("\uE740", "Full screen", "F11", win.ToggleFullScreen, 0xFF8E8E93));
-        p.Children.Add(U.PanelButton("\uE749", "Print", null, () => Printing.Print(tab), 0xFF8E8E93));
+        p.Children.Add(U.PanelButton(Ic.Book, "Read mode", "Hide panels (Ctrl+Shift+R, Esc to leave)", () => { App.ReadMode = true; App.Notify(); }, 0xFF8E8E93));
+        p.Children.Add(U.PanelButton(Ic.FullScreen, "Full screen", "F11", win.ToggleFullScreen, 0xFF8E8E93));
+        p.Children.Add(U.PanelButton(Ic.Print, "Print", null, () => Printing.Print(tab), 0xFF8E8E93));
     }
 }
