@@ -174,7 +174,7 @@ public static class ToolsSidebar
         p.Children.Add(U.Section("Manage"));
         p.Children.Add(U.PanelButton(Ic.Comment, "Show all comments", null, () => { App.RightPanel = RightPanel.Comments; App.Notify(); }));
         p.Children.Add(U.PanelButton(Ic.Document, "Export comment summary", null, () => Actions.ExportCommentSummary(tab)));
-        p.Children.Add(U.PanelButton(Ic.Delete, "Delete all comments", null, () => Actions.DeleteAllComments(tab), 0xFFFF3B30));
+        p.Children.Add(U.PanelButton(Ic.Delete, "Delete all comments", null, () => Actions.DeleteAllComments(tab), U.Red));
         var tip = U.Label("Tip: drag across text with a markup tool. Double-click a text box or note to edit it. Drag to move, use the corner handles to resize, Delete removes.", 11, true, null, true);
         tip.Margin = new Thickness(0, 8, 0, 0);
         p.Children.Add(tip);
@@ -200,7 +200,7 @@ public static class ToolsSidebar
             // The message is shown only when Apply reports success.
             if (tab.Apply("Add Page Numbers", d => Stamping.AddPageNumbers(d, "Page <<page>> of <<total>>"), Change.Content)) App.Show("Page numbers added");
         }, 0xFF0A84FF));
-        p.Children.Add(U.PanelButton(Ic.Info, "Document properties", "Title, author, keywords", () => Dialogs.Metadata(tab), 0xFF8E8E93));
+        p.Children.Add(U.PanelButton(Ic.Info, "Document properties", "Title, author, keywords", () => Dialogs.Metadata(tab), U.Muted));
     }
 
     /// <summary>
@@ -278,7 +278,7 @@ public static class ToolsSidebar
         p.Children.Add(U.Section("Pages"));
         p.Children.Add(U.PanelButton(Ic.RotateLeft, "Rotate left", null, () => tab.Rotate(tab.Targets, -90), 0xFF34C759));
         p.Children.Add(U.PanelButton(Ic.Rotate, "Rotate right", null, () => tab.Rotate(tab.Targets, 90), 0xFF34C759));
-        p.Children.Add(U.PanelButton(Ic.Delete, "Delete", null, () => tab.DeletePages(tab.Targets), 0xFFFF3B30));
+        p.Children.Add(U.PanelButton(Ic.Delete, "Delete", null, () => tab.DeletePages(tab.Targets), U.Red));
         p.Children.Add(U.PanelButton(Ic.Duplicate, "Duplicate", null, () => tab.Duplicate(tab.Targets), 0xFF34C759));
         // Inserts after the highest targeted page, so with pages 2 and 5 selected (0-based) the
         // blank goes in at index 6. Max() throws on an empty set, so this relies on Targets never
@@ -297,8 +297,8 @@ public static class ToolsSidebar
     static void Redact(StackPanel p, DocTab tab)
     {
         p.Children.Add(U.Section("Mark"));
-        p.Children.Add(U.PanelButton(Ic.Rect, "Mark areas", "Drag over text or images", () => SetTool(tab, Tool.RedactArea), 0xFFFF3B30, () => tab.Tool == Tool.RedactArea));
-        p.Children.Add(U.PanelButton(Ic.Text, "Mark selected text", "Select text first with the Select tool", () => Actions.MarkSelectionForRedaction(tab), 0xFFFF3B30));
+        p.Children.Add(U.PanelButton(Ic.Rect, "Mark areas", "Drag over text or images", () => SetTool(tab, Tool.RedactArea), U.Red, () => tab.Tool == Tool.RedactArea));
+        p.Children.Add(U.PanelButton(Ic.Text, "Mark selected text", "Select text first with the Select tool", () => Actions.MarkSelectionForRedaction(tab), U.Red));
 
         p.Children.Add(U.Section("Find text & redact"));
         var find = U.Field("", "Word or phrase", 170);
@@ -415,7 +415,7 @@ public static class ToolsSidebar
         {
             p.Children.Add(U.PanelButton(ZalleTor.Convert.Exporter.IsImage(f) ? Ic.Image : Ic.Document, ZalleTor.Convert.Exporter.DisplayName(f), null, () => Actions.QuickExport(tab, f), 0xFFFF9500));
         }
-        p.Children.Add(U.PanelButton(Ic.More, "More options...", null, () => Dialogs.Export(tab), 0xFF8E8E93));
+        p.Children.Add(U.PanelButton(Ic.More, "More options...", null, () => Dialogs.Export(tab), U.Muted));
     }
 
     static void Stamps(StackPanel p, DocTab tab)
@@ -469,9 +469,9 @@ public static class ToolsSidebar
         p.Children.Add(U.Section("Reading"));
         p.Children.Add(U.Toggle("Night mode", tab.NightMode, v => { tab.NightMode = v; tab.Notify(); }));
         p.Children.Add(U.PanelButton(Ic.Speaker, App.Speaking ? "Stop reading" : "Read out loud", "From the current page",
-            () => { App.ToggleSpeech(); win.Rebuild(); }, 0xFF8E8E93));
-        p.Children.Add(U.PanelButton(Ic.Book, "Read mode", "Hide panels (Ctrl+Shift+R, Esc to leave)", () => { App.ReadMode = true; App.Notify(); }, 0xFF8E8E93));
-        p.Children.Add(U.PanelButton(Ic.FullScreen, "Full screen", "F11", win.ToggleFullScreen, 0xFF8E8E93));
-        p.Children.Add(U.PanelButton(Ic.Print, "Print", null, () => Printing.Print(tab), 0xFF8E8E93));
+            () => { App.ToggleSpeech(); win.Rebuild(); }, U.Muted));
+        p.Children.Add(U.PanelButton(Ic.Book, "Read mode", "Hide panels (Ctrl+Shift+R, Esc to leave)", () => { App.ReadMode = true; App.Notify(); }, U.Muted));
+        p.Children.Add(U.PanelButton(Ic.FullScreen, "Full screen", "F11", win.ToggleFullScreen, U.Muted));
+        p.Children.Add(U.PanelButton(Ic.Print, "Print", null, () => Printing.Print(tab), U.Muted));
     }
 }
