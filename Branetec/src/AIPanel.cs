@@ -45,7 +45,7 @@ public sealed class AIPanel : DockPanel
     {
         this.tab = tab;
         topBar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(10) };
-        topBar.Children.Add(U.Icon("\uE950", 12, U.Dim));
+        topBar.Children.Add(U.Icon(Ic.Cpu, 12, U.Dim));
         models = new() { MinWidth = 160, Margin = new(8, 0, 6, 0) };
         models.SelectionChanged += (_, _) =>
         {
@@ -68,13 +68,13 @@ public sealed class AIPanel : DockPanel
             }
         };
         topBar.Children.Add(models);
-        topBar.Children.Add(U.IconButton("\uE74D", "Clear chat", Clear));
+        topBar.Children.Add(U.IconButton(Ic.Delete, "Clear chat", Clear));
         DockPanel.SetDock(topBar, Dock.Top);
         Children.Add(topBar);
 
         inputBar = new Border { Margin = new(10), Padding = new(10, 6, 6, 6), CornerRadius = new(12), Background = U.Chrome };
         var row = new DockPanel();
-        send = U.IconButton("\uE724", "Send", () =>
+        send = U.IconButton(Ic.Send, "Send", () =>
         {
             if (tab.AiRunning != null) Stop();
             else Send(input.Text);
@@ -120,7 +120,7 @@ public sealed class AIPanel : DockPanel
             ChatChanged += onChat;
             // A send may have started or ended while this panel was unloaded and not listening, so
             // the button glyph is brought back in line on each load.
-            send.Glyph = tab.AiRunning != null ? "\uE71A" : "\uE724";
+            send.Glyph = tab.AiRunning != null ? Ic.Stop : Ic.Send;
         };
         Unloaded += (_, _) =>
         {
@@ -560,7 +560,7 @@ public sealed class AIPanel : DockPanel
     void OnChatChanged(DocTab t, bool full)
     {
         if (!ReferenceEquals(t, tab)) return;
-        send.Glyph = tab.AiRunning != null ? "\uE71A" : "\uE724";
+        send.Glyph = tab.AiRunning != null ? Ic.Stop : Ic.Send;
         // Streaming only grows the last message, so its text is updated in place; any mismatch in
         // count, such as after a Clear from another panel, forces a full rebuild.
         if (full || tab.AiChat.Count == 0 || messages.Children.Count != tab.AiChat.Count) Render();

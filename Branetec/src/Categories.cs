@@ -39,22 +39,22 @@ public static class Categories
     /// <summary>Segoe Fluent icon - present on every Windows 11 machine, nothing to ship.</summary>
     public static string Glyph(this ToolCategory c) => c switch
     {
-        ToolCategory.Comment => "\uE90A",       // Comment
-        ToolCategory.Edit => "\uE70F",           // Edit
-        ToolCategory.FillSign => "\uEE56",       // Signature
-        ToolCategory.PrepareForm => "\uE8A9",    // TextBox
-        ToolCategory.Organize => "\uE80A",       // GridView
-        ToolCategory.Redact => "\uED1A",
-        ToolCategory.Protect => "\uEA18",        // Lock
-        ToolCategory.Ocr => "\uE8FE",
-        ToolCategory.Export => "\uEDE1",         // Share (out of the app)
-        ToolCategory.Compress => "\uE73F",
-        ToolCategory.Combine => "\uF0E2",
-        ToolCategory.Create => "\uE8A5",
-        ToolCategory.Compare => "\uE8F9",
-        ToolCategory.Stamps => "\uE8EC",         // Tag (stamp)
-        ToolCategory.View => "\uE82D",
-        _ => "\uE8A5",
+        ToolCategory.Comment => Ic.Comment,
+        ToolCategory.Edit => Ic.Edit,
+        ToolCategory.FillSign => Ic.Signature,
+        ToolCategory.PrepareForm => Ic.Form,
+        ToolCategory.Organize => Ic.Grid,
+        ToolCategory.Redact => Ic.EyeOff,
+        ToolCategory.Protect => Ic.Shield,
+        ToolCategory.Ocr => Ic.Scan,
+        ToolCategory.Export => Ic.Export,
+        ToolCategory.Compress => Ic.Compress,
+        ToolCategory.Combine => Ic.Combine,
+        ToolCategory.Create => Ic.Create,
+        ToolCategory.Compare => Ic.Compare,
+        ToolCategory.Stamps => Ic.Stamp,
+        ToolCategory.View => Ic.Book,
+        _ => Ic.Document,
     };
 
     /// <summary>A tint per category.</summary>
@@ -65,17 +65,17 @@ public static class Categories
         ToolCategory.FillSign => 0xFFAF52DE,    // purple
         ToolCategory.PrepareForm => 0xFF0A84FF,
         ToolCategory.Organize => 0xFF34C759,    // green
-        ToolCategory.Redact => 0xFFFF3B30,
+        ToolCategory.Redact => U.Red,
         ToolCategory.Protect => 0xFF0A84FF,
         ToolCategory.Ocr => 0xFF30B0C7,
         ToolCategory.Export => 0xFFFF9500,      // orange
         ToolCategory.Compress => 0xFF00C7BE,    // teal
         ToolCategory.Combine => 0xFF5856D6,     // indigo
-        ToolCategory.Create => 0xFFFF3B30,
+        ToolCategory.Create => U.Red,
         ToolCategory.Compare => 0xFF32ADE6,     // cyan
         ToolCategory.Stamps => 0xFFFF9500,
-        ToolCategory.View => 0xFF8E8E93,
-        _ => 0xFF8E8E93,
+        ToolCategory.View => U.Muted,
+        _ => U.Muted,
     };
 
     /// <summary>

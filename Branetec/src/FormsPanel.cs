@@ -39,14 +39,14 @@ public static class FormsPanel
         }
         p.Children.Add(kinds);
 
-        p.Children.Add(U.PanelButton("\uE8B0", "Select and move fields", "Drag to move, corners resize, Delete removes", () =>
+        p.Children.Add(U.PanelButton(Ic.Select, "Select and move fields", "Drag to move, corners resize, Delete removes", () =>
         {
             tab.Tool = Tool.Select;
             tab.Notify();
         }, 0xFF0A84FF, () => tab.Tool == Tool.Select));
 
         p.Children.Add(U.Section("Auto-detect"));
-        p.Children.Add(U.PanelButton("\uE945", "Detect fields", "Blank lines, boxes and labels", async () =>
+        p.Children.Add(U.PanelButton(Ic.Magic, "Detect fields", "Blank lines, boxes and labels", async () =>
         {
             var found = await AppModel.Shared.Work<IReadOnlyList<DetectedField>>(
                 "Looking for blanks...", _ => Forms.Detect(tab.Doc));
@@ -81,7 +81,7 @@ public static class FormsPanel
         {
             var row = new DockPanel { Margin = new Thickness(0, 1, 0, 1) };
 
-            var delete = U.IconButton("\uE74D", "Delete field",
+            var delete = U.IconButton(Ic.Delete, "Delete field",
                 () => tab.Apply("Delete Field", d => Forms.DeleteField(d.Bytes, field.FullName), Change.Content),
                 24, null);
             DockPanel.SetDock(delete, Dock.Right);
@@ -133,16 +133,16 @@ public static class FormsPanel
         }
 
         p.Children.Add(U.Section("Form data"));
-        p.Children.Add(U.PanelButton("\uE894", "Clear form", "Empty every field",
-            () => tab.Apply("Clear Form", d => Forms.ClearAll(d.Bytes), Change.Content), 0xFF8E8E93, null));
-        p.Children.Add(U.PanelButton("\uEDE1", "Export data (JSON)", null, () =>
+        p.Children.Add(U.PanelButton(Ic.Clear, "Clear form", "Empty every field",
+            () => tab.Apply("Clear Form", d => Forms.ClearAll(d.Bytes), Change.Content), U.Muted, null));
+        p.Children.Add(U.PanelButton(Ic.Export, "Export data (JSON)", null, () =>
         {
             string json = Forms.ExportJson(tab.Doc);
             // A null result from SaveCopy means the save was cancelled, so no message is shown.
             if (AppModel.Shared.SaveCopy(Encoding.UTF8.GetBytes(json), tab.Title + " form data.json", "JSON|*.json") != null)
                 AppModel.Shared.Show("Form data exported", false);
-        }, 0xFF8E8E93, null));
-        p.Children.Add(U.PanelButton("\uE896", "Import data (JSON)", null, () =>
+        }, U.Muted, null));
+        p.Children.Add(U.PanelButton(Ic.Download, "Import data (JSON)", null, () =>
         {
             var dialog = new OpenFileDialog { Filter = "JSON|*.json" };
             if (dialog.ShowDialog() != true) return;
@@ -153,7 +153,7 @@ public static class FormsPanel
                     d => Forms.ImportJson(d.Bytes, File.ReadAllText(dialog.FileName), ref filled),
                     Change.Content))
                 AppModel.Shared.Show($"Filled {filled} field(s)", false);
-        }, 0xFF8E8E93, null));
+        }, U.Muted, null));
     }
 
     /// <summary>The property card of the selected field: name, flags and choices.</summary>
@@ -223,13 +223,13 @@ public static class FormsPanel
     /// </summary>
     private static string Glyph(FieldKind k) => k switch
     {
-        FieldKind.Text => "\uE8D2",
+        FieldKind.Text => Ic.Text,
         FieldKind.CheckBox => "\uE8A5",
-        FieldKind.Radio => "\uE73E",
-        FieldKind.Button => "\uEA3B",
-        FieldKind.Dropdown => "\uE70D",
+        FieldKind.Radio => Ic.Check,
+        FieldKind.Button => Ic.Dot,
+        FieldKind.Dropdown => Ic.ChevronDown,
         FieldKind.ListBox => "\uE8A1",
-        FieldKind.Signature => "\uEE56",
-        _ => "\uE8A9",
+        FieldKind.Signature => Ic.Signature,
+        _ => Ic.Form,
     };
 }

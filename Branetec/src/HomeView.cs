@@ -102,7 +102,7 @@ public sealed class HomeView : ScrollViewer
             StrokeDashArray = new DoubleCollection { 4, 3 },
         });
         var drop = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        drop.Children.Add(U.Icon("\uE896", 28, U.Accent));
+        drop.Children.Add(U.Icon(Ic.Download, 28, U.Accent));
         drop.Children.Add(new TextBlock
         {
             Text = "Drop files anywhere", Foreground = U.Dim, FontSize = 12, FontWeight = FontWeights.Medium,
@@ -131,10 +131,10 @@ public sealed class HomeView : ScrollViewer
             Margin = new Thickness(0, 6, 0, 0),
         });
         var row = new WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
-        var open = U.Primary("Open File", app.OpenDialog, "\uE8B7");
-        var blank = U.Secondary("New Blank PDF", app.NewBlank, "\uE8A5");
+        var open = U.Primary("Open File", app.OpenDialog, Ic.Folder);
+        var blank = U.Secondary("New Blank PDF", app.NewBlank, Ic.Document);
         blank.Margin = new Thickness(10, 0, 0, 0);
-        var create = U.Secondary("Create PDF", Actions.CreateFromFiles, "\uE8A5");
+        var create = U.Secondary("Create PDF", Actions.CreateFromFiles, Ic.Create);
         create.Margin = new Thickness(10, 0, 0, 0);
         row.Children.Add(open);
         row.Children.Add(blank);
@@ -220,7 +220,7 @@ public sealed class HomeView : ScrollViewer
     private FrameworkElement RecentRow(string path)
     {
         var row = new DockPanel { Margin = new Thickness(14, 8, 14, 8) };
-        var icon = U.Icon("\uE8A5", 15, U.Accent);
+        var icon = U.Icon(Ic.Document, 15, U.Accent);
         DockPanel.SetDock(icon, Dock.Left);
         row.Children.Add(icon);
 

@@ -221,7 +221,7 @@ public static class U
         var value = new TextBlock { Width = 50, FontSize = 12, Foreground = Text, TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         void Show() => value.Text = $"{get():0.#}{unit}";
         void Step(double by) { set(Math.Clamp(get() + by, min, max)); Show(); }
-        var plus = IconButton("\uE710", "More", () => Step(step), 24);
+        var plus = IconButton(Ic.Add, "More", () => Step(step), 24);
         var minus = IconButton("\uE738", "Less", () => Step(-step), 24);
         foreach (var e in new FrameworkElement[] { plus, value, minus }) { DockPanel.SetDock(e, Dock.Right); row.Children.Add(e); }
         row.Children.Add(new TextBlock { Text = label, FontSize = 12, Foreground = Dim, VerticalAlignment = VerticalAlignment.Center });
