@@ -4,7 +4,7 @@ namespace ZalleTor;
 /// a change of its security (Permissions) needs the owner password.</summary>
 public enum Change { Pages, Content, Comments, Forms, Permissions }
 
-/// <summary>是否允许某一类编辑(对结构化文档是权威判断)。</summary>
+/// <summary>Whether a kind of edit is allowed (the authoritative answer for a structured document).</summary>
 public static class DocSecurity
 {
     public static bool Allows(SecurityInfo info, Change change)
@@ -30,7 +30,7 @@ public static class DocSecurity
         };
     }
 
-    /// <summary>保存时应保留的加密方式;原文档不加密时返回 null。</summary>
+    /// <summary>The encryption to keep on save; null when the original document is not encrypted.</summary>
     public static SaveSecurity? Preserved(SecurityInfo info)
     {
         if (!info.WasEncrypted)
@@ -38,8 +38,8 @@ public static class DocSecurity
             return null;
         }
 
-        // 原文档有 owner 密码就沿用;拿不到但权限受限时生成一个随机的 owner 密码,
-        // 否则 owner 密码为空时权限限制会失效。
+        // The original owner password is kept when there is one; when it can't be had but permissions are restricted, a random owner password is made,
+        // since with an empty owner password the permission restrictions would not hold.
         var owner = info.OwnerPassword
             ?? (info.Permissions.IsUnrestricted ? "" : Guid.NewGuid().ToString("N"));
         var user = info.UserPassword ?? "";
@@ -60,7 +60,7 @@ public static class DocSecurity
         return new SaveSecurity(user, owner, info.Permissions, true);
     }
 
-    /// <summary>脱敏处理(增量更新):未改动的原文件字节保持不变。</summary>
+    /// <summary>Sanitizes as an incremental update: the original file's unchanged bytes stay as they are.</summary>
     public static (byte[] Data, int Removed) Sanitize(ZDocument doc, SanitizeOptions o)
     {
         var removed = 0;
@@ -156,7 +156,7 @@ public static class DocSecurity
             updater.Set(file.Root, cat);
         }
 
-        // 按页扫描注释
+        // Scan the annotations page by page
         for (var p = 0; p < file.Pages.Count; p++)
         {
             var page = file.Pages[p];

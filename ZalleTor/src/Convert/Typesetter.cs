@@ -7,8 +7,8 @@ using PdfSharp.Pdf;
 
 namespace ZalleTor.Convert;
 
-/// <summary>재조판 경로: RichParagraph → PDF.
-/// PdfSharp만으로 쪽을 만들고 글자와 그림을 그린다.</summary>
+/// <summary>The typesetting path: RichParagraph → PDF.
+/// Builds the pages and draws text and pictures with PdfSharp alone.</summary>
 public static class Typesetter
 {
     /// <summary>
@@ -49,7 +49,7 @@ public static class Typesetter
         /// <summary>
         /// Y only grows on a page and is reset to the top margin by NewPage.
         /// </summary>
-        public double Y;                 // baseline 기준이 아니라 "다음 줄의 상단"
+        public double Y;                 // not the baseline but "the top of the next line"
         public double Bottom => O.PageHeight - O.Margin;
         public double Width => O.PageWidth - O.Margin * 2;
 
@@ -63,7 +63,7 @@ public static class Typesetter
             Y = O.Margin;
         }
 
-        // XFont(family,size,style) 생성 비용이 있으므로 캐시한다.
+        // XFont(family,size,style) is costly to create, so it is cached.
         public readonly Dictionary<(string, double, XFontStyleEx), XFont> Fonts = new();
     }
 
@@ -78,7 +78,7 @@ public static class Typesetter
     static bool IsCjk(char ch) => ch is >= '\u3000' and <= '\u9fff' or >= '가' and <= '\ud7af'
         or >= '豈' and <= '\ufaff' or >= '\uff00' and <= '\uffef';
 
-    // CJK 글자가 든 조각은 CJK 폰트로 떨어뜨려 □가 나오지 않게 한다.
+    // A piece with CJK characters falls back to a CJK font, so that no □ boxes show.
     static XFont Font(Ctx c, string? family, double size, bool bold, bool italic, bool mono, string sample)
     {
         var reg = WindowsFonts.Instance;
@@ -100,7 +100,7 @@ public static class Typesetter
         return f;
     }
 
-    // 글자 단위 줄바꿈 + 혼합 폰트.
+    // Line breaking by character + mixed fonts.
 #pragma warning disable CA1864
     record struct Piece(string Text, XFont Font, double Width, bool Space, bool Underline, bool Break);
 
@@ -108,7 +108,7 @@ public static class Typesetter
     {
         if (s.Length == 0) return 0;
         var w = c.G!.MeasureString(s, f).Width;
-        // 공백만으로 된 문자열이 0으로 재어질 때만 글자 크기에 비례한 폭으로 대체한다.
+        // Only when a string of spaces measures 0 is a width proportional to the font size used instead.
         if (w <= 0 && s.Trim().Length == 0) w = s.Length * f.Size * 0.28;
         return w;
     }
@@ -130,7 +130,7 @@ public static class Typesetter
     }
 #pragma warning restore CA1864
 
-    // 한 단락을 조각으로 나누고 줄 단위로 배치해 그린다.
+    // Splits one paragraph into pieces, lays them out line by line and draws them.
     static void DrawParagraph(Ctx c, RichParagraph p)
     {
         var o = c.O;
@@ -142,7 +142,7 @@ public static class Typesetter
         // The line box is never narrower than 36 pt, even with a deep indent.
         double maxW = Math.Max(36, c.Width - indent);
 
-        // 글자 조각으로 분해
+        // Break into text pieces
         var pieces = new List<Piece>();
         foreach (var r in p.Runs)
         {
@@ -160,7 +160,7 @@ public static class Typesetter
                     i++;
                     continue;
                 }
-                if (ch == ' ' || ch == '\t' || ch == '\u00A0')   // 공백 묶음
+                if (ch == ' ' || ch == '\t' || ch == '\u00A0')   // a run of spaces
                 {
                     int st = i;
                     while (i < text.Length && (text[i] == ' ' || text[i] == '\t' || text[i] == '\u00A0')) i++;
@@ -169,15 +169,15 @@ public static class Typesetter
                     pieces.Add(new Piece(t, f, Measure(c, t, f), true, r.Underline, false));
                     continue;
                 }
-                // 단어 = CJK는 글자 단위(줄바꿈 기회),
-                // 라틴어는 공백 전까지 묶는다. 상자 폭보다 긴 단어는 줄 나누기에서 쪼갠다.
+                // Word = for CJK, each character (a line-break opportunity);
+                // Latin text is grouped up to the next space. A word wider than the box is split when lines are broken.
                 int ws = i;
                 while (i < text.Length && text[i] != ' ' && text[i] != '\t' && text[i] != '\n' && text[i] != '\u00A0')
                 {
                     // A CJK character ends a Latin word that came before it, and the check after
                     // i++ ends a token right after one CJK character. As a result, each CJK
                     // character is its own piece and its own break opportunity.
-                    if (IsCjk(text[i]) && i > ws) break;       // CJK는 글자마다 끊기
+                    if (IsCjk(text[i]) && i > ws) break;       // CJK breaks at every character
                     i++;
                     if (i > ws && IsCjk(text[i - 1])) break;
                 }
@@ -192,28 +192,28 @@ public static class Typesetter
 
         if (pieces.Count == 0)
         {
-            // 빈 단락도 한 줄 간격과 단락 간격을 차지한다.
+            // An empty paragraph also takes one line's height and the paragraph spacing.
             double lh0 = baseSize * o.LineSpacing;
             if (c.Y + lh0 > c.Bottom) c.NewPage();
             c.Y += lh0 + baseSize * o.ParagraphSpacing;
             return;
         }
 
-        // 줄 나누기
+        // Line breaking
         var lines = new List<List<Piece>>();
         var cur = new List<Piece>();
         double curW = 0;
         foreach (var pc in pieces)
         {
             if (pc.Break) { lines.Add(cur); cur = new(); curW = 0; continue; }
-            // 줄 앞의 공백은 버린다(들여쓰기는 '단락 시작 줄'에만 적용한다 — 이중 들여쓰기 방지)
+            // Spaces at the start of a line are dropped (the indent applies only to a paragraph's first line — no double indent)
             if (pc.Space && (cur.Count == 0 && lines.Count > 0) && !p.Monospace) continue;
             if (!pc.Space && curW + pc.Width > maxW && cur.Count > 0)
             {
                 while (cur.Count > 0 && cur[^1].Space) cur.RemoveAt(cur.Count - 1);
                 lines.Add(cur); cur = new(); curW = 0;
             }
-            if (!pc.Space && pc.Width > maxW)     // 상자보다 긴 단어: 단어 쪼개기
+            if (!pc.Space && pc.Width > maxW)     // a word wider than the box: split the word
                 foreach (var sub in SplitWide(c, pc, maxW - curW, maxW))
                 {
                     if (curW + sub.Width > maxW && cur.Count > 0) { lines.Add(cur); cur = new(); curW = 0; }
@@ -223,7 +223,7 @@ public static class Typesetter
         }
         lines.Add(cur);
 
-        // 그리기: 조각마다 측정한 폭만큼 x를 옮겨 가며 그린다.
+        // Drawing: each piece is drawn, moving x on by its measured width.
         bool first = true;
         foreach (var line in lines)
         {
@@ -239,7 +239,7 @@ public static class Typesetter
             double lw = line.Sum(z => z.Width);
             if (p.Align == RichAlign.Center) x += Math.Max(0, (maxW - lw) / 2);
             else if (p.Align == RichAlign.Right) x += Math.Max(0, maxW - lw);
-            // 목록 기호는 첫 줄의 들여쓰기 왼쪽에 그린다.
+            // The list marker is drawn to the left of the first line's indent.
             if (first && p.ListMarker is not null)
             {
                 var f = Font(c, null, baseSize, false, false, false, p.ListMarker);
@@ -267,10 +267,10 @@ public static class Typesetter
     {
         XImage img;
         try { img = LoadImage(p.Image!); }
-        catch { return; }              // 못 읽는 그림은 건너뛴다
+        catch { return; }              // a picture that can't be read is skipped
         using (img)
         {
-            double w = p.ImageWidth > 0 ? p.ImageWidth : img.PixelWidth * 72.0 / 96;  // px → pt(96dpi 가정)
+            double w = p.ImageWidth > 0 ? p.ImageWidth : img.PixelWidth * 72.0 / 96;  // px → pt (assuming 96 dpi)
             double h = p.ImageHeight > 0 ? p.ImageHeight : img.PixelHeight * 72.0 / 96;
             // Images are never enlarged. They shrink to fit the text width and the page's content
             // height.
@@ -287,9 +287,9 @@ public static class Typesetter
         }
     }
 
-    /// <summary>성분이 1개나 3개이고 EXIF 회전이 없는 JPEG은 그대로 임베드한다.
-    /// 그 외에는 첫 프레임을 디코드해 PNG로 다시 인코딩해 넘기고,
-    /// 그것이 안 되면 흰 바탕에 알파를 합성한 JPEG으로 넘긴다.</summary>
+    /// <summary>A JPEG with 1 or 3 components and no EXIF rotation is embedded as it is.
+    /// Anything else has its first frame decoded and re-encoded as PNG,
+    /// and where that fails, it goes as a JPEG with its alpha composited on white.</summary>
     static XImage LoadImage(byte[] data)
     {
         var ji = Raster.JpegInfo(data);
@@ -297,12 +297,12 @@ public static class Typesetter
         // decoded so that rotation and color conversion are applied.
         if (ji is { Components: 1 or 3 } && Raster.JpegOrientation(data) == 1)
             return XImage.FromStream(new MemoryStream(data));
-        // 디코드한 첫 프레임을 PNG로 넘긴다 — 알파도 유지된다.
+        // The decoded first frame goes as PNG, which keeps alpha too.
         var first = Raster.Decode(data, 1)[0];
         try { return XImage.FromStream(new MemoryStream(Raster.Encode(first, ImageFormat.Png, 0.9))); }
         catch
         {
-            // 흰 바탕에 알파를 합성해 불투명 JPEG으로 넘긴다.
+            // Alpha is composited on white and the picture goes as an opaque JPEG.
             var flat = (byte[])first.Bgra.Clone();
             for (int i = 0; i < flat.Length; i += 4)
             {

@@ -1,6 +1,6 @@
 namespace ZalleTor.Convert;
 
-/// <summary>한 단어의 상자(L, B, R, T와 X, Y, W, H)와 글꼴 정보, 첫 글자의 위치.</summary>
+/// <summary>One word's box (L, B, R, T and X, Y, W, H), its font information and the position of its first character.</summary>
 public sealed record WordBox(string Text, double L, double B, double R, double T,
                              double X, double Y, double W, double H,
                              double FontSize, bool Bold, bool Italic, string FontName,
