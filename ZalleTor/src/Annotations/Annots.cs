@@ -477,7 +477,7 @@ public static class Annots
                 // The shape is inset by half the border width so that the stroke stays inside
                 // /Rect. Whiteout always has no border.
                 var inset = new PRect(rect.L + hw / 2, rect.B + hw / 2, rect.R - hw / 2, rect.T - hw / 2);
-                var fillColor = s.Kind == AnnotKind.Whiteout ? (uint?)0xFFFFFFFF : s.Interior;
+                var fillColor = s.Kind == AnnotKind.Whiteout ? 0xFFFFFFFF : s.Interior;
                 if (fillColor is { } fill) cb.FillColor(fill);
                 if (hw > 0) cb.StrokeColor(s.Color).LineWidth(hw);
                 if (s.Kind == AnnotKind.Circle) cb.Ellipse(inset.L, inset.B, inset.W, inset.H);

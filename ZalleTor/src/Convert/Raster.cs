@@ -171,7 +171,7 @@ public static class Raster
                 var props = await frame.BitmapProperties.GetPropertiesAsync(["System.Photo.Orientation"]);
                 // Missing or non-ushort orientation falls back to 1, as does any decode failure
                 // below.
-                if (props.TryGetValue("System.Photo.Orientation", out var v) && v.Value is ushort o) return (int)o;
+                if (props.TryGetValue("System.Photo.Orientation", out var v) && v.Value is ushort o) return o;
                 return 1;
             });
         }
